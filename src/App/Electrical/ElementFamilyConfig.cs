@@ -1,0 +1,35 @@
+/*
+ * Serializable holder for one optional FamilyReference, whose Clone gives a copy with its own
+ * reference object so that editing it leaves the original unchanged.
+ */
+using System.Runtime.Serialization;
+
+namespace App.Electrical
+{
+    [DataContract]
+    public class ElementFamilyConfig
+    {
+		private FamilyReference element;
+
+		[DataMember(IsRequired = false)]
+		public FamilyReference Element
+		{
+			get
+			{
+				return this.element;
+			}
+			set
+			{
+				this.element = value;
+			}
+		}
+
+		public ElementFamilyConfig Clone()
+		{
+			return new ElementFamilyConfig
+			{
+				Element = this.Element?.Clone()
+			};
+		}
+    }
+}
