@@ -1,0 +1,39 @@
+namespace FenbeLio
+{
+	public partial class App
+	{
+		public global::Autodesk.Revit.UI.Result OnStartup(global::Autodesk.Revit.UI.UIControlledApplication application)
+		{
+			try
+			{
+				application.CreateRibbonTab(TabName);
+			}
+			catch (global::System.ArgumentException)
+			{
+			}
+			global::Autodesk.Revit.UI.RibbonPanel licensePanel = GetOrCreatePanel(application, TabName, LicensePanelName);
+			AddButton(licensePanel, typeof(global::FenbeLio.Commands.LicencaAssinaturaCommand), "Licença e\nAssinatura", "Mostra e gerencia a sua assinatura.", "licenca.png");
+			return global::Autodesk.Revit.UI.Result.Succeeded;
+		}
+
+		private static void AddButton(global::Autodesk.Revit.UI.RibbonPanel panel, global::System.Type command, string text, string toolTip, string image)
+		{
+			global::Autodesk.Revit.UI.PushButtonData pushButtonData = new global::Autodesk.Revit.UI.PushButtonData(command.Name, text, global::System.Reflection.Assembly.GetExecutingAssembly().Location, command.FullName);
+			pushButtonData.ToolTip = toolTip;
+			try
+			{
+				SetImage(pushButtonData, image);
+			}
+			catch (global::System.IO.FileNotFoundException)
+			{
+				// WPF is missing (a host without a desktop): the button keeps no icon.
+			}
+			panel.AddItem(pushButtonData);
+		}
+
+		private static void SetImage(global::Autodesk.Revit.UI.PushButtonData pushButtonData, string image)
+		{
+			pushButtonData.LargeImage = LoadImage(image);
+		}
+	}
+}

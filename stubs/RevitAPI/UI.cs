@@ -1,0 +1,133 @@
+// Stand-in for the Revit 2025 UI API (Autodesk.Revit.UI): the ribbon, command data and dialogs
+// that the add-in calls. The ribbon is kept in memory so that a host can list it; TaskDialog prints.
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public class UIControlledApplication
+    {
+        public Dictionary<string, List<RibbonPanel>> Tabs { get; } = new Dictionary<string, List<RibbonPanel>>();
+
+        public void CreateRibbonTab(string tabName)
+        {
+            if (Tabs.ContainsKey(tabName)) throw new ArgumentException("Tab already exists: " + tabName);
+            Tabs[tabName] = new List<RibbonPanel>();
+        }
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName)
+        {
+            if (!Tabs.TryGetValue(tabName, out var panels)) throw new ArgumentException("No tab " + tabName);
+            return new List<RibbonPanel>(panels);
+        }
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            if (!Tabs.TryGetValue(tabName, out var panels)) throw new ArgumentException("No tab " + tabName);
+            var panel = new RibbonPanel(panelName);
+            panels.Add(panel);
+            return panel;
+        }
+    }
+
+    public class RibbonPanel
+    {
+        public RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        public List<RibbonItem> Items { get; } = new List<RibbonItem>();
+
+        public RibbonItem AddItem(RibbonItemData itemData)
+        {
+            var data = itemData as PushButtonData;
+            var button = new PushButton
+            {
+                Name = itemData.Name, ItemText = itemData.Text, ToolTip = itemData.ToolTip,
+                AssemblyName = data?.AssemblyName, ClassName = data?.ClassName
+            };
+            Items.Add(button);
+            return button;
+        }
+    }
+
+    public abstract class RibbonItemData
+    {
+        public string Name { get; set; }
+        public string Text { get; set; }
+        public string ToolTip { get; set; }
+    }
+
+    public abstract class ButtonData : RibbonItemData
+    {
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+
+    public class PushButtonData : ButtonData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className)
+        {
+            Name = name; Text = text; AssemblyName = assemblyName; ClassName = className;
+        }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+    }
+
+    public class RibbonItem
+    {
+        public string Name { get; set; }
+        public string ItemText { get; set; }
+        public string ToolTip { get; set; }
+    }
+
+    public class PushButton : RibbonItem
+    {
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+    }
+
+    public class ExternalCommandData
+    {
+        public UIApplication Application { get; set; }
+    }
+
+    public class UIApplication
+    {
+        public UIApplication(Document document) { ActiveUIDocument = new UIDocument(document); }
+        public UIDocument ActiveUIDocument { get; }
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
+
+    public class TaskDialog
+    {
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; set; }
+
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            Console.WriteLine("[" + title + "] " + mainInstruction);
+            return TaskDialogResult.Close;
+        }
+    }
+}
