@@ -16,16 +16,6 @@ namespace FenbeLio.Auth
         public AuthException(string message) : base(message) { }
     }
 
-    public class MeResponse
-    {
-        public string Email { get; set; }
-        public string SubscriptionStatus { get; set; }
-        public DateTime? TrialEndsAt { get; set; }
-        public DateTime? ValidUntil { get; set; }
-        public bool SubscriptionCancelled { get; set; }
-        public string SubscribeUrl { get; set; }
-    }
-
     public class InvoiceResponse
     {
         public bool HasPending { get; set; }
@@ -69,8 +59,9 @@ namespace FenbeLio.Auth
         public static Task<UrlResponse> ResetPasswordAsync(string email, string code, string newPassword) =>
             SendAsync<UrlResponse>(HttpMethod.Post, "/auth/password/reset", null, new { email, code, newPassword });
 
-        public static Task<MeResponse> MeAsync(string token) =>
-            SendAsync<MeResponse>(HttpMethod.Get, "/me", token, null);
+        /// <summary>The account's subscription, in the session's shape (without the token).</summary>
+        public static Task<AuthSession> MeAsync(string token) =>
+            SendAsync<AuthSession>(HttpMethod.Get, "/me", token, null);
 
         public static Task<InvoiceResponse> PendingInvoiceAsync(string token) =>
             SendAsync<InvoiceResponse>(HttpMethod.Get, "/billing/pending-invoice", token, null);
