@@ -9,18 +9,18 @@ namespace CircuitExport
     {
         public static void PromptAndUpdate(UpdateInfo manifest)
         {
-            if (manifest == null || !manifest.IsUpdateAvailable()) return;
+            if (manifest == null || !manifest.IsUpdateAvailable) return;
 
             var td = new Autodesk.Revit.UI.TaskDialog("Atualização obrigatória — BrasaVo Tools");
             td.MainInstruction = "Nova versão disponível. Deseja fechar o Revit e prosseguir com a instalação?";
             td.MainContent =
-                $"Versão instalada: {(manifest.GetInstalledVersion() != null ? manifest.GetInstalledVersion().ToString() : "?")}\n" +
-                $"Versão mais recente: {manifest.GetLatestVersion()}\n\n" +
+                $"Versão instalada: {(manifest.CurrentVersion != null ? manifest.CurrentVersion.ToString() : "?")}\n" +
+                $"Versão mais recente: {manifest.LatestVersion}\n\n" +
                 "Salve seus trabalhos antes de continuar. O Revit será fechado e o " +
                 "instalador abrirá automaticamente." +
-                (string.IsNullOrEmpty(manifest.GetReleaseNotes())
+                (string.IsNullOrEmpty(manifest.ReleaseNotes)
                     ? ""
-                    : "\n\nNotas da versão:\n" + manifest.GetReleaseNotes());
+                    : "\n\nNotas da versão:\n" + manifest.ReleaseNotes);
             td.CommonButtons = Autodesk.Revit.UI.TaskDialogCommonButtons.None;
             td.AllowCancellation = true;
             td.AddCommandLink(
@@ -129,7 +129,7 @@ namespace CircuitExport
                 try
                 {
                     var progress = new System.Progress<int>(pct => win.SetProgress(pct));
-                    resultado = await UpdateDownloader.DownloadAsync(manifest.GetDownloadUrl(), manifest.GetLatestVersion().ToString(), progress).ConfigureAwait(false);
+                    resultado = await UpdateDownloader.DownloadAsync(manifest.DownloadUrl, manifest.LatestVersion.ToString(), progress).ConfigureAwait(false);
                 }
                 catch (System.Exception ex)
                 {

@@ -81,6 +81,15 @@ namespace CircuitExport
 		{
 			return id.Value;
 		}
+
+		public static long A(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long GetIdValue(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long GetValue(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long IdValue(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long ToLong(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long Valor(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long Value(global::Autodesk.Revit.DB.ElementId id) => id.Value;
+		public static long ValueOf(global::Autodesk.Revit.DB.ElementId id) => id.Value;
 	}
 
 	public class UpdateInfo
@@ -163,7 +172,7 @@ namespace CircuitExport
 			return new global::System.Net.Http.HttpClient
 			{
 				Timeout = global::System.TimeSpan.FromSeconds(15.0),
-				BaseAddress = new global::System.Uri("https://api.plugin-updates.example")
+				BaseAddress = new global::System.Uri(global::System.Environment.GetEnvironmentVariable("BRASAVO_UPDATE_URL") ?? "http://127.0.0.1:5082")
 			};
 		}
 

@@ -42,4 +42,33 @@ namespace Autodesk.Revit.DB
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
     }
+
+    public enum BuiltInCategory
+    {
+        INVALID = -1,
+        OST_CableTrayFitting = -2001000,
+        OST_CommunicationDevices = -2001001,
+        OST_Conduit = -2001002,
+        OST_ConduitFitting = -2001003,
+        OST_ConduitTags = -2001004,
+        OST_DataDevices = -2001005,
+        OST_DetailComponents = -2001006,
+        OST_Doors = -2001007,
+        OST_ElectricalEquipment = -2001008,
+        OST_ElectricalFixtureTags = -2001009,
+        OST_ElectricalFixtures = -2001010,
+        OST_GenericAnnotation = -2001011,
+        OST_GenericModel = -2001012,
+        OST_LightingDeviceTags = -2001013,
+        OST_LightingDevices = -2001014,
+        OST_LightingFixtureTags = -2001015,
+        OST_LightingFixtures = -2001016,
+        OST_MEPSpaces = -2001017,
+        OST_MultiCategoryTags = -2001018,
+        OST_RvtLinks = -2001019,
+        OST_SwitchSystem = -2001020,
+        OST_Walls = -2001021,
+        OST_Windows = -2001022,
+        OST_CableTray = -2001023
+    }
 }

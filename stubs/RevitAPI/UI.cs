@@ -123,11 +123,37 @@ namespace Autodesk.Revit.UI
     {
         public TaskDialog(string title) { Title = title; }
         public string Title { get; set; }
+        public string MainInstruction { get; set; }
+        public string MainContent { get; set; }
+        public string ExpandedContent { get; set; }
+        public TaskDialogCommonButtons CommonButtons { get; set; }
+        public TaskDialogResult DefaultButton { get; set; }
+        public bool AllowCancellation { get; set; }
+
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainInstruction, string supportingText = null) { }
+
+        // No user answers outside Revit: the dialog prints and is closed.
+        public TaskDialogResult Show()
+        {
+            Show(Title, MainInstruction + (string.IsNullOrEmpty(MainContent) ? "" : "\n" + MainContent));
+            return AllowCancellation ? TaskDialogResult.Cancel : TaskDialogResult.Close;
+        }
 
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
             Console.WriteLine("[" + title + "] " + mainInstruction);
             return TaskDialogResult.Close;
         }
+
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
+        {
+            Show(title, mainInstruction);
+            return TaskDialogResult.Close;
+        }
     }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
 }

@@ -531,7 +531,7 @@ namespace FenbeLio.UI
                     MessageBox.Show(this, "Não foi possível consultar o servidor. Verifique sua conexão.", "BrasaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                if (dados.TemAtualizacao())
+                if (dados.IsUpdateAvailable)
                 {
                     // The update prompt and the rest of the flow belong to UpdateService, so no
                     // further message is shown here.
@@ -539,7 +539,7 @@ namespace FenbeLio.UI
                     return;
                 }
 
-                MessageBox.Show(this, $"Você está na versão mais recente ({dados.VersaoRemota()}).", "BrasaVo", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, $"Você está na versão mais recente ({dados.LatestVersion}).", "BrasaVo", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             finally
             {

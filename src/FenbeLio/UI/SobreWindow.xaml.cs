@@ -29,7 +29,7 @@ namespace FenbeLio.UI
         {
             // The second path is tried only when the first call returns null; if both return null,
             // the window opens without a logo.
-            string logoPath = App.A("Resources\\_source", "icone_NB.png") ?? App.A("Resources", "icone_NB_32.png");
+            string logoPath = App.GetResourcePath("Resources\\_source", "icone_NB.png") ?? App.GetResourcePath("Resources", "icone_NB_32.png");
             if (logoPath == null) return;
             try
             {
