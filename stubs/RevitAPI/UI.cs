@@ -2,6 +2,7 @@
 // that the add-in calls. The ribbon is kept in memory so that a host can list it; TaskDialog prints.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
@@ -106,15 +107,56 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public UIApplication(Document document) { ActiveUIDocument = new UIDocument(document); }
+        public UIApplication(Document document) { ActiveUIDocument = new UIDocument(document); ExternalEvent.Host = ExternalEvent.Host ?? this; }
         public UIDocument ActiveUIDocument { get; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
     }
 
     public class UIDocument
     {
-        public UIDocument(Document document) { Document = document; }
+        public UIDocument(Document document) { Document = document; Selection = new Selection.Selection(document); }
         public Document Document { get; }
+        public Selection.Selection Selection { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public IList<UIView> GetOpenUIViews() =>
+            Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView.Id) };
+        public void ShowElements(ICollection<ElementId> ids) { }
+        public void ShowElements(ElementId id) { }
+        public void RefreshActiveView() { }
+    }
+
+    public class UIView
+    {
+        internal UIView(ElementId viewId) { ViewId = viewId; }
+        public ElementId ViewId { get; }
+        public void ZoomToFit() { }
+        public void ZoomAndCenterRectangle(XYZ min, XYZ max) { }
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, new XYZ(100, 100, 0) };
+    }
+
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    /// <summary>Revit runs a raised event's handler when it is idle; the stand-in runs it at once on the host's application.</summary>
+    public class ExternalEvent : IDisposable
+    {
+        private readonly IExternalEventHandler _handler;
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+        public static UIApplication Host { get; set; }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        public bool IsPending => false;
+        public ExternalEventRequest Raise()
+        {
+            if (Host == null) return ExternalEventRequest.Pending;
+            _handler.Execute(Host);
+            return ExternalEventRequest.Accepted;
+        }
+        public void Dispose() { }
     }
 
     public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
@@ -156,4 +198,72 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
     public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+
+    public interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    /// <summary>
+    /// The user's picks, read from the host's input: each pick takes the next queued element (or
+    /// point); an empty queue is the user pressing Esc, which Revit reports as OperationCanceledException.
+    /// </summary>
+    public class Selection
+    {
+        private readonly Document _document;
+        private ICollection<ElementId> _selected = new List<ElementId>();
+        internal Selection(Document document) { _document = document; }
+        public Queue<ElementId> QueuedPicks { get; } = new Queue<ElementId>();
+        public Queue<XYZ> QueuedPoints { get; } = new Queue<XYZ>();
+
+        public Reference PickObject(ObjectType type, string prompt = null) => PickObject(type, null, prompt);
+
+        public Reference PickObject(ObjectType type, ISelectionFilter filter, string prompt = null)
+        {
+            while (QueuedPicks.Count > 0)
+            {
+                Element e = _document.GetElement(QueuedPicks.Dequeue());
+                if (e != null && (filter == null || filter.AllowElement(e)))
+                    return new Reference(e) { GlobalPoint = (e.Location as LocationPoint)?.Point };
+            }
+            throw new Exceptions.OperationCanceledException("Seleção cancelada.");
+        }
+
+        public IList<Reference> PickObjects(ObjectType type, string prompt = null) => PickObjects(type, null, prompt);
+
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt = null)
+        {
+            var picks = new List<Reference>();
+            while (QueuedPicks.Count > 0)
+            {
+                Element e = _document.GetElement(QueuedPicks.Dequeue());
+                if (e != null && (filter == null || filter.AllowElement(e))) picks.Add(new Reference(e));
+            }
+            if (picks.Count == 0) throw new Exceptions.OperationCanceledException("Seleção cancelada.");
+            return picks;
+        }
+
+        public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt = null) =>
+            PickObjects(ObjectType.Element, filter, prompt).Select(r => _document.GetElement(r)).ToList();
+
+        public XYZ PickPoint(string prompt = null) => PickPoint(ObjectSnapTypes.None, prompt);
+
+        public XYZ PickPoint(ObjectSnapTypes snap, string prompt = null)
+        {
+            if (QueuedPoints.Count == 0) throw new Exceptions.OperationCanceledException("Seleção cancelada.");
+            return QueuedPoints.Dequeue();
+        }
+
+        public ICollection<ElementId> GetElementIds() => _selected.ToList();
+        public void SetElementIds(ICollection<ElementId> ids) => _selected = ids.ToList();
+    }
+
+    [Flags]
+    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4 }
 }
