@@ -96,6 +96,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId GetTypeId() => TypeId;
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        public bool IsHidden(View view) => view.IsElementHidden(Id);
         public Parameter LookupParameter(string name) => _parameters.TryGetValue(name, out var p) ? p : null;
         public IList<Parameter> GetParameters(string name) => _parameters.TryGetValue(name, out var p) ? new List<Parameter> { p } : new List<Parameter>();
         public Parameter get_Parameter(BuiltInParameter parameter) => LookupParameter(parameter.ToString());

@@ -363,6 +363,40 @@ namespace Autodesk.Revit.DB
         public Transform GetTotalTransform() => Transform.Identity;
         public Document GetLinkDocument() => LinkedDocument;
     }
+
+    public class AnnotationSymbol : FamilyInstance
+    {
+        private readonly List<Leader> _leaders = new List<Leader>();
+        public void addLeader() => _leaders.Add(new Leader());
+        public IList<Leader> GetLeaders() => _leaders;
+    }
+
+    public class Leader
+    {
+        public XYZ End { get; set; }
+        public XYZ Elbow { get; set; }
+    }
+
+    /// <summary>Moves and rotates an element's location (point, curve or tag head).</summary>
+    public static class ElementTransformUtils
+    {
+        public static void MoveElement(Document document, ElementId id, XYZ translation) =>
+            Apply(document.GetElement(id), Transform.CreateTranslation(translation), 0);
+        public static void MoveElements(Document document, ICollection<ElementId> ids, XYZ translation)
+        {
+            foreach (var id in ids) MoveElement(document, id, translation);
+        }
+        public static void RotateElement(Document document, ElementId id, Line axis, double angle) =>
+            Apply(document.GetElement(id), Transform.CreateRotationAtPoint(axis.Direction, angle, axis.GetEndPoint(0)), angle);
+
+        private static void Apply(Element element, Transform t, double angle)
+        {
+            if (element?.Location is LocationPoint lp) { lp.Point = t.OfPoint(lp.Point); lp.Rotation += angle; }
+            else if (element?.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(t);
+            else if (element is IndependentTag tag) tag.TagHeadPosition = t.OfPoint(tag.TagHeadPosition);
+            else if (element is TextNote note) note.Coord = t.OfPoint(note.Coord);
+        }
+    }
 }
 
 namespace Autodesk.Revit.DB.Mechanical

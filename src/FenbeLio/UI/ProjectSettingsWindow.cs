@@ -490,13 +490,13 @@ namespace FenbeLio.UI
             try
             {
                 int indices, tagsReexibidas;
-                // Revit needs an open transaction to change the document. If PurgeLegend throws,
+                // Revit needs an open transaction to change the document. If ResetarSimplificacoes throws,
                 // the using disposes the uncommitted transaction, which rolls back its changes,
                 // and the catch reports the error.
                 using (var tx = new Transaction(_doc, "Resetar Simplificação de Fiação"))
                 {
                     tx.Start();
-                    LegendBuilder.PurgeLegend(_doc, out indices, out tagsReexibidas);
+                    FenbeLio.Revit.Services.SimplificacaoTagsService.ResetarSimplificacoes(_doc, out indices, out tagsReexibidas);
                     tx.Commit();
                 }
 

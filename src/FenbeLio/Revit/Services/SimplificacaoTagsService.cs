@@ -334,7 +334,7 @@ namespace FenbeLio.Revit.Services
         private static void RemoverReplicaLegenda(Document d, string indice)
         {
             // Apaga a réplica do índice correspondente na legenda.
-            var legenda = UnifilarViewService.EncontrarLegendPorNome(d, NomeLegendView);
+            var legenda = CircuitExport.SingleLineDiagramViews.FindViewByName(d, NomeLegendView);
             if (legenda == null)
             {
                 return;
@@ -539,7 +539,7 @@ namespace FenbeLio.Revit.Services
 
             // Deleting the legend view also removes the tag copies placed in it. A fresh view is
             // created from the seed legend on the next simplification.
-            var legenda = UnifilarViewService.EncontrarLegendPorNome(doc, NomeLegendView);
+            var legenda = CircuitExport.SingleLineDiagramViews.FindViewByName(doc, NomeLegendView);
             if (legenda != null)
             {
                 try
@@ -1061,7 +1061,7 @@ namespace FenbeLio.Revit.Services
         // a view "Legenda Fiação" exclusiva dessa ferramenta.
         private static View ObterOuCriarLegendView(Document d)
         {
-            var dedicada = UnifilarViewService.EncontrarLegendPorNome(d, NomeLegendView);
+            var dedicada = CircuitExport.SingleLineDiagramViews.FindViewByName(d, NomeLegendView);
             if (dedicada != null)
             {
                 return dedicada;
@@ -1070,7 +1070,7 @@ namespace FenbeLio.Revit.Services
             // With ViewDuplicateOption.Duplicate, only the view is copied, without its
             // view-specific annotations. The copy therefore starts empty except for what the
             // legend itself holds. Returns null when no seed legend exists or duplication fails.
-            var semente = UnifilarViewService.EncontrarLegendSemente(d, ElementId.InvalidElementId);
+            var semente = CircuitExport.SingleLineDiagramViews.FindAlternateView(d, ElementId.InvalidElementId);
             if (semente == null)
             {
                 return null;
