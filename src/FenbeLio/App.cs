@@ -13,6 +13,8 @@ namespace FenbeLio
 			}
 			global::Autodesk.Revit.UI.RibbonPanel licensePanel = GetOrCreatePanel(application, TabName, LicensePanelName);
 			AddButton(licensePanel, typeof(global::FenbeLio.Commands.LicencaAssinaturaCommand), "Licença e\nAssinatura", "Mostra e gerencia a sua assinatura.", "licenca.png");
+			global::Autodesk.Revit.UI.RibbonPanel electricalPanel = GetOrCreatePanel(application, TabName, ElectricalPanelName);
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarTomadasCommand), "Posicionar\nTomadas", "Posiciona as tomadas ao longo das paredes de cada ambiente.", "tomadas.png");
 			global::Autodesk.Revit.UI.RibbonPanel settingsPanel = GetOrCreatePanel(application, TabName, SettingsPanelName);
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.ConfiguracoesProjetoCommand), "Configurações\ndo Projeto", "Alturas, famílias de anotação e de elementos do projeto.", "configuracoes.png");
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.VerificarAtualizacoesCommand), "Verificar\nAtualizações", "Procura uma versão mais nova do BrasaVo.", "atualizacoes.png");

@@ -503,6 +503,11 @@ namespace Autodesk.Revit.DB
         public bool LoadFamilySymbol(string path, string symbolName) => LoadFamily(path, out _);
     }
 
+    public static class DocumentValidation
+    {
+        public static bool CanDeleteElement(Document document, ElementId elementId) => document.GetElement(elementId) != null;
+    }
+
     public enum ElementTypeGroup { TextNoteType, DimensionType, ConduitType, CableTrayType, LineStyle, DetailComponentType }
 
     public static class UnitUtils

@@ -83,7 +83,9 @@ namespace Autodesk.Revit.DB
         RBS_ELEC_PANEL_TOTAL_DEMAND_CURRENT_PARAM = -1005035,
         RBS_ELEC_VOLTAGE = -1005036,
         RBS_FAMILY_CONTENT_DISTRIBUTION_SYSTEM = -1005037,
-        RBS_FITTING_END_DIAMETER_PARAM = -1005038
+        RBS_FITTING_END_DIAMETER_PARAM = -1005038,
+        DOOR_WIDTH = -1005039,
+        FAMILY_WIDTH_PARAM = -1005040
     }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, Report, PanelSchedule }

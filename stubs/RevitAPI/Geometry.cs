@@ -336,5 +336,19 @@ namespace Autodesk.Revit.DB
     public class Solid : GeometryObject
     {
         public double Volume { get; set; }
+        public FaceArray Faces { get; } = new FaceArray();
+        public EdgeArray Edges { get; } = new EdgeArray();
+    }
+
+    public class Face : GeometryObject { }
+    public class FaceArray : List<Face> { public int Size => Count; }
+    public class EdgeArray : List<Edge> { public int Size => Count; }
+
+    /// <summary>A solid edge given by its tessellation points.</summary>
+    public class Edge : GeometryObject
+    {
+        private readonly List<XYZ> _points;
+        public Edge(params XYZ[] points) { _points = new List<XYZ>(points); }
+        public IList<XYZ> Tessellate() => _points;
     }
 }

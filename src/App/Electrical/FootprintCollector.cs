@@ -179,6 +179,22 @@ namespace App.Electrical
             }
         }
 
+        /// <summary>
+        /// Opening width in feet: the instance's width parameter, else its type's, else the larger
+        /// plan side of its bounding box, and 0 when none can be read.
+        /// </summary>
+        static double GetWidth(FamilyInstance fi)
+        {
+            foreach (Element e in new Element[] { fi, fi.Symbol })
+                foreach (BuiltInParameter bip in new[] { BuiltInParameter.DOOR_WIDTH, BuiltInParameter.FAMILY_WIDTH_PARAM })
+                {
+                    Parameter p = e?.get_Parameter(bip);
+                    if (p != null && p.HasValue && p.AsDouble() > 0) return p.AsDouble();
+                }
+            BoundingBoxXYZ bb = fi.get_BoundingBox(null);
+            return bb == null ? 0 : Math.Max(bb.Max.X - bb.Min.X, bb.Max.Y - bb.Min.Y);
+        }
+
         static void CollectBounding(Document doc, Transform transform, List<Footprint> footprints, double clearance)
         {
             foreach (BuiltInCategory category in Categories)

@@ -1,0 +1,65 @@
+using System.Linq;
+using App.Electrical;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace FenbeLio.Tests
+{
+    [Collection("auth")]
+    public class PlacementTests
+    {
+        private static Wall AddWall(Document doc, XYZ a, XYZ b, XYZ inward) => doc.Add(new Wall
+        {
+            Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls),
+            Location = new LocationCurve { Curve = Line.CreateBound(a, b) },
+            Orientation = inward
+        });
+
+        [Fact]
+        public void Outlets_behind_the_gate_spread_along_the_walls_around_the_door()
+        {
+            // The command's first step; its window needs WPF, so the run goes on to what the
+            // window's event handler calls.
+            Assert.False(Auth.AuthGate.Require(new UIApplication(new Document())));
+
+            // 20 x 10 ft room: walls on the south and east sides, room separation lines elsewhere,
+            // and a 3 ft door on the south wall centred at x = 7.5.
+            var doc = new Document();
+            var level = doc.Add(new Level { Name = "Térreo" });
+            var south = AddWall(doc, XYZ.Zero, new XYZ(20, 0, 0), XYZ.BasisY);
+            var east = AddWall(doc, new XYZ(20, 0, 0), new XYZ(20, 10, 0), -XYZ.BasisX);
+            var corners = new[] { XYZ.Zero, new XYZ(20, 0, 0), new XYZ(20, 10, 0), new XYZ(0, 10, 0) };
+            var space = doc.Add(new Space { Area = 200, LevelId = level.Id });
+            space.Boundary.Add(Enumerable.Range(0, 4).Select(i => new BoundarySegment(
+                Line.CreateBound(corners[i], corners[(i + 1) % 4]),
+                i == 0 ? south.Id : i == 1 ? east.Id : ElementId.InvalidElementId)).ToList());
+            doc.Add(new FamilyInstance
+            {
+                Category = Category.GetCategory(doc, BuiltInCategory.OST_Doors),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(6, -0.25, 0), Max = new XYZ(9, 0.25, 7) }
+            });
+            var symbol = doc.Add(new FamilySymbol
+            {
+                Name = "TUG", Family = doc.Add(new Family { Name = "Tomada", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalFixtures) })
+            });
+
+            using var tx = new Transaction(doc, "t");
+            tx.Start();
+            // A 60 ft (18.3 m) perimeter gives 4 outlets, one per 5 m; the first, aimed at the
+            // door, steps past the door's footprint to x = 10.125.
+            int placed = OutletPlacer.PlaceOutlets(doc, symbol, space, level, 1.0, DrawingMode.Primary, out int skipped, out string status);
+            Assert.Equal((4, 0, null), (placed, skipped, status));
+            var points = doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol == symbol)
+                .Select(f => ((LocationPoint)f.Location).Point).Select(p => (p.X, p.Y)).ToList();
+            Assert.Equal(new[] { (10.125, 0.0), (20.0, 2.5), (20.0, 10.0), (0.0, 0.0) }, points.Select(p => (System.Math.Round(p.X, 3), System.Math.Round(p.Y, 3))));
+            Assert.True(doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol == symbol).All(f => f.Host is Wall));
+
+            // A bathroom gets one outlet; a space with no boundary gives the placer's message.
+            Assert.Equal(1, OutletPlacer.PlaceOutlets(doc, symbol, space, level, 1.0, DrawingMode.Secondary, out _, out _));
+            Assert.Equal(0, OutletPlacer.PlaceOutlets(doc, symbol, doc.Add(new Space()), level, 1.0, DrawingMode.Primary, out _, out status));
+            Assert.StartsWith("Espaço sem contorno fechado", status);
+        }
+    }
+}
