@@ -15,6 +15,7 @@ namespace FenbeLio
 			AddButton(licensePanel, typeof(global::FenbeLio.Commands.LicencaAssinaturaCommand), "Licença e\nAssinatura", "Mostra e gerencia a sua assinatura.", "licenca.png");
 			global::Autodesk.Revit.UI.RibbonPanel electricalPanel = GetOrCreatePanel(application, TabName, ElectricalPanelName);
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarTomadasCommand), "Posicionar\nTomadas", "Posiciona as tomadas ao longo das paredes de cada ambiente.", "tomadas.png");
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarLuminariasCommand), "Posicionar\nLuminárias", "Posiciona luminárias em grade e interruptores numa área ou ambiente.", "luminarias.png");
 			global::Autodesk.Revit.UI.RibbonPanel settingsPanel = GetOrCreatePanel(application, TabName, SettingsPanelName);
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.ConfiguracoesProjetoCommand), "Configurações\ndo Projeto", "Alturas, famílias de anotação e de elementos do projeto.", "configuracoes.png");
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.VerificarAtualizacoesCommand), "Verificar\nAtualizações", "Procura uma versão mais nova do BrasaVo.", "atualizacoes.png");

@@ -61,5 +61,40 @@ namespace FenbeLio.Tests
             Assert.Equal(0, OutletPlacer.PlaceOutlets(doc, symbol, doc.Add(new Space()), level, 1.0, DrawingMode.Primary, out _, out status));
             Assert.StartsWith("Espaço sem contorno fechado", status);
         }
+    
+        [Fact]
+        public void Fixtures_behind_the_gate_form_the_grid_and_one_switch_goes_beside_the_door()
+        {
+            Assert.False(Auth.AuthGate.Require(new UIApplication(new Document())));
+
+            var doc = new Document();
+            var level = doc.Add(new Level { Name = "Térreo" });
+            var south = AddWall(doc, XYZ.Zero, new XYZ(30, 0, 0), XYZ.BasisY);
+            doc.Add(new FamilyInstance
+            {
+                Category = Category.GetCategory(doc, BuiltInCategory.OST_Doors), Host = south,
+                Location = new LocationPoint { Point = new XYZ(7.5, 0, 0) },
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(6, -0.25, 0), Max = new XYZ(9, 0.25, 7) }
+            });
+            FamilySymbol Symbol(BuiltInCategory category, string family) => doc.Add(new FamilySymbol
+            {
+                Name = family, Family = doc.Add(new Family { Name = family, FamilyCategory = Category.GetCategory(doc, category) })
+            });
+
+            using var tx = new Transaction(doc, "t");
+            tx.Start();
+            // 2 rows by 3 columns over 30 x 20 ft: the middles of equal slices.
+            var grid = CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, Symbol(BuiltInCategory.OST_LightingFixtures, "Plafon"),
+                0, 0, 30, 20, level, 9.0, 2, 3, true, 55.7);
+            Assert.Equal(new[] { (5.0, 5.0), (15.0, 5.0), (25.0, 5.0), (5.0, 15.0), (15.0, 15.0), (25.0, 15.0) },
+                grid.Select(f => ((LocationPoint)f.Location).Point).Select(p => (System.Math.Round(p.X, 3), System.Math.Round(p.Y, 3))));
+            Assert.Empty(CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, grid[0].Symbol, 0, 0, 30, 20, level, 9.0, 0, 3, true, 55.7));
+
+            var switches = CircuitExport.SwitchPlanner.PlaceSwitches(doc, Symbol(BuiltInCategory.OST_LightingDevices, "Interruptor"),
+                null, 0, 0, 30, 20, level, 1, out string warning);
+            var at = ((LocationPoint)Assert.Single(switches).Location).Point;
+            // One switch: on the wall beside the door, 0.55 m from the door's middle.
+            Assert.Equal((9.304, 0.0, null), (System.Math.Round(at.X, 3), at.Y, warning));
+        }
     }
 }

@@ -24,6 +24,11 @@ namespace App.Electrical
 			}
 		}
 
+		/// <summary>
+		/// The switch family that the placement commands read; the same reference as Element.
+		/// </summary>
+		public FamilyReference Chaveamento => this.Element;
+
 		public ElementFamilyConfig Clone()
 		{
 			return new ElementFamilyConfig
