@@ -16,6 +16,7 @@ namespace FenbeLio
 			global::Autodesk.Revit.UI.RibbonPanel electricalPanel = GetOrCreatePanel(application, TabName, ElectricalPanelName);
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarTomadasCommand), "Posicionar\nTomadas", "Posiciona as tomadas ao longo das paredes de cada ambiente.", "tomadas.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarLuminariasCommand), "Posicionar\nLuminárias", "Posiciona luminárias em grade e interruptores numa área ou ambiente.", "luminarias.png");
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CriarCotasCommand), "Criar\nCotas", "Cota os pontos elétricos de cada ambiente ou dos elementos selecionados.", "cotas.png");
 			global::Autodesk.Revit.UI.RibbonPanel settingsPanel = GetOrCreatePanel(application, TabName, SettingsPanelName);
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.ConfiguracoesProjetoCommand), "Configurações\ndo Projeto", "Alturas, famílias de anotação e de elementos do projeto.", "configuracoes.png");
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.VerificarAtualizacoesCommand), "Verificar\nAtualizações", "Procura uma versão mais nova do BrasaVo.", "atualizacoes.png");

@@ -126,6 +126,7 @@ namespace Autodesk.Revit.DB
             Document.Elements.Where(e => e.OwnerId == Id).Select(e => e.Id).ToList();
         internal ElementId OwnerId { get; set; }
         public GeometryElement get_Geometry(Options options) => new GeometryElement();
+        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
     }
 
     public class ElementFilter { }
@@ -204,6 +205,8 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
         public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
+        public Reference CreateLinkReference(RevitLinkInstance link) =>
+            new Reference(link) { LinkedElementId = ElementId, GlobalPoint = GlobalPoint == null ? null : link.GetTotalTransform().OfPoint(GlobalPoint) };
         public string ConvertToStableRepresentation(Document document) => "ref:" + ElementId;
         public static Reference ParseFromStableRepresentation(Document document, string representation) =>
             new Reference(document.GetElement(new ElementId(long.Parse(representation.Substring(4)))));
@@ -508,7 +511,7 @@ namespace Autodesk.Revit.DB
         public static bool CanDeleteElement(Document document, ElementId elementId) => document.GetElement(elementId) != null;
     }
 
-    public enum ElementTypeGroup { TextNoteType, DimensionType, ConduitType, CableTrayType, LineStyle, DetailComponentType }
+    public enum ElementTypeGroup { LinearDimensionType, TextNoteType, DimensionType, ConduitType, CableTrayType, LineStyle, DetailComponentType }
 
     public static class UnitUtils
     {
@@ -535,5 +538,59 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Amperes { get; } = new ForgeTypeId("amperes", 1);
         public static ForgeTypeId VoltAmperes { get; } = new ForgeTypeId("voltAmperes", 1);
         public static ForgeTypeId Watts { get; } = new ForgeTypeId("watts", 1);
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum ShellLayerType { Exterior, Interior }
+    public enum FindReferenceTarget { Element, Face, Edge, Curve, All }
+    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+
+    public class PlanViewRange
+    {
+        public Dictionary<PlanViewPlane, double> Offsets { get; } = new Dictionary<PlanViewPlane, double>();
+        public double GetOffset(PlanViewPlane plane) => Offsets.TryGetValue(plane, out var v) ? v : 0;
+    }
+
+    public static class HostObjectUtils
+    {
+        public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) =>
+            hostObject is Wall wall && wall.SideFace(side == ShellLayerType.Exterior ? 1 : -1) is PlanarFace face
+                ? new List<Reference> { face.Reference } : new List<Reference>();
+    }
+
+    public class ReferenceWithContext
+    {
+        private readonly Reference _reference;
+        public ReferenceWithContext(Reference reference, double proximity) { _reference = reference; Proximity = proximity; }
+        public double Proximity { get; }
+        public Reference GetReference() => _reference;
+    }
+
+    /// <summary>Casts a ray against the side faces of the walls of the view's document.</summary>
+    public class ReferenceIntersector
+    {
+        private readonly View3D _view;
+        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget target, View3D view) { _view = view; }
+        public bool FindReferencesInRevitLinks { get; set; }
+        public ReferenceWithContext FindNearest(XYZ origin, XYZ direction)
+        {
+            ReferenceWithContext best = null;
+            foreach (var wall in _view.Document.Elements.OfType<Wall>())
+                foreach (int side in new[] { 1, -1 })
+                {
+                    if (!(wall.SideFace(side) is PlanarFace face)) continue;
+                    double along = direction.DotProduct(face.FaceNormal);
+                    if (Math.Abs(along) < 1e-9) continue;
+                    double t = (face.Origin - origin).DotProduct(face.FaceNormal) / along;
+                    var line = ((LocationCurve)wall.Location).Curve;
+                    XYZ hit = origin + direction * t, a = line.GetEndPoint(0), ab = line.GetEndPoint(1) - a;
+                    double u = (hit - a).DotProduct(ab) / ab.DotProduct(ab);
+                    if (t > 0 && u >= 0 && u <= 1 && (best == null || t < best.Proximity))
+                        best = new ReferenceWithContext(new Reference(wall) { GlobalPoint = hit }, t);
+                }
+            return best;
+        }
     }
 }

@@ -101,6 +101,7 @@ namespace Autodesk.Revit.DB
     public abstract class Curve : GeometryObject
     {
         public bool IsBound { get; protected set; } = true;
+        public Reference Reference { get; set; }
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
         public double ApproximateLength => Length;
@@ -340,7 +341,23 @@ namespace Autodesk.Revit.DB
         public EdgeArray Edges { get; } = new EdgeArray();
     }
 
-    public class Face : GeometryObject { }
+    public class Face : GeometryObject
+    {
+        public Reference Reference { get; set; }
+        public virtual IntersectionResult Project(XYZ point) => null;
+    }
+
+    /// <summary>An unbounded plane face: Project drops the point onto the plane.</summary>
+    public class PlanarFace : Face
+    {
+        public XYZ Origin { get; set; }
+        public XYZ FaceNormal { get; set; }
+        public override IntersectionResult Project(XYZ point)
+        {
+            double d = (point - Origin).DotProduct(FaceNormal);
+            return new IntersectionResult { XYZPoint = point - FaceNormal * d, Distance = Math.Abs(d) };
+        }
+    }
     public class FaceArray : List<Face> { public int Size => Count; }
     public class EdgeArray : List<Edge> { public int Size => Count; }
 

@@ -170,12 +170,29 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Wall : Element
+    public class HostObject : Element { }
+
+    public class Wall : HostObject
     {
         public double Width { get; set; } = 0.5;
         public XYZ Orientation { get; set; } = XYZ.BasisY;
         public bool Flipped { get; set; }
         public WallType WallType => Document.GetElement(TypeId) as WallType;
+
+        /// <summary>The face on the Orientation side (1) or the other (-1), at half the width from the location line.</summary>
+        internal PlanarFace SideFace(int side)
+        {
+            if (!(Location is LocationCurve lc)) return null;
+            XYZ normal = Orientation * side, origin = lc.Curve.Evaluate(0.5, true) + normal * (Width / 2);
+            return new PlanarFace { Origin = origin, FaceNormal = normal, Reference = new Reference(this) { GlobalPoint = origin } };
+        }
+
+        public override GeometryObject GetGeometryObjectFromReference(Reference reference)
+        {
+            var face = SideFace(1);
+            if (face == null || reference?.GlobalPoint == null) return null;
+            return (reference.GlobalPoint - face.Origin).DotProduct(face.FaceNormal) < -Width / 2 ? SideFace(-1) : face;
+        }
     }
 
     public class WallType : ElementType { public double Width { get; set; } }
@@ -238,6 +255,7 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public int Scale { get; set; } = 50;
         public bool IsTemplate { get; set; }
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public Level GenLevel { get; set; }
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
@@ -268,7 +286,12 @@ namespace Autodesk.Revit.DB
 
     public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
 
-    public class ViewPlan : View { }
+    public class ViewPlan : View
+    {
+        public PlanViewRange ViewRange { get; } = new PlanViewRange();
+        public PlanViewRange GetViewRange() => ViewRange;
+    }
+    public class ViewSection : View { }
     public class ViewDrafting : View { }
     public class ViewSheet : View { public string SheetNumber { get; set; } }
 

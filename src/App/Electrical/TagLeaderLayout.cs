@@ -135,7 +135,7 @@ namespace App.Electrical
             if (aiguille == null) return carte.PointAt(tete.U, tete.V);
 
             // Candidates are centred on the shifted anchor, not on the default head.
-            UV placee = aiguille.FindSlot(tete, AiguilleSecondaireFt, MargeTexteFt, CoucheCol(anchor.U, ancrageV, carte.IsView3D()));
+            UV placee = aiguille.FindSlot(tete, AiguilleSecondaireFt, MargeTexteFt, CoucheCol(anchor.U, ancrageV, carte.IsView3D));
             return carte.PointAt(placee.U, placee.V);
         }
 

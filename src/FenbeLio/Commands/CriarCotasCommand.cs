@@ -13,7 +13,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
@@ -114,7 +113,7 @@ namespace FenbeLio.Commands
                 {
                     refEspaco = uidoc.Selection.PickObject(
                         ObjectType.Element,
-                        new EspacoSelectionFilter(),
+                        new SpaceOnlyFilter(),
                         "Selecione o Espaço (ambiente) a cotar — ESC para encerrar.");
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
