@@ -17,6 +17,7 @@ namespace FenbeLio
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarTomadasCommand), "Posicionar\nTomadas", "Posiciona as tomadas ao longo das paredes de cada ambiente.", "tomadas.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarLuminariasCommand), "Posicionar\nLuminárias", "Posiciona luminárias em grade e interruptores numa área ou ambiente.", "luminarias.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CriarCotasCommand), "Criar\nCotas", "Cota os pontos elétricos de cada ambiente ou dos elementos selecionados.", "cotas.png");
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.EditarCircuitosCommand), "Editar\nCircuitos", "Cria, altera, destaca e exclui os circuitos de um quadro.", "circuitos.png");
 			global::Autodesk.Revit.UI.RibbonPanel settingsPanel = GetOrCreatePanel(application, TabName, SettingsPanelName);
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.ConfiguracoesProjetoCommand), "Configurações\ndo Projeto", "Alturas, famílias de anotação e de elementos do projeto.", "configuracoes.png");
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.VerificarAtualizacoesCommand), "Verificar\nAtualizações", "Procura uma versão mais nova do BrasaVo.", "atualizacoes.png");

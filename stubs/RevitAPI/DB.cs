@@ -26,7 +26,12 @@ namespace Autodesk.Revit.DB
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
-    public class Definition { public string Name { get; set; } }
+    public class Definition
+    {
+        public string Name { get; set; }
+        public ForgeTypeId DataType { get; set; }
+        public ForgeTypeId GetDataType() => DataType;
+    }
 
     public class Parameter
     {
@@ -240,6 +245,8 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) => this;
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) => this;
         public OverrideGraphicSettings SetCutLineColor(Color c) => this;
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color c) => this;
+        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color c) => this;
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) => this;
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) => this;
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) => this;
@@ -524,6 +531,11 @@ namespace Autodesk.Revit.DB
         internal ForgeTypeId(string id, double feetFactor) { TypeId = id; FeetFactor = feetFactor; }
         public string TypeId { get; }
         internal double FeetFactor { get; }
+    }
+
+    public static class SpecTypeId
+    {
+        public static ForgeTypeId ElectricalPotential { get; } = new ForgeTypeId("electricalPotential", 1);
     }
 
     public static class UnitTypeId

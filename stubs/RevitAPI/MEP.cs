@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
-        public FamilyInstance() { MEPModel = new MEPModel(this); }
         public FamilySymbol Symbol { get; set; }
         public Element Host { get; set; }
         public Reference HostFace { get; set; }
@@ -24,7 +23,10 @@ namespace Autodesk.Revit.DB
         public bool HandFlipped { get; set; }
         public bool Mirrored => false;
         public FamilyInstance SuperComponent { get; set; }
-        public MEPModel MEPModel { get; }
+        private MEPModel _mepModel;
+        /// <summary>Made on first use, so that electrical equipment, whose category is set first, gets its own kind.</summary>
+        public MEPModel MEPModel => _mepModel ??= Category?.Id == new ElementId(BuiltInCategory.OST_ElectricalEquipment)
+            ? new ElectricalEquipment(this) : new MEPModel(this);
         public Space Space => Document.Elements.OfType<Space>().FirstOrDefault(s => Location is LocationPoint p && s.IsPointInSpace(p.Point));
         public Space get_Space(Phase phase) => Space;
         public ICollection<ElementId> GetSubComponentIds() =>
@@ -80,6 +82,7 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public int Id { get; }
         public Domain Domain { get; }
+        public ElectricalSystemType ElectricalSystemType { get; set; } = ElectricalSystemType.PowerCircuit;
         public XYZ Origin { get; internal set; }
         public Transform CoordinateSystem { get; internal set; }
         public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
@@ -107,7 +110,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class MEPSystem : Element { }
+    public class MEPSystem : Element { public ConnectorManager ConnectorManager { get; } = new ConnectorManager(); }
 
     public class ConnectorSet : List<Connector>, IEnumerable
     {
@@ -429,6 +432,8 @@ namespace Autodesk.Revit.DB.Mechanical
 
 namespace Autodesk.Revit.DB.Electrical
 {
+    public class ElectricalEquipment : MEPModel { internal ElectricalEquipment(FamilyInstance owner) : base(owner) { } }
+
     public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, PowerBalanced, PowerUnBalanced, Telephone, Security, FireAlarm, NurseCall, Controls, Communication }
     public enum CircuitType { Circuit, Spare, Space }
 
