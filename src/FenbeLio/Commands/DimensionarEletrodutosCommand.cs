@@ -67,7 +67,7 @@ namespace FenbeLio.Commands
                     return Result.Cancelled;
                 }
 
-                var conjuntos = CircuitCollector.GroupConnectedRuns(eletrodutos);
+                var conjuntos = CircuitCollector.GroupConnectedCurves(eletrodutos);
                 if (conjuntos.Count == 0)
                 {
                     TaskDialog.Show("Dimensionar Eletrodutos",

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using App.Electrical;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using CircuitExport;
+using FenbeLio.Commands;
+using Xunit;
+
+namespace FenbeLio.Tests
+{
+    [Collection("auth")]
+    public class ConduitTests
+    {
+        [Fact]
+        public void Conduit_runs_behind_the_gate_group_by_connection_and_size_by_their_cable_area()
+        {
+            Assert.False(Auth.AuthGate.Require(new UIApplication(new Document())));
+
+            var doc = new Document();
+            var level = doc.Add(new Level { Name = "Térreo" });
+            var type = doc.Add(new ConduitType { Name = "Eletroduto flexível" });
+            using var tx = new Transaction(doc, "t");
+            tx.Start();
+            Conduit Tubo(double x0, double y0, double x1, double y1) =>
+                Conduit.Create(doc, type.Id, new XYZ(x0, y0, 0), new XYZ(x1, y1, 0), level.Id);
+            var a = Tubo(0, 0, 10, 0);
+            var b = Tubo(10, 0, 20, 0);
+            var c = Tubo(0, 5, 10, 5);
+            Connector At(Conduit conduit, double x) => conduit.ConnectorManager.Connectors.Cast<Connector>().First(k => k.Origin.X == x);
+            At(a, 10).ConnectTo(At(b, 10));
+
+            var runs = CircuitCollector.GroupConnectedCurves(new List<Conduit> { a, b, c });
+            Assert.Equal(new[] { 2, 1 }, runs.Select(r => r.Count).OrderByDescending(n => n));
+
+            // Two 2.5 mm² phases, a neutral and a ground (4 x 10.7) and two 4 mm² phases written
+            // as a real count (2 x 13.8): 70.4 mm².
+            a.AddParameter("2,5mm²_Fase A", 2);
+            a.AddParameter("2,5mm²_Neutro", 1);
+            a.AddParameter("2,5mm²_Terra", 1);
+            a.AddParameter("4,0mm²_Fase A", 2.0);
+            var somar = typeof(DimensionarEletrodutosCommand).GetMethod("SomarAreaCabosNoTrecho", BindingFlags.NonPublic | BindingFlags.Static);
+            double area = (double)somar.Invoke(null, new object[] { a });
+            Assert.Equal(70.4, area, 6);
+
+            // 25 mm minimum by default, 16 mm when smaller sizes are allowed, none past the table.
+            Assert.Equal(25, CableTable.FindSmallestRating(area, 25));
+            Assert.Equal(20, CableTable.FindSmallestRating(area, 16));
+            Assert.Null(CableTable.FindSmallestRating(2000, 16));
+        }
+    }
+}
