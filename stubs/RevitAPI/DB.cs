@@ -36,6 +36,7 @@ namespace Autodesk.Revit.DB
     public class Parameter
     {
         private object _value;
+        internal object Value => _value;
         public Parameter(Element owner, string name, StorageType type, object value = null)
         {
             Element = owner;

@@ -309,7 +309,20 @@ namespace Autodesk.Revit.DB
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) =>
             document.Add(new View3D { ViewType = ViewType.ThreeD, Name = "{3D}" });
         public void SaveOrientationAndLock() => IsLocked = true;
+        /// <summary>Revit's own default 3D view must be renamed before its orientation can be saved.</summary>
+        public bool CanSaveOrientation() => Name != "{3D}";
+        public ViewOrientation3D Orientation { get; private set; }
+        public void SetOrientation(ViewOrientation3D orientation) => Orientation = orientation;
         public void Unlock() => IsLocked = false;
+    }
+
+    public class ViewOrientation3D
+    {
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
+        { EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection; }
+        public XYZ EyePosition { get; }
+        public XYZ UpDirection { get; }
+        public XYZ ForwardDirection { get; }
     }
 
     public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; set; } }
@@ -406,6 +419,16 @@ namespace Autodesk.Revit.DB
     /// <summary>Moves and rotates an element's location (point, curve or tag head).</summary>
     public static class ElementTransformUtils
     {
+        /// <summary>Copies a conduit or cable tray: same type, level and parameters, shifted by translation.</summary>
+        public static ICollection<ElementId> CopyElement(Document document, ElementId id, XYZ translation)
+        {
+            var source = (MEPCurve)document.GetElement(id);
+            var curve = ((LocationCurve)source.Location).Curve;
+            var copy = MEPCurve.Build((MEPCurve)Activator.CreateInstance(source.GetType()), document, source.TypeId,
+                curve.GetEndPoint(0) + translation, curve.GetEndPoint(1) + translation, source.LevelId, (BuiltInCategory)source.Category.Id.Value);
+            foreach (Parameter p in source.Parameters) copy.AddParameter(p.Definition.Name, p.Value, p.IsReadOnly).BuiltInParam = p.BuiltInParam;
+            return new List<ElementId> { copy.Id };
+        }
         public static void MoveElement(Document document, ElementId id, XYZ translation) =>
             Apply(document.GetElement(id), Transform.CreateTranslation(translation), 0);
         public static void MoveElements(Document document, ICollection<ElementId> ids, XYZ translation)
