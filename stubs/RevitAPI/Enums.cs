@@ -1,27 +1,28 @@
 // Stand-in for the Revit 2025 API enumerations (Autodesk.Revit.DB): categories, built-in
-// parameters and the small enums that the add-in names. The numbers are the stand-in's own.
+// parameters and the small enums that the add-in names. The numbers are the stand-in's own, except
+// the categories that the add-in compares with number literals, which carry those numbers.
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
     {
         INVALID = -1,
-        OST_CableTrayFitting = -2001000,
+        OST_CableTrayFitting = -2008126,
         OST_CommunicationDevices = -2001001,
         OST_Conduit = -2001002,
-        OST_ConduitFitting = -2001003,
+        OST_ConduitFitting = -2008128,
         OST_ConduitTags = -2001004,
         OST_DataDevices = -2001005,
         OST_DetailComponents = -2001006,
         OST_Doors = -2001007,
-        OST_ElectricalEquipment = -2001008,
+        OST_ElectricalEquipment = -2001040,
         OST_ElectricalFixtureTags = -2001009,
-        OST_ElectricalFixtures = -2001010,
+        OST_ElectricalFixtures = -2001060,
         OST_GenericAnnotation = -2001011,
         OST_GenericModel = -2001012,
         OST_LightingDeviceTags = -2001013,
-        OST_LightingDevices = -2001014,
+        OST_LightingDevices = -2008087,
         OST_LightingFixtureTags = -2001015,
-        OST_LightingFixtures = -2001016,
+        OST_LightingFixtures = -2001120,
         OST_MEPSpaces = -2001017,
         OST_MultiCategoryTags = -2001018,
         OST_RvtLinks = -2001019,
