@@ -6,6 +6,8 @@ using Autodesk.Revit.DB.Electrical;
 
 namespace FenbeLio.Commands
 {
+    public enum TipoRequisicaoCaminho { DestacarCaminho, AdicionarRota, BloquearRota, RemoverRota, ConfirmarAlteracoes, LimparDestaque }
+
     public class RequisicaoCaminho
     {
         public TipoRequisicaoCaminho Tipo { get; set; }
