@@ -16,6 +16,7 @@ namespace FenbeLio
 			global::Autodesk.Revit.UI.RibbonPanel electricalPanel = GetOrCreatePanel(application, TabName, ElectricalPanelName);
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarTomadasCommand), "Posicionar\nTomadas", "Posiciona as tomadas ao longo das paredes de cada ambiente.", "tomadas.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.PosicionarLuminariasCommand), "Posicionar\nLuminárias", "Posiciona luminárias em grade e interruptores numa área ou ambiente.", "luminarias.png");
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.ModelarConduiteCommand), "Modelar\nConduíte", "Modela eletrodutos entre componentes, por ambiente ou até o quadro.", "conduite.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CriarCotasCommand), "Criar\nCotas", "Cota os pontos elétricos de cada ambiente ou dos elementos selecionados.", "cotas.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.EditarCircuitosCommand), "Editar\nCircuitos", "Cria, altera, destaca e exclui os circuitos de um quadro.", "circuitos.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.DimensionarEletrodutosCommand), "Dimensionar\nEletrodutos", "Dimensiona os eletrodutos da vista pela área dos cabos de cada trecho.", "eletrodutos.png");

@@ -174,6 +174,9 @@ namespace Autodesk.Revit.DB
     }
 
     public class HostObject : Element { }
+    public class Ceiling : HostObject { }
+    public class Floor : HostObject { }
+    public class RoofBase : HostObject { }
 
     public class Wall : HostObject
     {
@@ -462,8 +465,13 @@ namespace Autodesk.Revit.DB.Electrical
 
     public class Conduit : MEPCurve
     {
-        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId) =>
-            Build(new Conduit(), document, conduitTypeId, startPoint, endPoint, levelId, BuiltInCategory.OST_Conduit);
+        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId)
+        {
+            if (!(document.GetElement(conduitTypeId) is ConduitType)) throw new ArgumentException("The conduit type is not valid.");
+            var conduit = Build(new Conduit(), document, conduitTypeId, startPoint, endPoint, levelId, BuiltInCategory.OST_Conduit);
+            conduit.AddParameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, 0.0);
+            return conduit;
+        }
     }
 
     public class ConduitType : ElementType { }

@@ -50,5 +50,37 @@ namespace FenbeLio.Tests
             Assert.Equal(20, CableTable.FindSmallestRating(area, 16));
             Assert.Null(CableTable.FindSmallestRating(2000, 16));
         }
+    
+        [Fact]
+        public void Pair_behind_the_gate_gets_a_conduit_path_over_the_ceiling_joined_to_both_boxes()
+        {
+            Assert.False(Auth.AuthGate.Require(new UIApplication(new Document())));
+
+            var doc = new Document();
+            var level = doc.Add(new Level { Name = "Térreo" });
+            var type = doc.Add(new ConduitType { Name = "Eletroduto" });
+            Connector Caixa(XYZ em)
+            {
+                var fi = doc.Add(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalFixtures), Location = new LocationPoint { Point = em } });
+                return fi.AddConnector(Domain.DomainCableTrayConduit, em, XYZ.BasisZ);
+            }
+            var a = Caixa(new XYZ(0, 0, 1));
+            var b = Caixa(new XYZ(10, 6, 1));
+            using var tx = new Transaction(doc, "t");
+            tx.Start();
+
+            // Up to the ceiling at 9 ft, straight across (free routing) and down: three conduits, two
+            // elbows.
+            var rota = OrthogonalRouter.RouteWithClearance(a.Origin, b.Origin, 9, SheetKind.Primary, null, 0);
+            var resultado = ConduitRouting.RouteConduits(doc, rota, level.Id, a, b, type.Id, CableTable.MillimetersToFeet(25));
+            Assert.True(resultado.Success() && resultado.SegmentsConnected() && resultado.StartConnected() && resultado.EndConnected());
+            Assert.Equal(3, resultado.CreatedElementIds().Count);
+            Assert.True(a.IsConnected && b.IsConnected);
+            Assert.Equal(2, doc.Elements.OfType<FamilyInstance>().Count(f => f.Category.Id == new ElementId(BuiltInCategory.OST_ConduitFitting)));
+
+            // No conduit type: nothing is built.
+            var semTipo = ConduitRouting.RouteConduits(doc, rota, level.Id, a, b, ElementId.InvalidElementId, 0.1);
+            Assert.Equal((false, "Nenhum conduíte encontrado."), (semTipo.Success(), semTipo.ErrorMessage()));
+        }
     }
 }

@@ -71,7 +71,7 @@ namespace App.Electrical
             // built from rota.Segments[i].
             var conduit = new List<Conduit>();
 
-            foreach (var seg in rota.Segments)
+            foreach (var seg in rota.Segments())
             {
                 Conduit c;
                 try
@@ -80,15 +80,15 @@ namespace App.Electrical
                     // segment's coordinates, formatted to two decimals in internal units. Conduits
                     // already created in this call stay in the document, and their ids are not
                     // returned.
-                    c = Conduit.Create(doc, nivelId, seg.Start, seg.End, tipoConduit);
+                    c = Conduit.Create(doc, nivelId, seg.Start(), seg.End(), tipoConduit);
                 }
                 catch (Exception ex)
                 {
                     return new RouteResult(
                         false, null,
                         $"Falha ao criar segmento " +
-                        $"({seg.Start.X:F2}, {seg.Start.Y:F2}) → " +
-                        $"({seg.End.X:F2}, {seg.End.Y:F2}): {ex.Message}",
+                        $"({seg.Start().X:F2}, {seg.Start().Y:F2}) → " +
+                        $"({seg.End().X:F2}, {seg.End().Y:F2}): {ex.Message}",
                         false, false, true);
                 }
                 ids.Add(c.Id);
@@ -112,7 +112,7 @@ namespace App.Electrical
                     // The path's first point only ranks candidate connectors by distance. The
                     // single-conduit attempt runs first, and the all-conduits attempt runs only if
                     // it fails.
-                    XYZ ptIni = rota.Segments[0].Start;
+                    XYZ ptIni = rota.Segments()[0].Start();
                     // 1ª tentativa: conectores do primeiro eletroduto; depois, de todos
                     boxIni = TryConnectToConector(conduit.First(), ptIni, connInicio)
                           || TryConnectToConector(conduit,          ptIni, connInicio);
@@ -120,7 +120,7 @@ namespace App.Electrical
                 if (connFim is not null)
                 {
                     // ^1 is the last segment, so ptFim is the far end of the run.
-                    XYZ ptFim = rota.Segments[^1].End;
+                    XYZ ptFim = rota.Segments()[^1].End();
                     boxFim = TryConnectToConector(conduit.Last(), ptFim, connFim)
                           || TryConnectToConector(conduit,         ptFim, connFim);
                 }
@@ -147,7 +147,7 @@ namespace App.Electrical
             {
                 // The end of segment i is taken as the joint, which the next segment is expected
                 // to start from.
-                XYZ junctionPt = rota.Segments[i].End;
+                XYZ junctionPt = rota.Segments()[i].End();
                 // A free connector within TolerDist of the joint is preferred. Otherwise the first
                 // free connector in enumeration order is used, which may be the conduit's far end.
                 Connector? connCurr = FindConnectorAt(comps[i],     junctionPt) ?? FirstUnconnected(comps[i]);
@@ -393,6 +393,10 @@ namespace App.Electrical
         /// <summary>Resultado da construção de um eletroduto.</summary>
         public readonly struct RouteResult
         {
+            private readonly bool _success, _startConnected, _endConnected, _segmentsConnected;
+            private readonly IReadOnlyList<ElementId> _createdElementIds;
+            private readonly string? _errorMessage;
+
             /// <summary>
             /// The defaults let a failure be built from just success and a message.
             /// </summary>
@@ -404,27 +408,27 @@ namespace App.Electrical
                 bool   fimConectadoAoBox                              = false,
                 bool   allSegmentsFitted                              = true)
             {
-                Success                  = success;
+                _success                  = success;
                 // Null ids become an empty list, so CreatedElementIds is never null.
-                CreatedElementIds        = ids ?? new List<ElementId>();
-                ErrorMessage             = failureReason;
-                StartConnected           = inicioConectadoAoBox;
-                EndConnected             = fimConectadoAoBox;
-                SegmentsConnected        = allSegmentsFitted;
+                _createdElementIds        = ids ?? new List<ElementId>();
+                _errorMessage             = failureReason;
+                _startConnected           = inicioConectadoAoBox;
+                _endConnected             = fimConectadoAoBox;
+                _segmentsConnected        = allSegmentsFitted;
             }
 
-            public bool                         Success              { get; }
-            public IReadOnlyList<ElementId>     CreatedElementIds    { get; }
-            public string?                      ErrorMessage         { get; }
+            public bool                         Success()            => _success;
+            public IReadOnlyList<ElementId>     CreatedElementIds()  => _createdElementIds;
+            public string?                      ErrorMessage()       => _errorMessage;
             /// <summary>True se o conector de início foi encontrado e as pontas
             /// foram conectadas fisicamente ao box de destino.</summary>
-            public bool                         StartConnected       { get; }
+            public bool                         StartConnected()     => _startConnected;
             /// <summary>True se o conector de fim foi encontrado e as pontas
             /// foram conectadas fisicamente ao box de destino.</summary>
-            public bool                         EndConnected         { get; }
+            public bool                         EndConnected()       => _endConnected;
             /// <summary>True se todos os segmentos intermediários conectaram via fitting.
             /// False indica curva sem fitting (unfitted corner).</summary>
-            public bool                         SegmentsConnected    { get; }
+            public bool                         SegmentsConnected()  => _segmentsConnected;
         }
     }
 }
