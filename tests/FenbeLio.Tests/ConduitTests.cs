@@ -78,6 +78,10 @@ namespace FenbeLio.Tests
             Assert.True(a.IsConnected && b.IsConnected);
             Assert.Equal(2, doc.Elements.OfType<FamilyInstance>().Count(f => f.Category.Id == new ElementId(BuiltInCategory.OST_ConduitFitting)));
 
+            // Boxes already taken: the run is built but joins neither end.
+            var ocupadas = ConduitRouting.RouteConduits(doc, rota, level.Id, a, b, type.Id, CableTable.MillimetersToFeet(25));
+            Assert.Equal((true, false, false), (ocupadas.Success(), ocupadas.StartConnected(), ocupadas.EndConnected()));
+
             // No conduit type: nothing is built.
             var semTipo = ConduitRouting.RouteConduits(doc, rota, level.Id, a, b, ElementId.InvalidElementId, 0.1);
             Assert.Equal((false, "Nenhum conduíte encontrado."), (semTipo.Success(), semTipo.ErrorMessage()));
