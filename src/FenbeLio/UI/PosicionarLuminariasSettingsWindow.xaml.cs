@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using System.Windows;
 using App.Electrical;
 using Autodesk.Revit.DB;
@@ -35,13 +34,7 @@ namespace FenbeLio.UI
             _exEvent = exEvent;
             _handler = handler;
 
-            var symbols = new FilteredElementCollector(doc)
-                .OfCategory(BuiltInCategory.OST_LightingFixtures)
-                .OfClass(typeof(FamilySymbol))
-                .Cast<FamilySymbol>()
-                .Select(s => new PosicionarTomadasSettingsWindow.Item<ElementId>($"{s.FamilyName} : {s.Name}", s.Id))
-                .OrderBy(i => i.DisplayName)
-                .ToList();
+            var symbols = PosicionarTomadasSettingsWindow.Simbolos(doc, BuiltInCategory.OST_LightingFixtures);
             if (symbols.Count == 0)
             {
                 MessageBox.Show("Nenhuma família de luminária carregada no projeto.", "BrasaVo");
@@ -53,11 +46,7 @@ namespace FenbeLio.UI
             TxtAltura.Text = ProjectOrigin.BaseXMeters().ToString("F2", CultureInfo.InvariantCulture);
         }
 
-        public bool TryGetAlturaMetros(out double metros)
-        {
-            return double.TryParse(TxtAltura.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out metros)
-                && metros >= 0;
-        }
+        public bool TryGetAlturaMetros(out double metros) => PosicionarTomadasSettingsWindow.LerMetros(TxtAltura.Text, out metros);
 
         /// <summary>
         /// Callable from the Revit API thread; the text is set on the window's own thread.

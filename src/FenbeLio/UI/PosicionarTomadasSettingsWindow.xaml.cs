@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -30,13 +31,7 @@ namespace FenbeLio.UI
             InitializeComponent();
             _exEvent = exEvent;
 
-            var symbols = new FilteredElementCollector(doc)
-                .OfCategory(BuiltInCategory.OST_ElectricalFixtures)
-                .OfClass(typeof(FamilySymbol))
-                .Cast<FamilySymbol>()
-                .Select(s => new Item<ElementId>($"{s.FamilyName} : {s.Name}", s.Id))
-                .OrderBy(i => i.DisplayName)
-                .ToList();
+            var symbols = Simbolos(doc, BuiltInCategory.OST_ElectricalFixtures);
             if (symbols.Count == 0)
             {
                 MessageBox.Show("Nenhuma família de tomada carregada no projeto.", "BrasaVo");
@@ -55,11 +50,21 @@ namespace FenbeLio.UI
             CmbTipo.SelectedIndex = 0;
         }
 
-        public bool TryGetAlturaMetros(out double metros)
-        {
-            return double.TryParse(TxtAltura.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out metros)
-                && metros >= 0;
-        }
+        public bool TryGetAlturaMetros(out double metros) => LerMetros(TxtAltura.Text, out metros);
+
+        /// <summary>A non-negative number of metres, with a comma or a dot for decimals.</summary>
+        internal static bool LerMetros(string texto, out double metros) =>
+            double.TryParse(texto.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out metros) && metros >= 0;
+
+        /// <summary>The family types of a category, named "family : type", in name order.</summary>
+        internal static List<Item<ElementId>> Simbolos(Document doc, BuiltInCategory categoria) =>
+            new FilteredElementCollector(doc)
+                .OfCategory(categoria)
+                .OfClass(typeof(FamilySymbol))
+                .Cast<FamilySymbol>()
+                .Select(s => new Item<ElementId>($"{s.FamilyName} : {s.Name}", s.Id))
+                .OrderBy(i => i.DisplayName)
+                .ToList();
 
         /// <summary>
         /// Callable from the Revit API thread; the text is set on the window's own thread.
