@@ -56,7 +56,7 @@ namespace FenbeLio.Commands
                 }
 
                 var paineis = FamilyInstanceQuery.CollectExcluded(doc);
-                var dlg = new UnifilarQuadroSelectionWindow(quadros, paineis, true, useNewDiagramLogic: true);
+                var dlg = new UnifilarQuadroSelectionWindow(quadros, paineis, true, incluirMedidor: true);
                 dlg.Title = "Criar Diagrama";
                 // Destaca na vista o quadro escolhido enquanto o dialog estiver aberto —
                 // o usuário vê imediatamente qual quadro está selecionado.
