@@ -122,7 +122,7 @@ namespace FenbeLio.Commands
                 foreach (FamilyInstance fi in circuito.Elements.OfType<FamilyInstance>())
                 {
                     bool alcancado = false;
-                    for (FamilyInstance f = fi; f != null && !alcancado; f = f.SuperComponent) alcancado = alcancados.Contains(f.Id);
+                    for (FamilyInstance f = fi; f != null && !alcancado; f = f.SuperComponent as FamilyInstance) alcancado = alcancados.Contains(f.Id);
                     if (!alcancado && naView.Contains(fi.Id))
                         resultado.SemRota.Add(new ItemChecagem { Id = fi.Id, Grupo = GrupoSemRota, Nome = $"{fi.Name} — circuito {circuito.CircuitNumber}" });
                 }
