@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         public bool FacingFlipped { get; set; }
         public bool HandFlipped { get; set; }
         public bool Mirrored => false;
-        public FamilyInstance SuperComponent { get; set; }
+        public Element SuperComponent { get; set; }
         private MEPModel _mepModel;
         /// <summary>Made on first use, so that electrical equipment, whose category is set first, gets its own kind.</summary>
         public MEPModel MEPModel => _mepModel ??= Category?.Id == new ElementId(BuiltInCategory.OST_ElectricalEquipment)
