@@ -20,6 +20,7 @@ namespace FenbeLio
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CriarCotasCommand), "Criar\nCotas", "Cota os pontos elétricos de cada ambiente ou dos elementos selecionados.", "cotas.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.EditarCircuitosCommand), "Editar\nCircuitos", "Cria, altera, destaca e exclui os circuitos de um quadro.", "circuitos.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.DimensionarEletrodutosCommand), "Dimensionar\nEletrodutos", "Dimensiona os eletrodutos da vista pela área dos cabos de cada trecho.", "eletrodutos.png");
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.DimensionarQuadroCommand), "Dimensionar\nQuadro", "Dimensiona disjuntores, fatores e seções dos circuitos de um quadro (NBR 5410).", "quadro.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.ChecarConexoesCommand), "Checar\nConexões", "Lista o que está sem rota até o quadro ou sem circuito na vista.", "conexoes.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CriarDiagramaCommand), "Criar\nDiagrama", "Desenha os diagramas unifilar e multifilar de um quadro em vistas de legenda.", "diagrama.png");
 			global::Autodesk.Revit.UI.RibbonPanel settingsPanel = GetOrCreatePanel(application, TabName, SettingsPanelName);

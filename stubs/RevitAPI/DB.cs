@@ -180,6 +180,19 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; }
+
+        /// <summary>A copy of the type under a new name, with its parameters; the name must be free.</summary>
+        public ElementType Duplicate(string name)
+        {
+            if (Document.Elements.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.Name == name))
+                throw new ArgumentException("The name is already in use.");
+            var copy = (ElementType)Activator.CreateInstance(GetType());
+            copy.Name = name;
+            copy.FamilyName = FamilyName;
+            Document.Add(copy);
+            foreach (Parameter p in Parameters) copy.AddParameter(p.Definition.Name, p.Value, p.IsReadOnly).BuiltInParam = p.BuiltInParam;
+            return copy;
+        }
     }
 
     public class Family : Element
@@ -537,6 +550,7 @@ namespace Autodesk.Revit.DB
     public static class SpecTypeId
     {
         public static ForgeTypeId ElectricalPotential { get; } = new ForgeTypeId("electricalPotential", 1);
+        public static ForgeTypeId Length { get; } = new ForgeTypeId("length", 1);
     }
 
     public static class UnitTypeId

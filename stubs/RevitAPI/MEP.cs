@@ -458,6 +458,35 @@ namespace Autodesk.Revit.DB.Mechanical
 
 namespace Autodesk.Revit.DB.Electrical
 {
+    public class WireType : ElementType { }
+
+    /// <summary>
+    /// A board's panel schedule: one circuit-table row per slot, column 1; a cell holds a circuit
+    /// whose start slot is that row, or a spare made by AddSpare.
+    /// </summary>
+    public class PanelScheduleView : View
+    {
+        public ElementId PanelId { get; set; } = ElementId.InvalidElementId;
+        public int Slots { get; set; } = 12;
+        public ElementId GetPanel() => PanelId;
+        public bool IsRowInCircuitTable(int row) => row >= 1 && row <= Slots;
+        public ElectricalSystem GetCircuitByCell(int row, int column) =>
+            Document.Elements.OfType<ElectricalSystem>().FirstOrDefault(s => s.BaseEquipment?.Id == PanelId && s.StartSlot == row
+                && s.CircuitType == CircuitType.Circuit);
+        public bool IsSpare(int row, int column) => Spare(row) != null;
+        public void AddSpare(int row, int column)
+        {
+            if (!IsRowInCircuitTable(row) || GetCircuitByCell(row, column) != null || IsSpare(row, column))
+                throw new Exceptions.InvalidOperationException("The cell is not free.");
+            Document.Add(new ElectricalSystem { CircuitType = CircuitType.Spare, StartSlot = row, CircuitNumber = row.ToString() })
+                .SetBase(Document.GetElement(PanelId) as FamilyInstance);
+        }
+        public void RemoveSpare(int row, int column) => Document.Delete(Spare(row).Id);
+        private ElectricalSystem Spare(int row) =>
+            Document.Elements.OfType<ElectricalSystem>().FirstOrDefault(s => s.BaseEquipment?.Id == PanelId && s.StartSlot == row
+                && s.CircuitType == CircuitType.Spare);
+    }
+
     public class ElectricalEquipment : MEPModel { internal ElectricalEquipment(FamilyInstance owner) : base(owner) { } }
 
     public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, PowerBalanced, PowerUnBalanced, Telephone, Security, FireAlarm, NurseCall, Controls, Communication }
@@ -537,6 +566,7 @@ namespace Autodesk.Revit.DB.Electrical
         }
 
         public void DisconnectPanel() { BaseEquipment = null; CircuitNumber = ""; }
+        internal void SetBase(FamilyInstance panel) => BaseEquipment = panel;
 
         public bool AddToCircuit(ElementSet components)
         {

@@ -206,7 +206,7 @@ namespace FenbeLio.Commands
                     // Geometric grouping: conduits are grouped into runs (trechos), each
                     // identified by its index in this list, and the elements connected to each run
                     // are recorded by that index.
-                    List<List<Conduit>> trechos = CircuitCollector.GroupConduitRuns(
+                    List<List<Conduit>> trechos = CircuitCollector.GroupConnectedCurves(
                         new FilteredElementCollector(doc).OfClass(typeof(Conduit)).Cast<Conduit>().ToList());
                     int numTrechos = trechos.Count;
                     if (numTrechos > 0)
