@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 
@@ -30,7 +29,7 @@ namespace CircuitExport
                 schema = builder.Finish();
             }
             var entity = new Entity(schema);
-            entity.Set(FieldGrupos, string.Join("|", grupos.Select(g => string.Join(";", g))));
+            entity.Set(FieldGrupos, RouteStorage.EncodeGroups(grupos));
             quadro.SetEntity(entity);
         }
     }

@@ -91,7 +91,7 @@ namespace CircuitExport
             return builder.Finish();
         }
 
-        private static string EncodeGroups(List<List<string>> groups)
+        internal static string EncodeGroups(List<List<string>> groups)
         {
             if (groups == null) return string.Empty;
             // Null groups, empty ids and groups left empty are dropped, e.g.

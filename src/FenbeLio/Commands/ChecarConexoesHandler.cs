@@ -115,7 +115,8 @@ namespace FenbeLio.Commands
                 }
             }
 
-            var naView = new HashSet<ElementId>(new FilteredElementCollector(doc, view.Id).OfClass(typeof(FamilyInstance)).ToElementIds());
+            List<FamilyInstance> naView = new FilteredElementCollector(doc, view.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+            var idsNaView = new HashSet<ElementId>(naView.Select(f => f.Id));
             IEnumerable<ElectricalSystem> circuitos = new FilteredElementCollector(doc).OfClass(typeof(ElectricalSystem))
                 .Cast<ElectricalSystem>().Where(s => s.BaseEquipment?.Id == qd.Id);
             foreach (ElectricalSystem circuito in circuitos)
@@ -123,11 +124,11 @@ namespace FenbeLio.Commands
                 {
                     bool alcancado = false;
                     for (FamilyInstance f = fi; f != null && !alcancado; f = f.SuperComponent as FamilyInstance) alcancado = alcancados.Contains(f.Id);
-                    if (!alcancado && naView.Contains(fi.Id))
+                    if (!alcancado && idsNaView.Contains(fi.Id))
                         resultado.SemRota.Add(new ItemChecagem { Id = fi.Id, Grupo = GrupoSemRota, Nome = $"{fi.Name} — circuito {circuito.CircuitNumber}" });
                 }
 
-            foreach (FamilyInstance fi in new FilteredElementCollector(doc, view.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
+            foreach (FamilyInstance fi in naView)
                 if (!EhQuadro(fi) && CargaElegivelFilter.TemConectorDeForca(fi) && !CargaElegivelFilter.JaCircuitado(fi))
                     resultado.SemCircuito.Add(new ItemChecagem { Id = fi.Id, Grupo = GrupoSemCircuito, Nome = fi.Name });
 
