@@ -117,6 +117,11 @@ namespace Autodesk.Revit.DB
             return p;
         }
 
+        internal void CopyParametersTo(Element target)
+        {
+            foreach (Parameter p in Parameters) target.AddParameter(p.Definition.Name, p.Value, p.IsReadOnly).BuiltInParam = p.BuiltInParam;
+        }
+
         public Parameter AddParameter(BuiltInParameter parameter, object value, bool readOnly = false)
         {
             var p = AddParameter(parameter.ToString(), value, readOnly);
@@ -190,7 +195,7 @@ namespace Autodesk.Revit.DB
             copy.Name = name;
             copy.FamilyName = FamilyName;
             Document.Add(copy);
-            foreach (Parameter p in Parameters) copy.AddParameter(p.Definition.Name, p.Value, p.IsReadOnly).BuiltInParam = p.BuiltInParam;
+            CopyParametersTo(copy);
             return copy;
         }
     }

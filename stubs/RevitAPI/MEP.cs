@@ -429,7 +429,7 @@ namespace Autodesk.Revit.DB
             var curve = ((LocationCurve)source.Location).Curve;
             var copy = MEPCurve.Build((MEPCurve)Activator.CreateInstance(source.GetType()), document, source.TypeId,
                 curve.GetEndPoint(0) + translation, curve.GetEndPoint(1) + translation, source.LevelId, (BuiltInCategory)source.Category.Id.Value);
-            foreach (Parameter p in source.Parameters) copy.AddParameter(p.Definition.Name, p.Value, p.IsReadOnly).BuiltInParam = p.BuiltInParam;
+            source.CopyParametersTo(copy);
             return new List<ElementId> { copy.Id };
         }
         public static void MoveElement(Document document, ElementId id, XYZ translation) =>
