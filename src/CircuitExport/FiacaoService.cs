@@ -32,7 +32,7 @@ namespace CircuitExport
     {
         private const string CachePrefix = "quantitativo_";
 
-        private static string GetCacheDir(Document doc)
+        internal static string GetCacheDir(Document doc)
         {
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // Unsaved documents have no path, so the title is hashed instead; unsaved documents

@@ -22,6 +22,7 @@ namespace FenbeLio
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.DimensionarEletrodutosCommand), "Dimensionar\nEletrodutos", "Dimensiona os eletrodutos da vista pela área dos cabos de cada trecho.", "eletrodutos.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.DimensionarQuadroCommand), "Dimensionar\nQuadro", "Dimensiona disjuntores, fatores e seções dos circuitos de um quadro (NBR 5410).", "quadro.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.ChecarConexoesCommand), "Checar\nConexões", "Lista o que está sem rota até o quadro ou sem circuito na vista.", "conexoes.png");
+			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CaminhoCircuitoCommand), "Caminho do\nCircuito", "Mostra, escolhe e bloqueia a rota da fiação de um circuito.", "caminho.png");
 			AddButton(electricalPanel, typeof(global::FenbeLio.Commands.CriarDiagramaCommand), "Criar\nDiagrama", "Desenha os diagramas unifilar e multifilar de um quadro em vistas de legenda.", "diagrama.png");
 			global::Autodesk.Revit.UI.RibbonPanel settingsPanel = GetOrCreatePanel(application, TabName, SettingsPanelName);
 			AddButton(settingsPanel, typeof(global::FenbeLio.Commands.ConfiguracoesProjetoCommand), "Configurações\ndo Projeto", "Alturas, famílias de anotação e de elementos do projeto.", "configuracoes.png");

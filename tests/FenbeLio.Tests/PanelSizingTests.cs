@@ -6,6 +6,7 @@ using Autodesk.Revit.UI;
 using CircuitExport;
 using FenbeLio.Commands;
 using FenbeLio.Core;
+using FenbeLio.Revit.Services;
 using Xunit;
 
 namespace FenbeLio.Tests
@@ -14,14 +15,12 @@ namespace FenbeLio.Tests
     public class PanelSizingTests
     {
         [Fact]
-        public void Board_circuits_behind_the_gate_get_grouping_from_the_wiring_breakers_and_sections()
+        public void Board_circuits_behind_the_gate_get_grouping_from_the_wiring_log_breakers_and_sections()
         {
             Assert.False(Auth.AuthGate.Require(new UIApplication(new Document())));
 
             var doc = new Document();
             var level = doc.Add(new Level { Name = "Térreo" });
-            var plan = doc.Add(new ViewPlan { Name = "Térreo", GenLevel = level });
-            var type = doc.Add(new ConduitType { Name = "Eletroduto" });
             var qd = doc.Add(new FamilyInstance { Name = "QD-01", Category = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalEquipment) });
             using var tx = new Transaction(doc, "t");
             tx.Start();
@@ -38,12 +37,13 @@ namespace FenbeLio.Tests
             }
             var circuitos = new List<ElectricalSystem> { Circuito(20, 1.0), Circuito(20, 0.8), Circuito(10, 1.0) };
 
-            // Circuits 1 and 2 are tagged along one run, circuit 3 along another.
-            Conduit.Create(doc, type.Id, new XYZ(0, 0, 9), new XYZ(20, 0, 9), level.Id);
-            Conduit.Create(doc, type.Id, new XYZ(0, 10, 9), new XYZ(20, 10, 9), level.Id);
-            foreach (var (numero, y) in new[] { ("1", 0.5), ("2", 0.5), ("3", 9.5) })
-                doc.Add(new FamilyInstance { OwnerViewId = plan.Id, Location = new LocationPoint { Point = new XYZ(5, y, 0) } })
-                    .AddParameter("N_Circuito", numero);
+            // The floor's wiring log has circuits 1 and 2 on one run, circuit 3 on another, beside
+            // a circuit 1 of another board.
+            doc.Title = System.Guid.NewGuid().ToString();
+            FiacaoLogCircuito Registro(string numero, string quadro) => new FiacaoLogCircuito { NumeroCircuito = numero, QuadroUid = quadro };
+            DiagnosticsWriter.Gravar(doc, level.Id, new FiacaoLogPavimento { Trechos = {
+                new FiacaoLogTrecho { Circuitos = { Registro("1", qd.UniqueId), Registro("2", null) } },
+                new FiacaoLogTrecho { Circuitos = { Registro("3", qd.UniqueId), Registro("1", "QD-02") } } } });
             var agrupados = CircuitGroupingCalculator.CalculateFromWiring(doc, qd, circuitos);
             Assert.Equal(new[] { 2, 2, 1 }, circuitos.Select(c => agrupados[c.Id]));
 

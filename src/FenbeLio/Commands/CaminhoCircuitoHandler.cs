@@ -196,16 +196,16 @@ namespace FenbeLio.Commands
             var curvas = new List<string>();
             foreach (var grupo in log.Trechos)
             {
-                if (grupo?.Curvas == null || grupo.Circuitos == null) continue;
+                if (grupo?.ConduitUniqueIds == null || grupo.Circuitos == null) continue;
                 // A group counts if any record matches the number and either names no panel or
                 // names this panel's UniqueId, so records of a same-numbered circuit on another
                 // panel are excluded.
                 bool eDoCircuito = grupo.Circuitos.Any(c =>
-                    RegistroDoCircuito(c.Base, numero)
+                    RegistroDoCircuito(c.NumeroCircuito, numero)
                     && (c.QuadroUid == null || string.Equals(c.QuadroUid, qdUid, StringComparison.Ordinal)));
                 // The same curve can be added from several groups; ComFittings removes the
                 // duplicates.
-                if (eDoCircuito) curvas.AddRange(grupo.Curvas);
+                if (eDoCircuito) curvas.AddRange(grupo.ConduitUniqueIds);
             }
             return curvas;
         }
@@ -399,7 +399,7 @@ namespace FenbeLio.Commands
             var view = uidoc.ActiveView;
             // Groups the raceways of the active view into connected runs and returns the first run
             // that contains the picked element; a pick outside any run gives null.
-            var trechos = CircuitCollector.GetConduitConnectedElements(CircuitCollector.CollectRaceways(doc, view));
+            var trechos = CircuitCollector.GroupConnectedCurves(CircuitCollector.CollectRaceways(doc, view));
             return trechos.FirstOrDefault(t => t.Any(c => c.Id == escolhido.Id));
         }
 
@@ -621,7 +621,7 @@ namespace FenbeLio.Commands
 
             // Lengths are computed once, outside the transaction, and shared by the FCA write and
             // by both sizing calls.
-            var comprimentos = CircuitGroupingCalculator.CalcularComprimentos(doc, qd, circuitos);
+            var comprimentos = CircuitGroupingCalculator.CalculateFromWiring(doc, qd, circuitos);
             using (var tx = new Transaction(doc, "BrasaVo — Atualizar F.C.A / Disjuntor / Seção"))
             {
                 tx.Start();

@@ -43,7 +43,7 @@ namespace FenbeLio.Commands
         /// Alias arrays are tried in array order: lookups return the first name present on the
         /// element, while writes go to every alias found on it.
         /// </summary>
-        private static readonly string[] AliasesFca = { "F.C.A", "FCA" };
+        internal static readonly string[] AliasesFca = { "F.C.A", "FCA" };
         private static readonly string[] AliasesFct = { "F.C.T", "FCT" };
         private static readonly string[] AliasesLConsiderado = { "L Considerado", "Comprimento Considerado", "Largura Considerada" };
         private static readonly string[] AliasesSecaoAdotada = { "Seção do Condutor Adotado (mm²)" };
@@ -51,7 +51,7 @@ namespace FenbeLio.Commands
 
         // Nome exato do shared parameter "Cód. Método de Instalação" (inteiro).
         // Valor segue a tabela NBR 5410 — ver MetodoInstalacaoNBR.
-        private const string ParamMetodoInstalacao  = "Cód. Método de Instalação";
+        internal const string ParamMetodoInstalacao  = "Cód. Método de Instalação";
         /// <summary>
         /// The F.C.T and F.C.A names here are keys for the missing-parameter report; the values
         /// themselves are written through AliasesFct and AliasesFca.
@@ -2308,7 +2308,7 @@ namespace FenbeLio.Commands
         }
 
         /// <summary>Procura um shared parameter pelos aliases aceitos.</summary>
-        private static Parameter LookupParamAlias(Element el, string[] aliases)
+        internal static Parameter LookupParamAlias(Element el, string[] aliases)
         {
             // Returns the first alias present even if it is read-only or empty; callers check
             // those conditions themselves.
@@ -2321,7 +2321,7 @@ namespace FenbeLio.Commands
         }
 
         /// <summary>Seta double aceitando qualquer alias do array.</summary>
-        private static bool SetDoubleAlias(Element el, string[] aliases, double valor)
+        internal static bool SetDoubleAlias(Element el, string[] aliases, double valor)
         {
             string motivoIgnorado;
             return SetDoubleAliasDiag(el, aliases, valor, out motivoIgnorado);

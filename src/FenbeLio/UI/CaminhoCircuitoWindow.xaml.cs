@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FenbeLio.Commands;

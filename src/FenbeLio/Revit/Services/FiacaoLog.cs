@@ -1,6 +1,7 @@
 /*
  * Wiring log of a floor: for each conduit run (trecho) the conduits' UniqueIds and the circuits
- * that TagPlacer wrote on it, with their conductor sizes and composition (F/N/R/T letters).
+ * that TagPlacer wrote on it, with their conductor sizes and composition (F/N/R/T letters), or
+ * that the wiring pipeline routed through it, with their panel.
  * SimplificacaoTagsService finds a run's entry by the conduits it shares.
  */
 using System.Collections.Generic;
@@ -14,6 +15,8 @@ namespace FenbeLio.Revit.Services
         public double Bitola { get; set; }
         public double BitolaTerra { get; set; }
         public string Composicao { get; set; }
+        /// <summary>UniqueId of the panel that feeds the circuit.</summary>
+        public string QuadroUid { get; set; }
     }
 
     public class FiacaoLogTrecho
