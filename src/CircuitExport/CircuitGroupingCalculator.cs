@@ -9,8 +9,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.DB;
 using App.Electrical;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using FenbeLio.Commands;
 using FenbeLio.Core;
