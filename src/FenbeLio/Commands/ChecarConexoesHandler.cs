@@ -138,7 +138,7 @@ namespace FenbeLio.Commands
             return resultado;
         }
 
-        private static bool EhQuadro(Element e) =>
+        internal static bool EhQuadro(Element e) =>
             e?.Category != null && CategoryIds.GetValue(e.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
 
         /// <summary>

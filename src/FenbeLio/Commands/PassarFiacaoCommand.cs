@@ -67,8 +67,7 @@ namespace FenbeLio.Commands
             List<int> Indices(IEnumerable<IEnumerable<string>> grupos) => (grupos ?? Enumerable.Empty<IEnumerable<string>>())
                 .SelectMany(g => Enumerable.Range(0, trechos.Count).Where(i => g != null && g.Any(uidsPorTrecho[i].Contains)))
                 .Distinct().ToList();
-            var quadros = new HashSet<ElementId>(modulos.SelectMany(m => m)
-                .Where(id => doc.GetElement(id)?.Category is Category cat && CategoryIds.GetValue(cat.Id) == (long)BuiltInCategory.OST_ElectricalEquipment));
+            var quadros = new HashSet<ElementId>(modulos.SelectMany(m => m).Where(id => ChecarConexoesHandler.EhQuadro(doc.GetElement(id))));
 
             FiacaoLogPavimento anterior = DiagnosticsWriter.Ler(doc, nivel.Id);
             var circuitosPorTrecho = trechos.Select(_ => new List<FiacaoLogCircuito>()).ToList();

@@ -12,6 +12,22 @@ namespace FenbeLio.UI
         public ElementId SelectedQuadroId { get; private set; }
         public Action<ElementId> QuadroSelecionadoCallback { get; set; }
 
+        /// <summary>
+        /// Asks for one of the project's boards under the given title; null when the project has
+        /// none, which it says, or when the user cancels.
+        /// </summary>
+        public static FamilyInstance EscolherQuadro(Document doc, string titulo)
+        {
+            var quadros = CircuitExport.FamilyInstanceQuery.CollectFamilyInstances(doc);
+            if (quadros.Count == 0)
+            {
+                Autodesk.Revit.UI.TaskDialog.Show(titulo, "Nenhum Quadro de Distribuição (Electrical Equipment) encontrado no projeto.");
+                return null;
+            }
+            var selecao = new QuadroComboSelectionWindow(quadros, titulo);
+            return selecao.ShowDialog() == true ? doc.GetElement(selecao.SelectedQuadroId) as FamilyInstance : null;
+        }
+
         public QuadroComboSelectionWindow(IEnumerable<FamilyInstance> quadros, string titulo = null, bool incluirTodos = false, ElementId quadroPreSelecionado = null)
         {
             InitializeComponent();
