@@ -3,7 +3,7 @@
  * level closest to an elevation. The placement path activates the type if needed, maps normalized
  * coordinates from LoadProfile into model positions and creates each instance at Z zero, hosted on
  * a level when one is given. It then writes the height values and one key shared by the whole grid
- * through ParameterWriter. The counting method runs the same placement and keeps only the number
+ * through ParamWriter. The counting method runs the same placement and keeps only the number
  * of elements.
  */
 using System;
@@ -12,6 +12,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using App.Electrical;
+using FenbeLio.Revit.Builders;
 
 namespace CircuitExport
 {
@@ -112,11 +113,11 @@ namespace CircuitExport
                             pos, pFamilySymbol, StructuralType.NonStructural);
                     }
                     
-                    ParameterWriter.SetElevationPoint(fi, RZ_OFFSET_FT);
+                    ParamWriter.SetElevacaoDoPonto(fi, RZ_OFFSET_FT);
                     // The two written values add up to the requested height, e.g. pFinalHeightFt
                     // 10 leaves about 0.814 ft on top of the 9.186 ft offset.
-                    ParameterWriter.SetLevelElevation(fi, pFinalHeightFt - RZ_OFFSET_FT);
-                    ParameterWriter.SetCountParameters(fi, angleKey);
+                    ParamWriter.SetElevacaoDoNivel(fi, pFinalHeightFt - RZ_OFFSET_FT);
+                    ParamWriter.SetPotenciaAparente(fi, angleKey);
                     
                     createdElements.Add(fi);
                 }

@@ -782,9 +782,9 @@ namespace CircuitExport
 
             foreach (var circuito in circuitos)
             {
-                double potenciaA = GetCurrent(circuito, BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEA);
-                double potenciaB = GetCurrent(circuito, BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEB);
-                double potenciaC = GetCurrent(circuito, BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEC);
+                double potenciaA = GetCurrent(circuito, BuiltInParameter.RBS_ELEC_APPARENT_CURRENT_PHASEA_PARAM);
+                double potenciaB = GetCurrent(circuito, BuiltInParameter.RBS_ELEC_APPARENT_CURRENT_PHASEB_PARAM);
+                double potenciaC = GetCurrent(circuito, BuiltInParameter.RBS_ELEC_APPARENT_CURRENT_PHASEC_PARAM);
 
                 correnteDrA += potenciaA;
                 correnteDrB += potenciaB;

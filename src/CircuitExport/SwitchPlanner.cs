@@ -16,6 +16,7 @@ using App.Electrical;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Structure;
+using FenbeLio.Revit.Builders;
 
 namespace CircuitExport
 {
@@ -796,7 +797,7 @@ namespace CircuitExport
 
             // Elevation is set even when orientation failed, because errors in that step are
             // swallowed above.
-            ParameterWriter.SetElevationPoint(instance, SwitchHeight);
+            ParamWriter.SetElevacaoDoPonto(instance, SwitchHeight);
             return instance;
         }
     }

@@ -28,6 +28,7 @@ namespace Autodesk.Revit.Creation
             };
             if (host is Wall wall) instance.FacingOrientation = wall.Orientation;
             _document.Add(instance);
+            symbol.InstanceParameters.CopyParametersTo(instance);
             foreach (var c in symbol.ConnectorTemplates)
                 instance.AddConnector(c.Item1, instance.GetTransform().OfPoint(c.Item2), instance.GetTransform().OfVector(c.Item3));
             return instance;

@@ -215,6 +215,8 @@ namespace Autodesk.Revit.DB
         public void Activate() => IsActive = true;
         /// <summary>Stand-in setup: connectors that each placed instance gets (domain, offset, direction).</summary>
         public List<Tuple<Domain, XYZ, XYZ>> ConnectorTemplates { get; } = new List<Tuple<Domain, XYZ, XYZ>>();
+        /// <summary>Stand-in setup: the family's instance parameters, which each placed instance gets with these values.</summary>
+        public Element InstanceParameters { get; } = new Element();
     }
 
     public class Level : Element
@@ -278,8 +280,11 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document) { _items = document.Elements.ToList(); }
         public FilteredElementCollector(Document document, ElementId viewId)
         {
+            // Legend and drafting views show none of the model, only what they own.
+            var view = document.GetElement(viewId) as View;
+            bool semModelo = view != null && (view.ViewType == ViewType.Legend || view.ViewType == ViewType.DraftingView);
             _items = document.Elements.Where(e => !(e is ElementType) && !(e is View)
-                && (e.OwnerViewId == ElementId.InvalidElementId || e.OwnerViewId == viewId)).ToList();
+                && (e.OwnerViewId == viewId || !semModelo && e.OwnerViewId == ElementId.InvalidElementId)).ToList();
         }
         public FilteredElementCollector(Document document, ICollection<ElementId> ids)
         {

@@ -42,6 +42,33 @@ namespace FenbeLio.Tests
             doc.Delete(qdSimbolo.Id);
             var erro = Assert.Throws<System.InvalidOperationException>(() => DiagramBuilder.GenerateDiagram(doc, view, qd));
             Assert.StartsWith("Famílias de anotação não encontradas no projeto.", erro.Message);
+
+            // Multi-line diagram of a board with C1 (20 A on A), C2 (25 A on A and B) with its own
+            // DR and C3 (5 A on A) grouped with C1: each DR is sized from the summed phase
+            // currents, not from the loads in VA.
+            var detalhe = Category.GetCategory(doc, BuiltInCategory.OST_DetailComponents);
+            var multifilar = new[] { "Quadro", "Monofasico", "Bifasico", "Trifasico", "DR" }.Select(n =>
+                doc.Add(new FamilySymbol { Name = n, Category = detalhe, Family = doc.Add(new Family { Name = "BrasaVo_Multifilar_" + n, FamilyCategory = detalhe }) })).ToList();
+            multifilar.ForEach(m => m.InstanceParameters.AddParameter("DR_Corrente", 0.0));
+            var qd2 = doc.Add(new FamilyInstance { Name = "QD-02", Category = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalEquipment) });
+            ElectricalSystem Circuito(double va, params double[] amperes)
+            {
+                var c = ElectricalSystem.Create(doc, new[] { doc.Add(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalFixtures) }).Id }, ElectricalSystemType.PowerCircuit);
+                c.PolesNumber = amperes.Length;
+                c.SelectPanel(qd2);
+                c.AddParameter(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEA, va);
+                for (int f = 0; f < amperes.Length; f++) c.AddParameter(BuiltInParameter.RBS_ELEC_APPARENT_CURRENT_PHASEA_PARAM + f, amperes[f]);
+                return c;
+            }
+            var c1 = Circuito(2540, 20);
+            var c2 = Circuito(3175, 25, 25);
+            var c3 = Circuito(635, 5);
+            var vistaMultifilar = doc.Add(new View { Name = "Multifilar", ViewType = ViewType.Legend });
+            PanelAnnotator.CreateSupplyPanelAnnotation(doc, vistaMultifilar, qd2, new System.Collections.Generic.HashSet<ElementId> { c2.Id },
+                new System.Collections.Generic.List<System.Collections.Generic.List<ElementId>> { new() { c1.Id, c3.Id } });
+            // C2's symbol, the group's DR symbol, then C1's and C3's symbols; the board's carries none.
+            Assert.Equal(new[] { 25.0, 25.0, 25.0, 25.0 }, doc.Elements.OfType<FamilyInstance>()
+                .Where(f => f.OwnerViewId == vistaMultifilar.Id && f.LookupParameter("DR_Corrente").AsDouble() > 0).Select(f => f.LookupParameter("DR_Corrente").AsDouble()));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using App.Electrical;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
@@ -44,6 +45,9 @@ namespace FenbeLio.Tests
             {
                 Name = "TUG", Family = doc.Add(new Family { Name = "Tomada", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalFixtures) })
             });
+            symbol.InstanceParameters.AddParameter("Potência Aparente (VA)", 0);
+            symbol.InstanceParameters.AddParameter("Tomada 20A", 0);
+            (int, int) Valores(FamilyInstance f) => (f.LookupParameter("Potência Aparente (VA)").AsInteger(), f.LookupParameter("Tomada 20A").AsInteger());
 
             using var tx = new Transaction(doc, "t");
             tx.Start();
@@ -55,9 +59,13 @@ namespace FenbeLio.Tests
                 .Select(f => ((LocationPoint)f.Location).Point).Select(p => (p.X, p.Y)).ToList();
             Assert.Equal(new[] { (10.125, 0.0), (20.0, 2.5), (20.0, 10.0), (0.0, 0.0) }, points.Select(p => (System.Math.Round(p.X, 3), System.Math.Round(p.Y, 3))));
             Assert.True(doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol == symbol).All(f => f.Host is Wall));
+            // Each general outlet carries its 100 VA and no 20 A flag.
+            Assert.All(doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol == symbol), f => Assert.Equal((100, 0), Valores(f)));
 
-            // A bathroom gets one outlet; a space with no boundary gives the placer's message.
+            // A bathroom gets one 600 VA outlet with the 20 A flag; a space with no boundary
+            // gives the placer's message.
             Assert.Equal(1, OutletPlacer.PlaceOutlets(doc, symbol, space, level, 1.0, DrawingMode.Secondary, out _, out _));
+            Assert.Equal((600, 1), Valores(doc.Elements.OfType<FamilyInstance>().Last(f => f.Symbol == symbol)));
             Assert.Equal(0, OutletPlacer.PlaceOutlets(doc, symbol, doc.Add(new Space()), level, 1.0, DrawingMode.Primary, out _, out status));
             Assert.StartsWith("Espaço sem contorno fechado", status);
         }
@@ -81,20 +89,43 @@ namespace FenbeLio.Tests
                 Name = family, Family = doc.Add(new Family { Name = family, FamilyCategory = Category.GetCategory(doc, category) })
             });
 
+            var plafon = Symbol(BuiltInCategory.OST_LightingFixtures, "Plafon");
+            var interruptor = Symbol(BuiltInCategory.OST_LightingDevices, FenbeLio.Commands.LuminariaPlacementHandler.SwitchFamiliaPadrao);
+            foreach (var s in new[] { plafon, interruptor }) s.InstanceParameters.AddParameter((BuiltInParameter)(-1140110), "");
+            plafon.InstanceParameters.AddParameter("Potência Aparente (VA)", 0);
+
             using var tx = new Transaction(doc, "t");
             tx.Start();
-            // 2 rows by 3 columns over 30 x 20 ft: the middles of equal slices.
-            var grid = CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, Symbol(BuiltInCategory.OST_LightingFixtures, "Plafon"),
-                0, 0, 30, 20, level, 9.0, 2, 3, true, 55.7);
+            // 2 rows by 3 columns over 30 x 20 ft: the middles of equal slices, each fixture with
+            // its share of the 820 VA that 55.7 m² takes.
+            var grid = CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, plafon, 0, 0, 30, 20, level, 9.0, 2, 3, true, 55.7);
             Assert.Equal(new[] { (5.0, 5.0), (15.0, 5.0), (25.0, 5.0), (5.0, 15.0), (15.0, 15.0), (25.0, 15.0) },
                 grid.Select(f => ((LocationPoint)f.Location).Point).Select(p => (System.Math.Round(p.X, 3), System.Math.Round(p.Y, 3))));
-            Assert.Empty(CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, grid[0].Symbol, 0, 0, 30, 20, level, 9.0, 0, 3, true, 55.7));
+            Assert.All(grid, f => Assert.Equal(136, f.LookupParameter("Potência Aparente (VA)").AsInteger()));
+            Assert.Empty(CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, plafon, 0, 0, 30, 20, level, 9.0, 0, 3, true, 55.7));
 
-            var switches = CircuitExport.SwitchPlanner.PlaceSwitches(doc, Symbol(BuiltInCategory.OST_LightingDevices, "Interruptor"),
-                null, 0, 0, 30, 20, level, 1, out string warning);
+            var switches = CircuitExport.SwitchPlanner.PlaceSwitches(doc, interruptor, null, 0, 0, 30, 20, level, 1, out string warning);
             var at = ((LocationPoint)Assert.Single(switches).Location).Point;
             // One switch: on the wall beside the door, 0.55 m from the door's middle.
             Assert.Equal((9.304, 0.0, null), (System.Math.Round(at.X, 3), at.Y, warning));
+
+            // Two regions, each stamped by the handler: its fixtures and its new switch share the
+            // next free letter, which KeyLabels then counts as used. No switch family is
+            // configured, so the default one is used.
+            ElementFamilyStore.Save(new ElementFamilyConfig());
+            var handler = new FenbeLio.Commands.LuminariaPlacementHandler();
+            var stamp = typeof(FenbeLio.Commands.LuminariaPlacementHandler).GetMethod("PlaceSwitchesAndStamp", BindingFlags.NonPublic | BindingFlags.Instance);
+            string[] Letras(double minX)
+            {
+                var lums = CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, plafon, minX, 0, minX + 30, 20, level, 9.0, 1, 2, true, 55.7);
+                var args = new object[] { doc, null, minX, 0.0, minX + 30, 20.0, level, 1, lums, System.Activator.CreateInstance(stamp.GetParameters()[9].ParameterType.GetElementType()) };
+                stamp.Invoke(handler, args);
+                var sw = doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol == interruptor && ((LocationPoint)f.Location).Point.X >= minX && ((LocationPoint)f.Location).Point.X <= minX + 30);
+                return lums.Concat(sw).Select(f => f.get_Parameter((BuiltInParameter)(-1140110)).AsString()).Distinct().ToArray();
+            }
+            Assert.Equal(new[] { "a" }, Letras(40));
+            Assert.Equal(new[] { "b" }, Letras(80));
+            Assert.Equal("c", KeyLabels.NextAvailableKey(doc));
         }
     }
 }

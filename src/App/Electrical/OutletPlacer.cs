@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
+using FenbeLio.Revit.Builders;
 namespace App.Electrical
 {
 public static class OutletPlacer
@@ -227,7 +228,7 @@ public static class OutletPlacer
             }
             catch { }
 
-            ParameterWriter.SetElevationPoint(instance, heightMM);
+            ParamWriter.SetElevacaoDoPonto(instance, heightMM);
             created.Add(instance);
         }
 
@@ -236,8 +237,8 @@ public static class OutletPlacer
         for (int t = 0; t < created.Count; t++)
         {
             int h = (t < heights.Count) ? heights[t] : heights[heights.Count - 1];
-            ParameterWriter.SetCountParameters(created[t], h);
-            ParameterWriter.SetFlagParameters(created[t], h == 600);
+            ParamWriter.SetPotenciaAparente(created[t], h);
+            ParamWriter.SetTomada20A(created[t], h == 600);
         }
 
         int okCount = created.Count;

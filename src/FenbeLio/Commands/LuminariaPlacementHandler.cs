@@ -16,6 +16,7 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using CircuitExport;
+using FenbeLio.Revit.Builders;
 using FenbeLio.UI;
 
 namespace FenbeLio.Commands
@@ -392,8 +393,8 @@ namespace FenbeLio.Commands
             // One letter covers the whole region and is written to both fixtures and switches. It
             // is taken after placement, so this pick's new elements do not affect it.
             string letter = KeyLabels.NextAvailableKey(doc);
-            foreach (var f in lums) ParameterWriter.SetCircuitNumber(f, letter);
-            foreach (var f in sw) ParameterWriter.SetCircuitNumber(f, letter);
+            foreach (var f in lums) ParamWriter.SetSwitchId(f, letter);
+            foreach (var f in sw) ParamWriter.SetSwitchId(f, letter);
 
             // Runs after stamping, on the same list, so type changes follow the letter write.
             ApplyChaveamento(doc, sw);
