@@ -550,8 +550,20 @@ namespace Autodesk.Revit.DB.Electrical
             var system = new ElectricalSystem { SystemType = systemType, Category = Category.GetCategory(document, BuiltInCategory.OST_ElectricalCircuit) };
             document.Add(system);
             system._members.AddRange(electricalComponents);
+            // As in Revit, the circuit takes the voltage and poles of its loads, sums their
+            // apparent load and starts with an empty Load Name.
+            var carga = document.GetElement(electricalComponents[0]);
+            system.Voltage = carga?.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble() ?? system.Voltage;
+            system.PolesNumber = carga?.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES)?.AsInteger() ?? system.PolesNumber;
+            system.AddParameter(BuiltInParameter.RBS_ELEC_VOLTAGE, system.Voltage);
+            system.AddParameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, system.PolesNumber);
+            system.AddParameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NAME, "");
+            system.SomarCarga();
             return system;
         }
+
+        private void SomarCarga() => AddParameter(BuiltInParameter.RBS_ELEC_APPARENT_LOAD,
+            Elements.Cast<Element>().Sum(e => e.get_Parameter(BuiltInParameter.RBS_ELEC_APPARENT_LOAD)?.AsDouble() ?? 0));
 
         public static ElectricalSystem Create(Connector connector, ElectricalSystemType systemType) =>
             Create(connector.Owner.Document, new List<ElementId> { connector.Owner.Id }, systemType);
@@ -571,13 +583,16 @@ namespace Autodesk.Revit.DB.Electrical
         public bool AddToCircuit(ElementSet components)
         {
             foreach (Element e in components) if (!_members.Contains(e.Id)) _members.Add(e.Id);
+            SomarCarga();
             return true;
         }
 
+        /// <summary>A circuit left without elements stops existing.</summary>
         public void RemoveFromCircuit(ElementSet components)
         {
             foreach (Element e in components) _members.Remove(e.Id);
-            if (_members.Count == 0) throw new InvalidOperationException("A circuit can't be left without elements.");
+            if (_members.Count == 0) Document.Delete(Id);
+            else SomarCarga();
         }
     }
 }
