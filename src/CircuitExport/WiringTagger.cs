@@ -107,13 +107,13 @@ public static class WiringTagger
             return true;
         }
 
-        Element host = placement.HostInstance;
+        Element host = placement.HostInstance();
         if (host != null && viewDevices.Contains(host.Id))
         {
             return true;
         }
 
-        Element symbol = placement.SymbolInstance;
+        Element symbol = placement.SymbolInstance();
         return symbol != null && viewDevices.Contains(symbol.Id);
     }
 
@@ -236,7 +236,7 @@ public static class WiringTagger
                 CreatedTagCount++;
             }
 
-            WriteConductorSection(anchor, circuit.Anchor?.Distance ?? 0d, forceSectionWrite, circuit.CircuitName);
+            WriteConductorSection(anchor, circuit.Anchor?.Distance() ?? 0d, forceSectionWrite, circuit.CircuitName);
             Reference reference = new Reference(anchor);
             IndependentTag tag;
             try
@@ -538,27 +538,27 @@ public static class WiringTagger
 
     private static bool HasPrimaryOrSecondaryMember(WiringGroup group)
     {
-        if (group?.Members == null)
+        if (group?.Members() == null)
         {
             return false;
         }
 
-        return group.Members.Any(m => m.Circuit == ModeKind.Alternate || m.Circuit == ModeKind.Secondary);
+        return group.Members().Any(m => m.Circuit() == ModeKind.Alternate || m.Circuit() == ModeKind.Secondary);
     }
 
     private static Element FindAnchor(WiringGroup group, bool lighting, XYZ referencePoint, HashSet<ElementId> viewDevices = null)
     {
-        if (group?.Members == null)
+        if (group?.Members() == null)
         {
             return null;
         }
 
         List<SymbolPlacement> candidates = lighting
-            ? group.Members.Where(m => m.Circuit == ModeKind.Alternate).ToList()
-            : group.Members.Where(m => m.Circuit == ModeKind.Primary).ToList();
+            ? group.Members().Where(m => m.Circuit() == ModeKind.Alternate).ToList()
+            : group.Members().Where(m => m.Circuit() == ModeKind.Primary).ToList();
         if (!lighting && candidates.Count == 0)
         {
-            candidates = group.Members.Where(m => m.Circuit == ModeKind.Tertiary).ToList();
+            candidates = group.Members().Where(m => m.Circuit() == ModeKind.Tertiary).ToList();
         }
 
         if (candidates.Count == 0)
@@ -568,14 +568,14 @@ public static class WiringTagger
 
         SymbolPlacement best = candidates
             .OrderBy(m => IsInView(m, viewDevices) ? 0 : 1)
-            .ThenBy(m => referencePoint != null && m.Position != null ? m.Position.DistanceTo(referencePoint) : 0d)
+            .ThenBy(m => referencePoint != null && m.Position() != null ? m.Position().DistanceTo(referencePoint) : 0d)
             .ThenBy(m =>
             {
-                FamilyInstance instance = m.HostInstance ?? m.SymbolInstance;
+                FamilyInstance instance = m.HostInstance() ?? m.SymbolInstance();
                 return instance == null ? 0L : CategoryIds.A(instance.Id);
             })
             .First();
-        return best.HostInstance ?? best.SymbolInstance;
+        return best.HostInstance() ?? best.SymbolInstance();
     }
 
     private static FamilySymbol ChooseTagType(Document doc, CircuitSpec circuit, bool lighting, out string note)

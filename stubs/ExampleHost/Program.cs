@@ -59,8 +59,14 @@ internal static class Program
             catch (FileNotFoundException ex) when (ex.FileName != null && ex.FileName.StartsWith("Presentation"))
             {
                 // Execute also names WPF windows, which can't load off Windows: run the gate that
-                // its first line calls, as Execute would.
+                // its first line calls, as Execute would, if it has one.
                 var gate = FirstGateCall(type.GetMethod("Execute"));
+                if (gate == null)
+                {
+                    // A command with no gate (Sobre, Suporte) only opens its window.
+                    Console.WriteLine(target.ClassName + ": opens a window that can't show here");
+                    return 0;
+                }
                 bool passed = (bool)gate.Invoke(null, new object[] { data.Application });
                 Console.WriteLine(target.ClassName + ": " + gate.DeclaringType.Name + "." + gate.Name + " -> " + (passed ? "passed" : "refused"));
                 return 0;
@@ -87,6 +93,6 @@ internal static class Program
             }
             catch (Exception) { }
         }
-        throw new InvalidOperationException(execute.DeclaringType.Name + " calls no AuthGate");
+        return null;
     }
 }

@@ -348,6 +348,7 @@ namespace Autodesk.Revit.DB
         public ISet<ElementId> GetTaggedElementIds() => new HashSet<ElementId> { TaggedLocalElementId };
         public Element GetTaggedLocalElement() => Document.GetElement(TaggedLocalElementId);
         public ICollection<Element> GetTaggedLocalElements() => new List<Element> { GetTaggedLocalElement() };
+        public IList<Reference> GetTaggedReferences() => GetTaggedLocalElements().Where(e => e != null).Select(e => new Reference(e)).ToList();
         public string TagText => Document.GetElement(TypeId)?.Name ?? "";
         public void SetLeaderEnd(Reference reference, XYZ point) => LeaderEnd = point;
         public XYZ GetLeaderEnd(Reference reference) => LeaderEnd;

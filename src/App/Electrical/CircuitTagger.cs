@@ -22,7 +22,7 @@ namespace App.Electrical
 
         public static bool IsSessionActive()
         {
-            return TagFamilyStore.Current().A?.IsComplete() ?? false;
+            return TagFamilyStore.Current().Primary?.IsComplete() ?? false;
         }
 
         public static TagResult TagCircuits(
@@ -33,7 +33,7 @@ namespace App.Electrical
         {
             var stats = new TagResult();
 
-            FamilyReference selection = TagFamilyStore.Current().A;
+            FamilyReference selection = TagFamilyStore.Current().Primary;
             TagFamilyStore.ResolveTags(
                 selection,
                 DeviceAnnotationLabel,
@@ -90,7 +90,7 @@ namespace App.Electrical
                 .GroupBy(device =>
                 {
                     Element mainElement = ResolveHostElement(device);
-                    return new GroupKey<ElementId, string, int>(
+                    return (
                         mainElement?.Id ?? ElementId.InvalidElementId,
                         device.Label() ?? string.Empty,
                         PowerBucket(GetApparentPower(device.HostInstance())));
@@ -100,9 +100,9 @@ namespace App.Electrical
             var instanceCounter = new Dictionary<ElementId, int>();
 
             SketchPlane2 locacao = SketchPlane2.Create(document, view);
-            if (locacao.IsNonPlanView() && layoutSettings == null)
+            if (locacao.IsNonPlanView && layoutSettings == null)
                 layoutSettings = new GridPlacer();
-            if (locacao.IsNonPlanView())
+            if (locacao.IsNonPlanView)
                 groups = groups.OrderBy(grupo => GetSortKey(grupo.First(), locacao)).ToList();
 
             foreach (var dispositivo in groups)
@@ -145,7 +145,7 @@ namespace App.Electrical
                 XYZ anotacaoVertice;
                 XYZ deslocamentoOrigemAnotacao = basePlacementLocation;
 
-                if (locacao.IsNonPlanView())
+                if (locacao.IsNonPlanView)
                 {
                     deslocamentoOrigemAnotacao = TagLeaderLayout.GetAnchorPoint(compared, view)
                                                 ?? TagLeaderLayout.GetAnchorPoint(family, view)
@@ -171,12 +171,12 @@ namespace App.Electrical
                     selectedTagSymbol.Id,
                     view.Id,
                     referenceA,
-                    locacao.IsNonPlanView(),
+                    locacao.IsNonPlanView,
                     TagOrientation.Horizontal,
                     anotacaoVertice
                 );
 
-                if (locacao.IsNonPlanView())
+                if (locacao.IsNonPlanView)
                 {
                     document.Regenerate();
                     TagLeaderLayout.PlaceTagLeader(document, mintedTag, referenceA, deslocamentoOrigemAnotacao, anotacaoVertice, locacao);
@@ -199,7 +199,7 @@ namespace App.Electrical
             if (basePoint is null)
                 return 0.0;
 
-            return -basePoint.DotProduct(plane.Normal());
+            return -basePoint.DotProduct(plane.Normal);
         }
 
         private static void GetPlanAxes(Element element, out XYZ facing, out XYZ width)

@@ -68,12 +68,12 @@ public static class SwitchTagPlacer
     private const double MultiTargetOffset = 0.8;
 
     /// <summary>
-    /// Falls to false when the current store's a is null.
+    /// Falls to false when the current store's Secondary is null.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
     public static bool IsEnabled()
     {
-        return TagFamilyStore.Current().a?.b() ?? false;
+        return TagFamilyStore.Current().Secondary?.IsComplete() ?? false;
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ public static class SwitchTagPlacer
     public static PlacementResult PlaceSwitches(Document doc, View view, List<WiringGroup> groups, GridPlacer placer = null)
     {
         PlacementResult result = new PlacementResult();
-        TagFamilyStore.ResolveTags(TagFamilyStore.Current().a, "Dispositivos de Iluminação_Nômade_BIM_Tools", "ID da Chave (comando)", out var familyName, out var typeName);
+        TagFamilyStore.ResolveTags(TagFamilyStore.Current().Secondary, "Dispositivos de Iluminação_Nômade_BIM_Tools", "ID da Chave (comando)", out var familyName, out var typeName);
         result.FamilyName = familyName;
         result.TypeName = typeName;
         FamilySymbol tagSymbol = FindTagSymbol(doc, familyName, typeName);
@@ -137,12 +137,12 @@ public static class SwitchTagPlacer
             }
         }
         SketchPlane2 plane = SketchPlane2.Create(doc, view);
-        if (plane.IsNonPlanView() && placer == null)
+        if (plane.IsNonPlanView && placer == null)
         {
             placer = new GridPlacer();
         }
         // Sorting by ComputeSortKey gives the shared placer hosts in a fixed order.
-        if (plane.IsNonPlanView())
+        if (plane.IsNonPlanView)
         {
             hosts = hosts.OrderBy(h => ComputeSortKey(h, plane)).ToList();
         }
@@ -168,7 +168,7 @@ public static class SwitchTagPlacer
             {
                 XYZ tagPoint;
                 XYZ anchor = origin;
-                if (plane.IsNonPlanView())
+                if (plane.IsNonPlanView)
                 {
                     // The anchor falls back from the target to the host, then to the origin.
                     anchor = TagLeaderLayout.GetAnchorPoint(targets[i], view) ?? TagLeaderLayout.GetAnchorPoint(host, view) ?? origin;
@@ -204,7 +204,7 @@ public static class SwitchTagPlacer
         {
             point = XYZ.Zero;
         }
-        return -point.DotProduct(plane.Normal());
+        return -point.DotProduct(plane.Normal);
     }
 
     /// <summary>
@@ -334,7 +334,7 @@ public static class SwitchTagPlacer
         {
             return targets;
         }
-        int count = Math.Max(1, SwitchClassifier.GetSwitchSpec(host).A().Count);
+        int count = Math.Max(1, SwitchClassifier.GetSwitchSpec(host).Ways().Count);
         List<Element> repeated = new List<Element>(count);
         for (int i = 0; i < count; i++)
         {
@@ -408,8 +408,8 @@ public static class SwitchTagPlacer
         try
         {
             Reference reference = new Reference(target);
-            IndependentTag independentTag = IndependentTag.Create(doc, tagSymbol.Id, view.Id, reference, plane.IsNonPlanView(), TagOrientation.Horizontal, tagPoint);
-            if (plane.IsNonPlanView())
+            IndependentTag independentTag = IndependentTag.Create(doc, tagSymbol.Id, view.Id, reference, plane.IsNonPlanView, TagOrientation.Horizontal, tagPoint);
+            if (plane.IsNonPlanView)
             {
                 doc.Regenerate();
                 TagLeaderLayout.PlaceTagLeader(doc, independentTag, reference, anchor, tagPoint, plane);
