@@ -94,6 +94,13 @@ namespace FenbeLio.Tests
             Assert.Equal("0,80", CaminhoCircuitoHandler.FcaFormatado(doc, circuito2.Id));
             Assert.Equal("1 rota(s)", CaminhoCircuitoHandler.ResumoRota(doc, circuito1.Id));
             Assert.Equal("Circuito 1: azul = rota atual, verde = rota escolhida.", Enviar(TipoRequisicaoCaminho.DestacarCaminho));
+
+            // R3 alone, staged by a new window: R1, drawn first, reaches R3's end at the outlet
+            // first, yet R3 is entered from box 2 and the wiring goes R2 then R3.
+            Marcar(new[] { r3 });
+            handler = new CaminhoCircuitoHandler { Doc = doc, QuadroId = qd.Id };
+            Assert.StartsWith("Rota do circuito 1 confirmada", Enviar(TipoRequisicaoCaminho.ConfirmarAlteracoes));
+            Assert.Equal(Uids(r2, r3), Rota(circuito1));
         }
 
         [Fact]

@@ -29,9 +29,22 @@ namespace FenbeLio.Tests
             var ligada = Ponto(BuiltInCategory.OST_ElectricalFixtures, "TUG ligada", new XYZ(10, 0, 0));
             var solta = Ponto(BuiltInCategory.OST_ElectricalFixtures, "TUG solta", new XYZ(10, 8, 0));
             var semCircuito = Ponto(BuiltInCategory.OST_ElectricalFixtures, "TUG nova", new XYZ(20, 8, 0));
+            // Fed from the board by a cable tray, a tray-to-conduit outlet and a conduit.
+            var pelaCalha = Ponto(BuiltInCategory.OST_ElectricalFixtures, "TUG pela eletrocalha", new XYZ(10, -10, 0));
+            var saida = doc.Add(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_CableTrayFitting) });
             using var tx = new Transaction(doc, "t");
             tx.Start();
-            var circuito = ElectricalSystem.Create(doc, new[] { ligada.Id, solta.Id }, ElectricalSystemType.PowerCircuit);
+            void Ligar(MEPCurve curva, Connector inicio, Connector fim)
+            {
+                var pontas = curva.ConnectorManager.Connectors.Cast<Connector>().ToList();
+                pontas[0].ConnectTo(inicio);
+                pontas[1].ConnectTo(fim);
+            }
+            Ligar(CableTray.Create(doc, doc.Add(new CableTrayType()).Id, XYZ.Zero, new XYZ(0, -10, 0), level.Id),
+                qd.AddConnector(Domain.DomainCableTrayConduit, XYZ.Zero), saida.AddConnector(Domain.DomainCableTrayConduit, new XYZ(0, -10, 0)));
+            Ligar(Conduit.Create(doc, type.Id, new XYZ(0, -10, 0), new XYZ(10, -10, 0), level.Id),
+                saida.AddConnector(Domain.DomainCableTrayConduit, new XYZ(0, -10, 0)), pelaCalha.AddConnector(Domain.DomainCableTrayConduit, new XYZ(10, -10, 0)));
+            var circuito = ElectricalSystem.Create(doc, new[] { ligada.Id, solta.Id, pelaCalha.Id }, ElectricalSystemType.PowerCircuit);
             circuito.SelectPanel(qd);
             var tubo = Conduit.Create(doc, type.Id, XYZ.Zero, new XYZ(10, 0, 0), level.Id);
             var ends = tubo.ConnectorManager.Connectors.Cast<Connector>().ToList();

@@ -4,8 +4,9 @@
  * StandardSizesMm2 lists the NBR 5410 conductor sections, in mm², for which a conduit carries one
  * count parameter per conductor role (for example "2,5mm²_Fase A").
  * RouteCircuit takes the raceway runs of a view as edges between the boxes, loads and panels on
- * them (the modules of each run). It first joins each preferred run to the panel's tree, then each
- * load, by the cheapest path from the tree, starting from its far end on a tie; a blocked run costs as much as a thousand others, so it is used only
+ * them (the modules of each run). It first joins each preferred run to the panel's tree, from the
+ * end that leads on to the loads, then each load, by the cheapest path from the tree, starting
+ * from its far end on a tie; a blocked run costs as much as a thousand others, so it is used only
  * when nothing else reaches. The runs on the way from the panel to a load are the route. A
  * preferred run that isn't on that way leaves the circuit unhonored; a route that still uses a
  * blocked run leaves it blocked. With frozen routes on, every circuit but the excluded one keeps the
@@ -59,17 +60,35 @@ namespace App.Electrical
                 return rotaAnterior;
 
             var pai = new Dictionary<ElementId, (int trecho, ElementId anterior)> { [quadroId] = (-1, null) };
+            HashSet<int> Trechos(Dictionary<ElementId, (int trecho, ElementId anterior)> arvore, bool ligarCargas)
+            {
+                foreach (ElementId carga in ligarCargas ? cargas : new List<ElementId>())
+                    Ligar(arvore, modulosPorTrecho, bloqueados, barreiras, m => m == carga, out _);
+                var trechos = new HashSet<int>();
+                foreach (ElementId carga in cargas)
+                    for (ElementId m = carga; m != null && arvore.TryGetValue(m, out var p) && p.trecho >= 0; m = p.anterior)
+                        trechos.Add(p.trecho);
+                return trechos;
+            }
+            // A preferred run is entered from the end whose other side leads on to the loads, so
+            // it is used whichever end the search reaches first; with no such end, from the first
+            // end reached.
             foreach (int p in preferidos)
-                if (Ligar(pai, modulosPorTrecho, bloqueados, barreiras, modulosPorTrecho[p].Contains, out ElementId entrada))
+            {
+                Dictionary<ElementId, (int trecho, ElementId anterior)> escolhida = null;
+                foreach (ElementId entrada in modulosPorTrecho[p])
+                {
+                    var tentativa = new Dictionary<ElementId, (int trecho, ElementId anterior)>(pai);
+                    if (!Ligar(tentativa, modulosPorTrecho, bloqueados, barreiras, m => m == entrada, out _)) continue;
                     foreach (ElementId m in modulosPorTrecho[p])
-                        if (!pai.ContainsKey(m)) pai[m] = (p, entrada);
-            foreach (ElementId carga in cargas)
-                Ligar(pai, modulosPorTrecho, bloqueados, barreiras, m => m == carga, out _);
+                        if (!tentativa.ContainsKey(m)) tentativa[m] = (p, entrada);
+                    escolhida ??= tentativa;
+                    if (Trechos(new Dictionary<ElementId, (int trecho, ElementId anterior)>(tentativa), true).Contains(p)) { escolhida = tentativa; break; }
+                }
+                if (escolhida != null) pai = escolhida;
+            }
 
-            var usados = new HashSet<int>();
-            foreach (ElementId carga in cargas)
-                for (ElementId m = carga; m != null && pai.TryGetValue(m, out var p) && p.trecho >= 0; m = p.anterior)
-                    usados.Add(p.trecho);
+            var usados = Trechos(pai, true);
             if (preferidos.Any(p => !usados.Contains(p))) _unhonoredCircuits.Add(numero);
             if (usados.Overlaps(bloqueados)) _blockedCircuits.Add(numero);
             return usados;

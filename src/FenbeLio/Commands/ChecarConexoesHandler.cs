@@ -1,7 +1,7 @@
 /*
  * Runs the Checar Conexões window's requests on the Revit API thread, against one panel. A check
- * walks the conduit runs of the active view from the panel: the elements of the panel's circuits
- * that no run reaches have no conduit route to it, power loads in the view that belong to no
+ * walks the conduit and cable tray runs of the active view from the panel: the elements of the
+ * panel's circuits that no run reaches have no route to it, power loads in the view that belong to no
  * circuit are listed apart, and conduits with a free end are painted red until the highlight is
  * cleared. Clicking a listed element selects it and brings it into view.
  */
@@ -96,7 +96,8 @@ namespace FenbeLio.Commands
         {
             var resultado = new ResultadoChecagem();
             List<Conduit> eletrodutos = CircuitCollector.CollectConduits(doc, view);
-            List<List<Conduit>> trechos = CircuitCollector.GroupConnectedCurves(eletrodutos);
+            // The routes walk the same raceways as the wiring: conduits and cable trays.
+            List<List<MEPCurve>> trechos = CircuitCollector.GroupConnectedCurves(CircuitCollector.CollectRaceways(doc, view));
             List<List<Element>> elementosPorTrecho = trechos.Select(CircuitCollector.GetConduitConnectedElements).ToList();
 
             var alcancados = new HashSet<ElementId> { qd.Id };
