@@ -60,9 +60,10 @@ namespace App.Electrical
                 return rotaAnterior;
 
             var pai = new Dictionary<ElementId, (int trecho, ElementId anterior)> { [quadroId] = (-1, null) };
-            HashSet<int> Trechos(Dictionary<ElementId, (int trecho, ElementId anterior)> arvore, bool ligarCargas)
+            // Joins the loads to the tree and gives the runs on the way from the panel to them.
+            HashSet<int> Trechos(Dictionary<ElementId, (int trecho, ElementId anterior)> arvore)
             {
-                foreach (ElementId carga in ligarCargas ? cargas : new List<ElementId>())
+                foreach (ElementId carga in cargas)
                     Ligar(arvore, modulosPorTrecho, bloqueados, barreiras, m => m == carga, out _);
                 var trechos = new HashSet<int>();
                 foreach (ElementId carga in cargas)
@@ -83,12 +84,12 @@ namespace App.Electrical
                     foreach (ElementId m in modulosPorTrecho[p])
                         if (!tentativa.ContainsKey(m)) tentativa[m] = (p, entrada);
                     escolhida ??= tentativa;
-                    if (Trechos(new Dictionary<ElementId, (int trecho, ElementId anterior)>(tentativa), true).Contains(p)) { escolhida = tentativa; break; }
+                    if (Trechos(new Dictionary<ElementId, (int trecho, ElementId anterior)>(tentativa)).Contains(p)) { escolhida = tentativa; break; }
                 }
                 if (escolhida != null) pai = escolhida;
             }
 
-            var usados = Trechos(pai, true);
+            var usados = Trechos(pai);
             if (preferidos.Any(p => !usados.Contains(p))) _unhonoredCircuits.Add(numero);
             if (usados.Overlaps(bloqueados)) _blockedCircuits.Add(numero);
             return usados;
