@@ -66,7 +66,8 @@ namespace FenbeLio.Tests
             // can be written the circuit's 127 V. (The Adicionar and Remover requests name the WPF
             // window, so they can't be compiled to run here.)
             var c3 = Circuito(Tomada(127, 100));
-            Assert.Equal(("127 V", "100 VA"), (EditarCircuitosHandler.ColetarCircuitosDoQuadro(doc, qd)[2].Tensao, EditarCircuitosHandler.ColetarCircuitosDoQuadro(doc, qd)[2].Carga));
+            var linha3 = EditarCircuitosHandler.ColetarCircuitosDoQuadro(doc, qd)[2];
+            Assert.Equal(("127 V", "100 VA"), (linha3.Tensao, linha3.Carga));
             Assert.Equal("Circuito 3 renomeado.", Enviar(TipoRequisicaoCircuito.RenomearCircuito, c3.Id, "Banho"));
             MethodInfo Auxiliar(string nome) => typeof(EditarCircuitosHandler).GetMethod(nome, BindingFlags.NonPublic | BindingFlags.Static);
             string Preparar(FamilyInstance carga)

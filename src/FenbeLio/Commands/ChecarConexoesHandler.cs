@@ -95,9 +95,10 @@ namespace FenbeLio.Commands
         public static ResultadoChecagem Checar(Document doc, View view, FamilyInstance qd)
         {
             var resultado = new ResultadoChecagem();
-            List<Conduit> eletrodutos = CircuitCollector.CollectConduits(doc, view);
             // The routes walk the same raceways as the wiring: conduits and cable trays.
-            List<List<MEPCurve>> trechos = CircuitCollector.GroupConnectedCurves(CircuitCollector.CollectRaceways(doc, view));
+            List<MEPCurve> eletrocalhasETubos = CircuitCollector.CollectRaceways(doc, view);
+            List<Conduit> eletrodutos = eletrocalhasETubos.OfType<Conduit>().ToList();
+            List<List<MEPCurve>> trechos = CircuitCollector.GroupConnectedCurves(eletrocalhasETubos);
             List<List<Element>> elementosPorTrecho = trechos.Select(CircuitCollector.GetConduitConnectedElements).ToList();
 
             var alcancados = new HashSet<ElementId> { qd.Id };
