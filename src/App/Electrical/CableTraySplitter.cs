@@ -368,8 +368,8 @@ namespace App.Electrical
         /// Turns the splice in plan so its axis connectors line up with the tray. The reference
         /// connector is the axis connector lying farthest back along the axis, with coordinates
         /// breaking ties. It is rotated toward axis or -axis, whichever is nearer, so the turn
-        /// never exceeds 90 degrees. Only connectors already inside the 0.7 cone count as axis
-        /// connectors, so with none there nothing happens. Exceptions are swallowed, and placement
+        /// never exceeds 90 degrees. When no connector lies inside the 0.7 cone, connectors inside
+        /// the cone around the plan perpendicular are used instead. Exceptions are swallowed, and placement
         /// then continues unaligned.
         /// </summary>
         private static void AlignToAxis(Document doc, FamilyInstance instance, XYZ axis, XYZ pivot)
@@ -377,6 +377,10 @@ namespace App.Electrical
             try
             {
                 ClassifyConnectors(instance, axis, out List<Connector> axisConnectors, out _);
+                if (axisConnectors.Count == 0)
+                {
+                    ClassifyConnectors(instance, axis.CrossProduct(XYZ.BasisZ), out axisConnectors, out _);
+                }
                 Connector first = axisConnectors
                     .OrderBy((Connector c) => c.Origin.DotProduct(axis))
                     .ThenBy((Connector c) => c.Origin.X)
