@@ -168,13 +168,13 @@ namespace App.Electrical
 
                 // Sem fitting: conecta diretamente e tenta a curva com os conectores livres.
                 try { connCurr.ConnectTo(connNext); } catch { }
-                // After a successful direct ConnectTo, the two linked connectors are no longer
-                // free, so AddCurvedBend only pairs the connectors that remain free. Its result is
+                // AddCurvedBend runs only when the direct ConnectTo did not link the joint
+                // connectors, and it only pairs the connectors that remain free. Its result is
                 // not used here.
-                if (dist > TolerDist) AddCurvedBend(doc, comps[i], comps[i + 1]);
-                // This check covers every connector of both conduits, so a fitting left on
-                // comps[i] by the previous joint also makes this joint count as fitted.
-                if (!IsPartOfFitting(doc, comps[i], comps[i + 1]))
+                if (dist > TolerDist && !connCurr.IsConnected) AddCurvedBend(doc, comps[i], comps[i + 1]);
+                // This check covers only the joint's two connectors, so a fitting left on
+                // comps[i] by the previous joint does not make this joint count as fitted.
+                if (!IsPartOfFitting(doc, connCurr, connNext))
                     allFitted = false;
             }
             // False if at least one joint ended with no fitting found by the checks above.
