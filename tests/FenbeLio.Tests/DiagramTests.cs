@@ -26,17 +26,28 @@ namespace FenbeLio.Tests
             var qd = doc.Add(new FamilyInstance { Name = "QD-01", Category = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalEquipment) });
             using var tx = new Transaction(doc, "t");
             tx.Start();
-            foreach (int i in Enumerable.Range(0, 3))
+            var circuitos = Enumerable.Range(0, 3).Select(i =>
             {
                 var ponto = doc.Add(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_ElectricalFixtures) });
-                ElectricalSystem.Create(doc, new[] { ponto.Id }, ElectricalSystemType.PowerCircuit).SelectPanel(qd);
-            }
+                var circuito = ElectricalSystem.Create(doc, new[] { ponto.Id }, ElectricalSystemType.PowerCircuit);
+                circuito.SelectPanel(qd);
+                circuito.AddParameter("DR_Corrente", 0.0);
+                return circuito;
+            }).ToList();
+            circuitoSimbolo.InstanceParameters.AddParameter("DR_Corrente", 0.0);
 
             var view = SingleLineDiagramViews.GetOrCreateDiagram(doc, qd, out bool semLegenda);
             Assert.False(semLegenda);
             DiagramBuilder.GenerateDiagram(doc, view, qd);
             Assert.Equal(1, doc.Elements.OfType<FamilyInstance>().Count(f => f.Symbol == qdSimbolo && f.OwnerViewId == view.Id));
             Assert.Equal(3, doc.Elements.OfType<FamilyInstance>().Count(f => f.Symbol == circuitoSimbolo && f.OwnerViewId == view.Id));
+
+            // A circuit given a DR in one run and none in the next shows no DR rating.
+            DiagramBuilder.GenerateDiagram(doc, view, qd, new System.Collections.Generic.HashSet<ElementId> { circuitos[0].Id });
+            Assert.Equal(6.0, circuitos[0].LookupParameter("DR_Corrente").AsDouble());
+            DiagramBuilder.GenerateDiagram(doc, view, qd);
+            Assert.All(doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol == circuitoSimbolo && f.OwnerViewId == view.Id).TakeLast(3),
+                f => Assert.Equal(0.0, f.LookupParameter("DR_Corrente").AsDouble()));
 
             // Without the diagram families loaded the builder stops with its message.
             doc.Delete(qdSimbolo.Id);

@@ -591,8 +591,8 @@ namespace App.Electrical
             {
                 rcdCurrents[system.Id] = rcdCurrent;
                 rcdPoles[system.Id] = poles;
-                // Writing onto the circuits lets FillCircuitBlock read the values back later when
-                // a circuit has no dictionary entry.
+                // Writing onto the circuits lets FillCircuitBlock read the values back when a
+                // protected circuit's computed values are not positive.
                 SetElementDouble(system, "DR_Corrente", rcdCurrent);
                 SetElementInt(system, "N_Polos_DR", poles);
             }
@@ -818,13 +818,14 @@ namespace App.Electrical
             CopyParameter(system, instance, "Isolação");
             CopyParameter(system, instance, "Tipo Cabo");
             SetBool(instance, "Tem_DR", !isSpare && hasRcd);
-            // Values computed in this run are used first. When they are missing or not positive,
-            // the values previously stored on the circuit by ComputeRcdForGroup are used instead.
+            // Values computed in this run are used first. When the circuit is protected in this run
+            // but they are not positive, the values previously stored on the circuit by
+            // ComputeRcdForGroup are used instead.
             double rcdCurrent = 0; int poles = 0;
-            rcdCurrents.TryGetValue(system.Id, out rcdCurrent);
-            rcdPoles.TryGetValue(system.Id, out poles);
-            if (rcdCurrent <= 0) rcdCurrent = GetDoubleByName(system, "DR_Corrente");
-            if (poles <= 0) poles = GetIntByName(system, "N_Polos_DR");
+            bool protectedNow = rcdCurrents.TryGetValue(system.Id, out rcdCurrent);
+            protectedNow |= rcdPoles.TryGetValue(system.Id, out poles);
+            if (protectedNow && rcdCurrent <= 0) rcdCurrent = GetDoubleByName(system, "DR_Corrente");
+            if (protectedNow && poles <= 0) poles = GetIntByName(system, "N_Polos_DR");
             SetDouble(instance, "DR_Corrente", rcdCurrent);
             SetInt(instance, "N_Polos_DR", poles);
         }
