@@ -41,7 +41,7 @@ namespace CircuitExport
                 if (view3dType == null)
                     return null;
                 existing = View3D.CreateIsometric(doc, view3dType.Id);
-                try { existing.Name = viewName; } catch { }
+                try { existing.Name = viewName; } catch { doc.Delete(existing.Id); throw; }
             }
             var bb = element.get_BoundingBox(null);
             if (bb != null)
