@@ -92,6 +92,12 @@ namespace CircuitExport
 
                         // One settings object is shared by every highlighted id.
                         OverrideGraphicSettings ogs = CreateOverrides(highlightColor);
+                        ElementId solidId = GetSolidFillPatternId(doc);
+                        if (solidId != ElementId.InvalidElementId)
+                        {
+                            ogs.SetSurfaceForegroundPatternId(solidId);
+                            ogs.SetCutForegroundPatternId(solidId);
+                        }
                         foreach (ElementId id in CollectSubComponentIds(doc, fi))
                         {
                             view.SetElementOverrides(id, ogs);
@@ -181,6 +187,15 @@ namespace CircuitExport
             {
             }
             return retVal;
+        }
+
+        private static ElementId GetSolidFillPatternId(Document doc)
+        {
+            FillPatternElement solid = new FilteredElementCollector(doc)
+                .OfClass(typeof(FillPatternElement))
+                .Cast<FillPatternElement>()
+                .FirstOrDefault(f => f.GetFillPattern().IsSolidFill);
+            return solid?.Id ?? ElementId.InvalidElementId;
         }
 
         /// <summary>

@@ -213,6 +213,8 @@ namespace Autodesk.Revit.DB
     public class DetailLine : DetailCurve { }
     public class ModelCurve : CurveElement { }
     public class GraphicsStyle : Element { public Category GraphicsStyleCategory { get; set; } }
+    public class FillPattern { public bool IsSolidFill { get; set; } }
+    public class FillPatternElement : Element { public FillPattern Pattern { get; set; } = new FillPattern(); public FillPattern GetFillPattern() => Pattern; }
 
     public class SpatialElement : Element
     {
