@@ -20,6 +20,7 @@ namespace CircuitExport
         /// several cells appears in several lists.
         /// </summary>
         private readonly Dictionary<long, List<Bounds>> Buckets = new Dictionary<long, List<Bounds>>();
+        private readonly List<Bounds> Oversized = new List<Bounds>();
         public int PlacedCount { get; private set; }
         public int FallbackCount { get; private set; }
 
@@ -30,6 +31,8 @@ namespace CircuitExport
         public void Insert(UV position, double width, double height)
         {
             Bounds bounds = CreateBounds(position, width, height, 0.0);
+            if (IsOversized(bounds))
+                Oversized.Add(bounds);
             long[] keys = GetCellKeys(bounds).ToArray();
             foreach (long key in keys)
             {
@@ -44,6 +47,12 @@ namespace CircuitExport
         public bool IsAreaFree(UV position, double width, double height, double clearance = DefaultClearance)
         {
             Bounds candidate = CreateBounds(position, width, height, clearance);
+            foreach (Bounds placed in Oversized)
+            {
+                if (candidate.MinU < placed.MaxU && candidate.MaxU > placed.MinU &&
+                    candidate.MinV < placed.MaxV && candidate.MaxV > placed.MinV)
+                    return false;
+            }
             foreach (long key in GetCellKeys(candidate))
             {
                 if (!Buckets.TryGetValue(key, out var bag))
@@ -124,6 +133,13 @@ namespace CircuitExport
         /// gets its own key; for example, u = 1 and v = -1 gives 0x1FFFFFFFF.
         /// </summary>
         private static long CellKey(int u, int v) => ((long)u << 32) ^ (uint)v;
+
+        private static bool IsOversized(Bounds area)
+        {
+            long uCount = (long)Math.Floor(area.MaxU / CellSize) - (long)Math.Floor(area.MinU / CellSize) + 1;
+            long vCount = (long)Math.Floor(area.MaxV / CellSize) - (long)Math.Floor(area.MinV / CellSize) + 1;
+            return uCount * vCount > 4096;
+        }
 
         private struct Bounds
         {
