@@ -257,7 +257,7 @@ namespace CircuitExport
         }
 
         /// <summary>
-        /// Returns the level elevation plus the view range's top clip plane offset, or 0 when the
+        /// Returns the level elevation plus the view range's cut plane offset, or 0 when the
         /// plan has no level.
         /// </summary>
         private static double GetCutElevation(Document doc, ViewPlan plan)
@@ -267,7 +267,7 @@ namespace CircuitExport
 
             try
             {
-                double r = plan.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane);
+                double r = plan.GetViewRange().GetOffset(PlanViewPlane.CutPlane);
                 return level.Elevation + r;
             }
             catch { return level.Elevation; }
