@@ -88,6 +88,7 @@ namespace CircuitExport
                 // space extents are dimensioned instead.
                 if (rows.Count == 0)
                 {
+                    if (space == null) { result.Message = "Selecione ao menos dois pontos elétricos alinhados, ou um Espaço."; return result; }
                     DimensionSpaceExtents(doc, view, frame, space, view3D, result);
                     return result;
                 }
