@@ -579,11 +579,11 @@ namespace CircuitExport
         }
 
         /// <summary>
-        /// Matches at the start: optional spaces, digits, then an optional '.', '-' or ')' and
-        /// trailing spaces, as in "12) " or "3 - ".
+        /// Matches at the start: optional spaces, digits not followed by "tecla", then an optional
+        /// '.', '-' or ')' and trailing spaces, as in "12) " or "3 - ".
         /// </summary>
         private static readonly Regex LeadingNumberPattern = new(
-            @"^\s*\d+\s*[\.\-\)]?\s*",
+            @"^\s*\d+(?![\d\s]*tecla)\s*[\.\-\)]?\s*",
             RegexOptions.Compiled);
 
         /// <summary>
