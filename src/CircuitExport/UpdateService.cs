@@ -137,7 +137,7 @@ namespace CircuitExport
                 }
                 finally
                 {
-                    win.Dispatcher.Invoke(() => win.Close());
+                    win.Dispatcher.BeginInvoke(new System.Action(() => win.Close()));
                 }
             });
 
