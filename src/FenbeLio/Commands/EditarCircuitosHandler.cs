@@ -474,6 +474,8 @@ namespace FenbeLio.Commands
             }
             catch { return null; }
 
+            HashSet<ElementId> idsAnteriores = new HashSet<ElementId>(_idsDestacados);
+            ElementId viewAnterior = _viewDestacadaId;
             using (Transaction tx = new Transaction(doc, "BrasaVo — Destacar Circuito"))
             {
                 tx.Start();
@@ -500,12 +502,15 @@ namespace FenbeLio.Commands
                     _viewDestacadaId = vista.Id;
                     tx.Commit();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Any failure rolls back the colouring and returns null, and the framing below
-                    // is skipped.
+                    // Any failure rolls back the colouring, restores the previous highlight record
+                    // and returns the error, and the framing below is skipped.
                     tx.RollBack();
-                    return null;
+                    _idsDestacados.Clear();
+                    _idsDestacados.UnionWith(idsAnteriores);
+                    _viewDestacadaId = viewAnterior;
+                    return "Não foi possível destacar o circuito. Detalhe: " + ex.Message;
                 }
             }
 
