@@ -126,6 +126,17 @@ namespace FenbeLio.Tests
             Assert.Equal(new[] { "a" }, Letras(40));
             Assert.Equal(new[] { "b" }, Letras(80));
             Assert.Equal("c", KeyLabels.NextAvailableKey(doc));
+
+            // With only another maker's switch family loaded, its one-key type is placed, and
+            // picking a region again replaces that switch instead of adding a second one.
+            doc.Delete(interruptor.Id);
+            var conjunto = doc.Add(new Family { Name = "Interruptor Conjunto 4x2", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_LightingDevices) });
+            doc.Add(new FamilySymbol { Name = "2 teclas simples", Family = conjunto });
+            var terceiros = doc.Add(new FamilySymbol { Name = "Simples", Family = conjunto });
+            terceiros.InstanceParameters.AddParameter((BuiltInParameter)(-1140110), "");
+            Letras(120);
+            Letras(120);
+            Assert.Single(doc.Elements.OfType<FamilyInstance>(), f => f.Symbol == terceiros);
         }
     }
 }

@@ -101,12 +101,13 @@ namespace FenbeLio.Commands
             {
                 try
                 {
-                    // A pick that returns default adds zero to both totals and leaves Letter
-                    // empty. This happens when the area is too small, the configuration is invalid
+                    // A pick that returns default is skipped, so the reason it showed stays on the
+                    // status. This happens when the area is too small, the configuration is invalid
                     // or the element is not a Space.
                     PlaceResult result = PendingAction == ActionType.PickArea
                         ? PickAndPlaceArea(uidoc, doc, view)
                         : PickAndPlaceSpace(uidoc, doc);
+                    if (result.Equals(default(PlaceResult))) continue;
 
                     totalLum += result.LuminaireCount;
                     totalSw += result.SwitchCount;
@@ -507,12 +508,13 @@ namespace FenbeLio.Commands
 
             // Only instances of the family in use are matched, so other lighting devices in the
             // region are left alone.
+            string familiaSw = FindSwitchSymbol(doc)?.Family?.Name ?? SwitchFamilyEmUso;
             var swsInBox = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_LightingDevices)
                 .OfClass(typeof(FamilyInstance))
                 .WherePasses(new BoundingBoxIntersectsFilter(outline))
                 .Cast<FamilyInstance>()
-                .Where(fi => string.Equals(fi.Symbol?.Family?.Name, SwitchFamilyEmUso,
+                .Where(fi => string.Equals(fi.Symbol?.Family?.Name, familiaSw,
                                             StringComparison.OrdinalIgnoreCase))
                 .Where(fi => level == null || fi.LevelId == level.Id)
                 .ToList();
