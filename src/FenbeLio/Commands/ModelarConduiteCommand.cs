@@ -155,7 +155,11 @@ namespace FenbeLio.Commands
                         // to refB, so the next pick connects from B even when A-B failed.
                         var pair = ProcessPairOrTray(doc, uidoc, refA, refB, levelId, settingsWindow);
                         if (pair.Success)
+                        {
                             sessionCount += pair.RoutesCreated;
+                            if (!string.IsNullOrEmpty(pair.ErrorMessage))
+                                TaskDialog.Show("BrasaVo", pair.ErrorMessage);
+                        }
                         else
                             TaskDialog.Show("BrasaVo", pair.ErrorMessage);
 
@@ -171,7 +175,11 @@ namespace FenbeLio.Commands
                                 ObjectType.Element, filter, "Selecione o próximo componente elétrico (ESC para reiniciar com 2 novos elementos).");
                             var pair = ProcessPairOrTray(doc, uidoc, lastRef, refNext, levelId, settingsWindow);
                             if (pair.Success)
+                            {
                                 sessionCount += pair.RoutesCreated;
+                                if (!string.IsNullOrEmpty(pair.ErrorMessage))
+                                    TaskDialog.Show("BrasaVo", pair.ErrorMessage);
+                            }
                             else
                                 TaskDialog.Show("BrasaVo", pair.ErrorMessage);
 
@@ -1042,6 +1050,7 @@ namespace FenbeLio.Commands
             bool trayNetworked = tray.ConnectorManager.Connectors.Cast<Connector>()
                 .Any(c => c.ConnectorType != ConnectorType.Logical && c.IsConnected);
 
+            XYZ appliedShift = null;
             if (qdConn.CoordinateSystem.BasisZ.Z >= TopConnectorThreshold && !trayNetworked)
             {
                 XYZ rel = qdConn.Origin - p0;
@@ -1065,6 +1074,7 @@ namespace FenbeLio.Commands
                             ElementTransformUtils.MoveElement(doc, tray.Id, shift);
                             if (tx.Commit() == TransactionStatus.Committed)
                             {
+                                appliedShift = shift;
                                 // The axis is re-read after the move so the branch point is
                                 // computed on the shifted tray.
                                 var moved = (tray.Location as LocationCurve)?.Curve as Line;
@@ -1138,15 +1148,20 @@ namespace FenbeLio.Commands
                     {
                         if (tx.GetStatus() == TransactionStatus.Started)
                             tx.RollBack();
+                        UndoTrayShift(doc, tray.Id, appliedShift);
                         return new PairBuildResult { Success = false, ErrorMessage = routed.ErrorMessage() };
                     }
                     if (tx.Commit() != TransactionStatus.Committed)
+                    {
+                        UndoTrayShift(doc, tray.Id, appliedShift);
                         return new PairBuildResult { Success = false, ErrorMessage = FriendlyQdFail };
+                    }
                 }
                 catch (Exception)
                 {
                     if (tx.GetStatus() == TransactionStatus.Started)
                         tx.RollBack();
+                    UndoTrayShift(doc, tray.Id, appliedShift);
                     return new PairBuildResult { Success = false, ErrorMessage = FriendlyQdFail };
                 }
             }
@@ -1177,6 +1192,29 @@ namespace FenbeLio.Commands
             }
 
             return new PairBuildResult { Success = true, RoutesCreated = 1, ErrorMessage = note };
+        }
+
+        /// <summary>
+        /// Moves the tray back by the shift applied before branching; does nothing when no shift
+        /// was applied.
+        /// </summary>
+        private static void UndoTrayShift(Document doc, ElementId trayId, XYZ shift)
+        {
+            if (shift == null) return;
+            using (var tx = new Transaction(doc, "BrasaVo — Alinhar eletrocalha ao QD"))
+            {
+                tx.Start();
+                try
+                {
+                    ElementTransformUtils.MoveElement(doc, trayId, shift.Negate());
+                    tx.Commit();
+                }
+                catch
+                {
+                    if (tx.GetStatus() == TransactionStatus.Started)
+                        tx.RollBack();
+                }
+            }
         }
 
         /// <summary>
@@ -1345,6 +1383,7 @@ namespace FenbeLio.Commands
             foreach (var r in references)
             {
                 var fi = doc.GetElement(r) as FamilyInstance;
+                if (fi == null) continue;
                 var kind = IsCeilingFixture(fi) || IsMeterOrFloorOutlet(fi)
                     ? ExportFormat.Alternate
                     : ExportFormat.Primary;
