@@ -124,9 +124,9 @@ public static class ConduitDiameterTagger
 
         XYZ perpendicularNoPlanoDaView = CalcularPerpendicularNoPlanoDaView(direcaoEletroduto, view);
 
-        // The two constants add up to 0.764 units of offset from the midpoint, along the
+        // The two constants add up to 0.764 metres of offset from the midpoint, along the
         // view-plane perpendicular.
-        double elevacaoEfetivaTaggerMetros = Altura_taggerAcimaEletrodutoMetros + Recuo_inicioTaggerMetros;
+        double elevacaoEfetivaTaggerMetros = UnitUtils.ConvertToInternalUnits(Altura_taggerAcimaEletrodutoMetros + Recuo_inicioTaggerMetros, UnitTypeId.Meters);
         XYZ taggerHead = midPoint + perpendicularNoPlanoDaView * elevacaoEfetivaTaggerMetros;
 
         Reference referenciaConduit = new Reference(conduitAncora);
@@ -175,7 +175,7 @@ public static class ConduitDiameterTagger
             }
 
             // Any box within Tolerancia_colisaoMetros of a placed box also counts as a collision.
-            bool hasColisao = bboxTagsJaColocadas.Any(b => BoundingBoxesIntersect(bboxAtual, b, Tolerancia_colisaoMetros));
+            bool hasColisao = bboxTagsJaColocadas.Any(b => BoundingBoxesIntersect(bboxAtual, b, UnitUtils.ConvertToInternalUnits(Tolerancia_colisaoMetros, UnitTypeId.Meters)));
             if (!hasColisao)
             {
                 bboxTagsJaColocadas.Add(bboxAtual);
@@ -187,7 +187,7 @@ public static class ConduitDiameterTagger
             int sinal = tentativa % 2 == 0 ? 1 : -1;
             int incremento = (tentativa / 2) + 1;
 
-            XYZ novaHead = taggerHead + direcaoEletroduto * (sinal * incremento * Passo_afastamentoMetros);
+            XYZ novaHead = taggerHead + direcaoEletroduto * (sinal * incremento * UnitUtils.ConvertToInternalUnits(Passo_afastamentoMetros, UnitTypeId.Meters));
 
             // Subtracting the start point, raised by the same perpendicular offset, leaves a
             // vector whose dot product with the unit direction is the distance from p0 along the
