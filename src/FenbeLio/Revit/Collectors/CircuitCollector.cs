@@ -128,7 +128,7 @@ namespace FenbeLio.Revit.Collectors
 
                     // Sem posição válida, pula este elemento.
                     if (pos == null) continue;
-                    var tipo    = DeterminarTipoFiacao(instance, instance, (BuiltInCategory)catIdVal);
+                    var tipo    = DeterminarTipoFiacao(instance, primario, (BuiltInCategory)catIdVal);
                     var switchId = CapturarSwitchId(instance);
                     // Switching type is classified only for FR modules; every other wiring type
                     // gets Nenhum even if it carries active switch parameters.
@@ -461,6 +461,7 @@ namespace FenbeLio.Revit.Collectors
             // A positive double is true; zero or negative doubles fall through to the text check
             // below.
             if (p.StorageType == StorageType.Double && p.AsDouble() > 1e-9) return true;
+            if (p.StorageType == StorageType.Integer) return p.AsInteger() != 0;
 
             var valorStr = p.AsValueString();
             if (string.IsNullOrWhiteSpace(valorStr)) return false;
