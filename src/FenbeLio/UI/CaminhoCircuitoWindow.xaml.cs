@@ -126,6 +126,7 @@ namespace FenbeLio.UI
             MessageBox.Show(this,
                 "O documento foi trocado ou o quadro não existe mais. A janela será fechada.",
                 "Caminho do Circuito", MessageBoxButton.OK, MessageBoxImage.Information);
+            _pendente = false;
             Close();
         }
 
