@@ -108,7 +108,7 @@ namespace CircuitExport
 			{
 				if (CurrentVersion != (global::System.Version)null && LatestVersion != (global::System.Version)null)
 				{
-					return global::CircuitExport.UpdateInfo.Normalize(CurrentVersion) != global::CircuitExport.UpdateInfo.Normalize(LatestVersion);
+					return global::CircuitExport.UpdateInfo.Normalize(LatestVersion) > global::CircuitExport.UpdateInfo.Normalize(CurrentVersion);
 				}
 				return false;
 			}

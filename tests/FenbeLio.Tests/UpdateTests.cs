@@ -47,6 +47,9 @@ namespace FenbeLio.Tests
         {
             using (new UpdateServer(5093, UpdateChecker.GetCurrentVersion().ToString(), new byte[0]))
                 Assert.False((await UpdateChecker.CheckAsync()).IsUpdateAvailable);
+            // A server that lists an older version offers no downgrade.
+            using (new UpdateServer(5093, "0.9.0", new byte[0]))
+                Assert.False((await UpdateChecker.CheckAsync()).IsUpdateAvailable);
             Assert.Null(await UpdateChecker.CheckAsync());
         }
 
