@@ -80,6 +80,8 @@ namespace CircuitExport
                 if (doc == null || view == null) return;
                 if (!(elem is FamilyInstance fi)) return;
 
+                HashSet<ElementId> previousIds = new HashSet<ElementId>(highlightedIds);
+                ElementId previousViewId = highlightViewId;
                 // SetElementOverrides changes the document, so an open transaction is required.
                 using (Transaction tr = new Transaction(doc, "BrasaVo — Destacar Quadro"))
                 {
@@ -111,7 +113,12 @@ namespace CircuitExport
                     }
                     catch
                     {
+                        // The rollback brings the earlier overrides back, so their record is
+                        // restored too.
                         tr.RollBack();
+                        highlightedIds.Clear();
+                        highlightedIds.UnionWith(previousIds);
+                        highlightViewId = previousViewId;
                     }
                 }
             }
