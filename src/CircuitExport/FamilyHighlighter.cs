@@ -196,7 +196,7 @@ namespace CircuitExport
             return retVal;
         }
 
-        private static ElementId GetSolidFillPatternId(Document doc)
+        internal static ElementId GetSolidFillPatternId(Document doc)
         {
             FillPatternElement solid = new FilteredElementCollector(doc)
                 .OfClass(typeof(FillPatternElement))

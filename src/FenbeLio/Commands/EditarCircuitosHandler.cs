@@ -381,9 +381,9 @@ namespace FenbeLio.Commands
 
         /// <summary>
         /// Constrói o <see cref="OverrideGraphicSettings"/> de sombreamento de um elemento: cor das linhas de
-        /// projeção/corte e dos padrões de superfície/corte.
+        /// projeção/corte e dos padrões de superfície/corte, preenchidos com o padrão sólido.
         /// </summary>
-        private static OverrideGraphicSettings MontarOverride(Color cor)
+        private static OverrideGraphicSettings MontarOverride(Color cor, ElementId padraoSolido)
         {
             OverrideGraphicSettings ogs = new OverrideGraphicSettings()
                 .SetProjectionLineColor(cor)
@@ -396,6 +396,8 @@ namespace FenbeLio.Commands
                 ogs.SetSurfaceBackgroundPatternColor(cor);
                 ogs.SetCutForegroundPatternColor(cor);
                 ogs.SetCutBackgroundPatternColor(cor);
+                ogs.SetSurfaceForegroundPatternId(padraoSolido);
+                ogs.SetCutForegroundPatternId(padraoSolido);
             }
             catch { }
             return ogs;
@@ -484,11 +486,12 @@ namespace FenbeLio.Commands
                     // Earlier overrides, which may be in another view, are cleared in the same
                     // transaction as the new ones, so only one highlight exists at a time.
                     ResetarDestaques(doc);
+                    ElementId padraoSolido = FamilyHighlighter.GetSolidFillPatternId(doc);
                     foreach (FamilyInstance f in cicloFixtures)
                     {
                         // Circuit membership is checked first. Only fixtures outside this circuit
                         // are tested with JaCircuitado to choose red or black.
-                        OverrideGraphicSettings ogs = MontarOverride(idsCircuito.Contains(f.Id) ? CorDoCircuito : (CargaElegivelFilter.JaCircuitado(f) ? CorOutroCircuito : CorSemCircuito));
+                        OverrideGraphicSettings ogs = MontarOverride(idsCircuito.Contains(f.Id) ? CorDoCircuito : (CargaElegivelFilter.JaCircuitado(f) ? CorOutroCircuito : CorSemCircuito), padraoSolido);
                         foreach (ElementId id in ComSubcomponentes(doc, f))
                         {
                             vista.SetElementOverrides(id, ogs);
