@@ -89,7 +89,7 @@ namespace CircuitExport
                     }
                     // A null category maps to 0, which matches none of the accepted categories, so
                     // the member is dropped at the check below.
-                    long categoryId = familyInstance.Category == null ? 0L : CategoryIds.A(familyInstance.Category.Id);
+                    long categoryId = familyInstance.Category == null ? 0L : CategoryIds.GetIdValue(familyInstance.Category.Id);
                     bool isEquipment = categoryId == -2001040L;
                     // The feeding panel can appear among the system's members when it is
                     // equipment; it is skipped so it is not treated as a load.
@@ -193,7 +193,7 @@ namespace CircuitExport
             // Filters by three categories first and then by the switch classifier; the view-scoped
             // collector returns only elements visible in view2.
             List<FamilyInstance> devices = (from x in new FilteredElementCollector(doc2, view2.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
-                                            where (x.Category == null ? 0L : CategoryIds.A(x.Category.Id)) is -2008087L or -2001060L or -2001120L
+                                            where (x.Category == null ? 0L : CategoryIds.GetIdValue(x.Category.Id)) is -2008087L or -2001060L or -2001120L
                                             where SwitchClassifier.IsSwitch(x) || SwitchClassifier.IsSensor(x) || SwitchClassifier.IsButton(x)
                                             select x).ToList();
             // Ids of every candidate, used to find hosts that nest another candidate.
@@ -727,7 +727,7 @@ namespace CircuitExport
         {
             // The category is read from fi itself; the cat argument is used only in the later
             // lighting test.
-            long categoryId = fi.Category == null ? 0L : CategoryIds.A(fi.Category.Id);
+            long categoryId = fi.Category == null ? 0L : CategoryIds.GetIdValue(fi.Category.Id);
             // Order matters: the sensor and button tests come before the category rules, so a
             // sensor in the equipment category is still Alternate.
             if (SwitchClassifier.IsSensor(fi))
@@ -917,7 +917,7 @@ namespace CircuitExport
                     {
                         var owner = linked.Owner;
                         if (!(owner is FamilyInstance fi)) continue;
-                        long categoryId = fi.Category == null ? 0L : CategoryIds.A(fi.Category.Id);
+                        long categoryId = fi.Category == null ? 0L : CategoryIds.GetIdValue(fi.Category.Id);
                         // Only lighting devices and electrical devices are collected; luminaires
                         // and equipment on the same system are ignored.
                         if (categoryId == -2008087L || categoryId == -2001060L)
@@ -941,7 +941,7 @@ namespace CircuitExport
         {
             // Owners that are not FamilyInstances, such as curves or systems, are never loads.
             if (!(elem is FamilyInstance fi)) return false;
-            long cat = fi.Category == null ? 0L : CategoryIds.A(fi.Category.Id);
+            long cat = fi.Category == null ? 0L : CategoryIds.GetIdValue(fi.Category.Id);
             return cat == -2001060L // Dispositivos elétricos
                 || cat == -2008087L // Dispositivos de iluminação
                 || cat == -2001120L // Luminárias
@@ -955,7 +955,7 @@ namespace CircuitExport
             var cat = fi.Category;
             if (cat == null) return false;
             // Compares the category id with the conduit-fitting id.
-            return CategoryIds.A(cat.Id) == -2008128L;
+            return CategoryIds.GetIdValue(cat.Id) == -2008128L;
         }
 
         /// <summary>
@@ -971,7 +971,7 @@ namespace CircuitExport
             }
             else
             {
-                categoryId = CategoryIds.A(elem.Category.Id);
+                categoryId = CategoryIds.GetIdValue(elem.Category.Id);
             }
             // A null category becomes 0 through GetValueOrDefault and fails the comparison.
             return categoryId.GetValueOrDefault() == -2008126L;
@@ -997,7 +997,7 @@ namespace CircuitExport
         {
             if (!(elem is FamilyInstance fi)) return false;
             // Only cable-tray fittings qualify; every other element returns false at once.
-            if (fi.Category == null || CategoryIds.A(fi.Category.Id) != -2008126L) return false;
+            if (fi.Category == null || CategoryIds.GetIdValue(fi.Category.Id) != -2008126L) return false;
             ConnectorManager cm = fi.MEPModel?.ConnectorManager;
             if (cm != null)
             {

@@ -254,7 +254,7 @@ public static class WiringTagger
             created++;
             if (log != null)
             {
-                log.AppendLine($"  Tag 3D: {symbol.Name} ({(lighting ? "iluminação" : "tomadas")}) circ={circuit.CircuitName} âncora={CategoryIds.A(anchor.Id)}");
+                log.AppendLine($"  Tag 3D: {symbol.Name} ({(lighting ? "iluminação" : "tomadas")}) circ={circuit.CircuitName} âncora={CategoryIds.GetIdValue(anchor.Id)}");
             }
         }
 
@@ -348,7 +348,7 @@ public static class WiringTagger
             }
             catch (Exception ex)
             {
-                AddWarning($"Circuito {circuitName ?? "(?)"}: não foi possível gravar \"{parameterName}\" " + $"em {CategoryIds.A(element.Id)} — {ex.GetType().Name}: {ex.Message}");
+                AddWarning($"Circuito {circuitName ?? "(?)"}: não foi possível gravar \"{parameterName}\" " + $"em {CategoryIds.GetIdValue(element.Id)} — {ex.GetType().Name}: {ex.Message}");
                 break;
             }
         }
@@ -572,7 +572,7 @@ public static class WiringTagger
             .ThenBy(m =>
             {
                 FamilyInstance instance = m.HostInstance() ?? m.SymbolInstance();
-                return instance == null ? 0L : CategoryIds.A(instance.Id);
+                return instance == null ? 0L : CategoryIds.GetIdValue(instance.Id);
             })
             .First();
         return best.HostInstance() ?? best.SymbolInstance();

@@ -82,7 +82,6 @@ namespace CircuitExport
 			return id.Value;
 		}
 
-		public static long A(global::Autodesk.Revit.DB.ElementId id) => id.Value;
 		public static long GetIdValue(global::Autodesk.Revit.DB.ElementId id) => id.Value;
 		public static long GetValue(global::Autodesk.Revit.DB.ElementId id) => id.Value;
 		public static long IdValue(global::Autodesk.Revit.DB.ElementId id) => id.Value;
