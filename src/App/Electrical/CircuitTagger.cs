@@ -29,7 +29,7 @@ namespace App.Electrical
             Document document,
             View view,
             List<WiringGroup> designScopes,
-            GridPlacer layoutSettings = null)
+            GridPlacer placer = null)
         {
             var stats = new TagResult();
 
@@ -99,11 +99,11 @@ namespace App.Electrical
 
             var instanceCounter = new Dictionary<ElementId, int>();
 
-            SketchPlane2 locacao = SketchPlane2.Create(document, view);
-            if (locacao.IsNonPlanView && layoutSettings == null)
-                layoutSettings = new GridPlacer();
-            if (locacao.IsNonPlanView)
-                groups = groups.OrderBy(grupo => GetSortKey(grupo.First(), locacao)).ToList();
+            SketchPlane2 frame = SketchPlane2.Create(document, view);
+            if (frame.IsNonPlanView && placer == null)
+                placer = new GridPlacer();
+            if (frame.IsNonPlanView)
+                groups = groups.OrderBy(grupo => GetSortKey(grupo.First(), frame)).ToList();
 
             foreach (var dispositivo in groups)
             {
@@ -145,12 +145,12 @@ namespace App.Electrical
                 XYZ anotacaoVertice;
                 XYZ deslocamentoOrigemAnotacao = basePlacementLocation;
 
-                if (locacao.IsNonPlanView)
+                if (frame.IsNonPlanView)
                 {
                     deslocamentoOrigemAnotacao = TagLeaderLayout.GetAnchorPoint(compared, view)
                                                 ?? TagLeaderLayout.GetAnchorPoint(family, view)
                                                 ?? basePlacementLocation;
-                    anotacaoVertice = TagLeaderLayout.ComputeTagPoint(locacao, deslocamentoOrigemAnotacao, indiceNaPar, layoutSettings);
+                    anotacaoVertice = TagLeaderLayout.ComputeTagPoint(frame, deslocamentoOrigemAnotacao, indiceNaPar, placer);
                 }
                 else
                 {
@@ -171,15 +171,15 @@ namespace App.Electrical
                     selectedTagSymbol.Id,
                     view.Id,
                     referenceA,
-                    locacao.IsNonPlanView,
+                    frame.IsNonPlanView,
                     TagOrientation.Horizontal,
                     anotacaoVertice
                 );
 
-                if (locacao.IsNonPlanView)
+                if (frame.IsNonPlanView)
                 {
                     document.Regenerate();
-                    TagLeaderLayout.PlaceTagLeader(document, mintedTag, referenceA, deslocamentoOrigemAnotacao, anotacaoVertice, locacao);
+                    TagLeaderLayout.PlaceTagLeader(document, mintedTag, referenceA, deslocamentoOrigemAnotacao, anotacaoVertice, frame);
                 }
 
                 stats.PlacedTagCount++;

@@ -19,13 +19,13 @@ namespace App.Electrical
     internal static class TagLeaderLayout
     {
         private const double MargeCoteFt = 0.5;
-        private const double MargeTexteFt = 0.5;
+        private const double HauteurTeteFt = 0.5;
         private const double MargeElementFt = 0.5;
-        private const double AiguilleSecondaireFt = 1.2;
+        private const double LargeurTeteFt = 1.2;
         private const double PasRadialFt = 0.5;
         private const int PlagesRadiales = 4;
         private const int DivisionsAngulaires = 10;
-        private const double AvecAiguilleFt = 0.13;
+        private const double RetraitLeaderFt = 0.13;
 
         // Point d'ancrage du tag sur l'élément.
         public static XYZ GetAnchorPoint(Element el, View vue)
@@ -125,17 +125,17 @@ namespace App.Electrical
         }
 
         // Positionne la tête ; sans placeur, garde la position par défaut.
-        public static XYZ ComputeTagPoint(SketchPlane2 carte, XYZ angleCible, int misesAuGabarit, GridPlacer aiguille)
+        public static XYZ ComputeTagPoint(SketchPlane2 carte, XYZ angleCible, int misesAuGabarit, GridPlacer placeur)
         {
             UV anchor = carte.ToUV(angleCible);
             // Each unit of misesAuGabarit raises the anchor by half a foot, so 2 adds 1.0 in V.
             // The default head then sits a further 0.5 out in both U and V.
             double ancrageV = anchor.V + misesAuGabarit * 0.5;
             UV tete = new UV(anchor.U + PasRadialFt, ancrageV + PasRadialFt);
-            if (aiguille == null) return carte.PointAt(tete.U, tete.V);
+            if (placeur == null) return carte.PointAt(tete.U, tete.V);
 
             // Candidates are centred on the shifted anchor, not on the default head.
-            UV placee = aiguille.FindSlot(tete, AiguilleSecondaireFt, MargeTexteFt, CoucheCol(anchor.U, ancrageV, carte.IsView3D));
+            UV placee = placeur.FindSlot(tete, LargeurTeteFt, HauteurTeteFt, CoucheCol(anchor.U, ancrageV, carte.IsView3D));
             return carte.PointAt(placee.U, placee.V);
         }
 
@@ -175,8 +175,8 @@ namespace App.Electrical
             // The leader end is pulled 0.13 from the anchor toward the head. For example, anchor
             // (0,0) and head (3,4) give length 5 and an end at (0.078, 0.104). Shorter spans use
             // carte.Snap of the anchor instead, which also avoids dividing by zero.
-            XYZ pointLeader = longueur > AvecAiguilleFt
-                ? carte.PointAt(uvAncre.U + ddU / longueur * AvecAiguilleFt, uvAncre.V + ddV / longueur * AvecAiguilleFt)
+            XYZ pointLeader = longueur > RetraitLeaderFt
+                ? carte.PointAt(uvAncre.U + ddU / longueur * RetraitLeaderFt, uvAncre.V + ddV / longueur * RetraitLeaderFt)
                 : carte.Snap(leaderEnd);
 
             TenterSansEchouer("SetLeaderEnd", () => tag.SetLeaderEnd(tagable, pointLeader));
