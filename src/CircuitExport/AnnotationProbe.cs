@@ -57,7 +57,7 @@ namespace CircuitExport
             ProbeResult result = new ProbeResult();
             // The point is computed before the transaction starts, and the symbol, tag and text
             // note probes all use it.
-            XYZ origin = SketchPlane2.Create(document, view).Origin();
+            XYZ origin = ViewFrame.Create(document, view).Origin();
             using (Transaction transaction = new Transaction(document, "Sonda de anotações (desfeita)"))
             {
                 transaction.Start();

@@ -82,7 +82,7 @@ namespace CircuitExport
             {
                 view3D = CreateTemporary3DView(doc);
                 var result = new SpaceDimensionResult();
-                var frame = SketchPlane2.Create(doc, view);
+                var frame = ViewFrame.Create(doc, view);
                 var rows = GroupIntoRows(frame, elements ?? new List<Element>());
                 // No rows remain when the list is empty or no element yields an anchor point; the
                 // space extents are dimensioned instead.
@@ -120,7 +120,7 @@ namespace CircuitExport
         /// its coordinate across that axis, and cut wherever two neighbours are more than 0.25 ft
         /// apart. Example: across coordinates 0, 0.1 and 0.5 give the rows [0, 0.1] and [0.5].
         /// </summary>
-        private static List<List<Element>> GroupIntoRows(SketchPlane2 frame, IList<Element> elements)
+        private static List<List<Element>> GroupIntoRows(ViewFrame frame, IList<Element> elements)
         {
             var byWall = new Dictionary<long, List<Element>>();
             var loose = new List<Tuple<Element, XYZ>>();
@@ -168,7 +168,7 @@ namespace CircuitExport
         /// Compares the hand orientation, projected into the frame, against both axes; ties,
         /// non-family elements and a missing hand all count as X.
         /// </summary>
-        private static bool FacesAxisX(SketchPlane2 frame, Element element)
+        private static bool FacesAxisX(ViewFrame frame, Element element)
         {
             var hand = frame.ProjectOntoPlane(SafeNormalize(() => (element as FamilyInstance)?.HandOrientation));
             if (hand == null) return true;
@@ -222,7 +222,7 @@ namespace CircuitExport
         {
             var result = new SpaceDimensionResult();
             elements = elements ?? new List<Element>();
-            var frame = SketchPlane2.Create(doc, view);
+            var frame = ViewFrame.Create(doc, view);
             // An empty list only makes sense with a space, in which case the space's width and
             // depth are dimensioned.
             if (elements.Count == 0)
@@ -311,7 +311,7 @@ namespace CircuitExport
         /// AxisY with its line on the negative AxisX side. Both rays start at the space center
         /// raised by RayHeight, or are skipped when there is no center.
         /// </summary>
-        private static void DimensionSpaceExtents(Document doc, View view, SketchPlane2 frame, Space space, View3D view3D, SpaceDimensionResult result)
+        private static void DimensionSpaceExtents(Document doc, View view, ViewFrame frame, Space space, View3D view3D, SpaceDimensionResult result)
         {
             var offset = GetDimensionOffset(view);
             var center = GetSpaceCenter(space);
@@ -325,7 +325,7 @@ namespace CircuitExport
         /// cannot be found ends the dimension with a single warning. The line sits one offset
         /// beyond the outermost of the two wall points on the given side.
         /// </summary>
-        private static void DimensionSpaceAcross(Document doc, View view, SketchPlane2 frame, Space space, View3D view3D, XYZ rayOrigin, XYZ direction, XYZ side, double offset, string label, SpaceDimensionResult result)
+        private static void DimensionSpaceAcross(Document doc, View view, ViewFrame frame, Space space, View3D view3D, XYZ rayOrigin, XYZ direction, XYZ side, double offset, string label, SpaceDimensionResult result)
         {
             if (!FindBoundingWall(doc, space, frame, direction, true, view3D, rayOrigin, out var farReference, out var farPoint, out var farError))
             {
@@ -350,7 +350,7 @@ namespace CircuitExport
         /// offset, so they lie on the chain's line. Each ray origin is the device point moved 0.5
         /// ft across the row toward the space center.
         /// </summary>
-        private static void DimensionToEndWalls(Document doc, View view, SketchPlane2 frame, Space space, View3D view3D, XYZ direction, XYZ across, double offset, Tuple<Element, XYZ> first, Tuple<Element, XYZ> last, SpaceDimensionResult result)
+        private static void DimensionToEndWalls(Document doc, View view, ViewFrame frame, Space space, View3D view3D, XYZ direction, XYZ across, double offset, Tuple<Element, XYZ> first, Tuple<Element, XYZ> last, SpaceDimensionResult result)
         {
             var firstReference = GetElementReference(first.Item1, direction);
             var lastReference = GetElementReference(last.Item1, direction);
@@ -376,7 +376,7 @@ namespace CircuitExport
         /// returns the outermost boundary segment on that side, not the one nearest the ray origin.
         /// Errors build up across the stages, and a success at any stage clears them.
         /// </summary>
-        private static bool FindBoundingWall(Document doc, Space space, SketchPlane2 frame, XYZ direction, bool positive, View3D view3D, XYZ rayOrigin, out Reference reference, out XYZ point, out string error)
+        private static bool FindBoundingWall(Document doc, Space space, ViewFrame frame, XYZ direction, bool positive, View3D view3D, XYZ rayOrigin, out Reference reference, out XYZ point, out string error)
         {
             reference = null;
             point = null;
@@ -423,7 +423,7 @@ namespace CircuitExport
         /// resolves each produce a different error; the last two also attach a listing of the
         /// boundary.
         /// </summary>
-        private static bool FindWallFromBoundary(Document doc, Space space, SketchPlane2 frame, XYZ direction, bool positive, out Reference reference, out XYZ point, out string error)
+        private static bool FindWallFromBoundary(Document doc, Space space, ViewFrame frame, XYZ direction, bool positive, out Reference reference, out XYZ point, out string error)
         {
             reference = null;
             point = null;
@@ -475,7 +475,7 @@ namespace CircuitExport
         /// puts the segment farthest along direction first. segmentCount counts every segment seen,
         /// including those whose curve could not be read.
         /// </summary>
-        private static List<BoundaryCandidate> GetPerpendicularSegments(Space space, SketchPlane2 frame, XYZ direction, bool descending, out int segmentCount)
+        private static List<BoundaryCandidate> GetPerpendicularSegments(Space space, ViewFrame frame, XYZ direction, bool descending, out int segmentCount)
         {
             segmentCount = 0;
             var loops = GetBoundarySegments(space);
@@ -512,7 +512,7 @@ namespace CircuitExport
         /// CurveElement, such as a space separation line. It takes the curve's geometry reference
         /// and falls back to a reference to the whole element.
         /// </summary>
-        private static bool FindSeparationLine(Document doc, Space space, SketchPlane2 frame, XYZ direction, bool positive, out Reference reference, out XYZ point)
+        private static bool FindSeparationLine(Document doc, Space space, ViewFrame frame, XYZ direction, bool positive, out Reference reference, out XYZ point)
         {
             reference = null; point = null;
             var candidates = GetPerpendicularSegments(space, frame, direction, positive, out var segmentCount);
@@ -557,7 +557,7 @@ namespace CircuitExport
         /// 0.3 orientation test and a description of what bounds it. Only 12 segments are listed;
         /// the 13th adds "..." and ends the listing.
         /// </summary>
-        private static string DescribeBoundary(Document doc, Space space, SketchPlane2 frame, XYZ direction)
+        private static string DescribeBoundary(Document doc, Space space, ViewFrame frame, XYZ direction)
         {
             var lines = new List<string> { "  Contorno do espaço:" };
             var loops = GetBoundarySegments(space);
@@ -847,7 +847,7 @@ namespace CircuitExport
         /// the one with more members wins. Example: three devices sharing a Y line and two sharing
         /// an X line give an X row of three, with the other two as others.
         /// </summary>
-        private static XYZ DetectDimensionDirection(SketchPlane2 frame, IList<Tuple<Element, XYZ>> items, out List<Tuple<Element, XYZ>> row, out List<Tuple<Element, XYZ>> others, out string error)
+        private static XYZ DetectDimensionDirection(ViewFrame frame, IList<Tuple<Element, XYZ>> items, out List<Tuple<Element, XYZ>> row, out List<Tuple<Element, XYZ>> others, out string error)
         {
             error = null;
             row = new List<Tuple<Element, XYZ>>(items);
@@ -889,7 +889,7 @@ namespace CircuitExport
         /// across coordinates 0, 0.1, 0.2, 2.0 and 2.1 give clusters of three and two, and the
         /// three are returned.
         /// </summary>
-        private static List<Tuple<Element, XYZ>> GetLongestRow(SketchPlane2 frame, IList<Tuple<Element, XYZ>> items, XYZ axis)
+        private static List<Tuple<Element, XYZ>> GetLongestRow(ViewFrame frame, IList<Tuple<Element, XYZ>> items, XYZ axis)
         {
             var across = frame.DirectionAlongPlane(axis);
             var sorted = items.OrderBy(item => CoordinateAlong(frame, item.Item2, across)).ToList();
@@ -911,7 +911,7 @@ namespace CircuitExport
         /// <summary>
         /// Span of the items along axis, max minus min; an empty list gives 0.
         /// </summary>
-        private static double GetExtent(SketchPlane2 frame, IList<Tuple<Element, XYZ>> items, XYZ axis)
+        private static double GetExtent(ViewFrame frame, IList<Tuple<Element, XYZ>> items, XYZ axis)
         {
             if (items.Count == 0) return 0;
             double min = double.MaxValue, max = double.MinValue;
@@ -930,7 +930,7 @@ namespace CircuitExport
         /// The line runs in the across direction and is offset along the row, on the side away from
         /// the row's centroid.
         /// </summary>
-        private static void DimensionOffRowElements(Document doc, View view, SketchPlane2 frame, Space space, View3D view3D, XYZ direction, IList<XYZ> rowPoints, IList<Tuple<Element, XYZ>> others, SpaceDimensionResult result)
+        private static void DimensionOffRowElements(Document doc, View view, ViewFrame frame, Space space, View3D view3D, XYZ direction, IList<XYZ> rowPoints, IList<Tuple<Element, XYZ>> others, SpaceDimensionResult result)
         {
             if (space == null)
             {
@@ -970,7 +970,7 @@ namespace CircuitExport
         /// mostly along AxisX goes to the negative AxisY side and any other row to the negative
         /// AxisX side.
         /// </summary>
-        private static XYZ GetOffsetSide(SketchPlane2 frame, XYZ direction, IList<XYZ> points, Space space)
+        private static XYZ GetOffsetSide(ViewFrame frame, XYZ direction, IList<XYZ> points, Space space)
         {
             var across = frame.DirectionAlongPlane(direction);
             var center = GetSpaceCenter(space);
@@ -1017,7 +1017,7 @@ namespace CircuitExport
         /// before the smallest coordinate to one after the largest. Example: points at 2 and 5
         /// along direction give a line from 1 to 6, so it is never shorter than 2.
         /// </summary>
-        private static Line BuildDimensionLine(SketchPlane2 frame, XYZ direction, XYZ across, double offset, IList<XYZ> points)
+        private static Line BuildDimensionLine(ViewFrame frame, XYZ direction, XYZ across, double offset, IList<XYZ> points)
         {
             double min = double.MaxValue, max = double.MinValue;
             foreach (var point in points)
@@ -1037,7 +1037,7 @@ namespace CircuitExport
         /// pushed out by offset. Example: across coordinates 3 and 4, a positive side and an offset
         /// of 0.656 give 4.656; a negative side gives 3 - 0.656 = 2.344.
         /// </summary>
-        private static double GetLineOffset(SketchPlane2 frame, XYZ across, XYZ side, double offset, IList<XYZ> points)
+        private static double GetLineOffset(ViewFrame frame, XYZ across, XYZ side, double offset, IList<XYZ> points)
         {
             var positive = side.DotProduct(across) >= 0;
             var extreme = positive ? double.MinValue : double.MaxValue;
@@ -1122,7 +1122,7 @@ namespace CircuitExport
         /// Without a center the point is returned unchanged, and the result keeps the device's own
         /// Z.
         /// </summary>
-        private static XYZ NudgeTowardSpace(SketchPlane2 frame, XYZ direction, XYZ point, Space space)
+        private static XYZ NudgeTowardSpace(ViewFrame frame, XYZ direction, XYZ point, Space space)
         {
             if (point == null) return null;
             var across = frame.DirectionAlongPlane(direction);
@@ -1137,7 +1137,7 @@ namespace CircuitExport
         /// Signed projection of the point's offset from the frame origin onto direction; it is a
         /// distance only when direction has unit length.
         /// </summary>
-        private static double CoordinateAlong(SketchPlane2 frame, XYZ point, XYZ direction)
+        private static double CoordinateAlong(ViewFrame frame, XYZ point, XYZ direction)
         {
             return (point - frame.Origin).DotProduct(direction);
         }

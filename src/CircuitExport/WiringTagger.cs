@@ -176,7 +176,7 @@ public static class WiringTagger
             || LegacyFamilyNames.Any(name => string.Equals(familyName, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    public static int PlaceWiringTags(Document doc, View view, SketchPlane2 plane, XYZ blockPoint, List<CircuitSpec> circuits, GridPlacer placer, bool forceSectionWrite, StringBuilder log)
+    public static int PlaceWiringTags(Document doc, View view, ViewFrame plane, XYZ blockPoint, List<CircuitSpec> circuits, GridPlacer placer, bool forceSectionWrite, StringBuilder log)
     {
         if (circuits == null || circuits.Count == 0)
         {
@@ -354,7 +354,7 @@ public static class WiringTagger
         }
     }
 
-    private static void AttachLeader(IndependentTag tag, Reference reference, SketchPlane2 plane, XYZ leaderEnd, XYZ head, UV slot, bool leftward, double totalWidth, double height)
+    private static void AttachLeader(IndependentTag tag, Reference reference, ViewFrame plane, XYZ leaderEnd, XYZ head, UV slot, bool leftward, double totalWidth, double height)
     {
         if (tag == null || reference == null)
         {
@@ -389,7 +389,7 @@ public static class WiringTagger
         }
     }
 
-    private static UV FindTagSlot(SketchPlane2 plane, XYZ blockPoint, GridPlacer placer, double width, double height)
+    private static UV FindTagSlot(ViewFrame plane, XYZ blockPoint, GridPlacer placer, double width, double height)
     {
         UV origin = plane.ToUV(blockPoint);
         double offsetU = width * 0.5 + height * HorizontalGapFactor;
@@ -420,7 +420,7 @@ public static class WiringTagger
         }
     }
 
-    private static void GetTagExtents(IndependentTag tag, View view, SketchPlane2 plane, out double width, out double height, out double offsetU, out double offsetV)
+    private static void GetTagExtents(IndependentTag tag, View view, ViewFrame plane, out double width, out double height, out double offsetU, out double offsetV)
     {
         width = DefaultTagWidth;
         height = DefaultTagHeight;

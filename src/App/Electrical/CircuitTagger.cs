@@ -99,7 +99,7 @@ namespace App.Electrical
 
             var instanceCounter = new Dictionary<ElementId, int>();
 
-            SketchPlane2 frame = SketchPlane2.Create(document, view);
+            ViewFrame frame = ViewFrame.Create(document, view);
             if (frame.IsNonPlanView && placer == null)
                 placer = new GridPlacer();
             if (frame.IsNonPlanView)
@@ -188,7 +188,7 @@ namespace App.Electrical
             return stats;
         }
 
-        private static double GetSortKey(SymbolPlacement record, SketchPlane2 plane)
+        private static double GetSortKey(SymbolPlacement record, ViewFrame plane)
         {
             FamilyInstance representativeInstance = record?.HostInstance() ?? record?.SymbolInstance();
             XYZ basePoint = representativeInstance == null

@@ -136,7 +136,7 @@ public static class SwitchTagPlacer
                 hosts.Add(host);
             }
         }
-        SketchPlane2 plane = SketchPlane2.Create(doc, view);
+        ViewFrame plane = ViewFrame.Create(doc, view);
         if (plane.IsNonPlanView && placer == null)
         {
             placer = new GridPlacer();
@@ -197,7 +197,7 @@ public static class SwitchTagPlacer
     /// Sort key is the negated projection onto the plane normal, so an ascending sort puts hosts
     /// further along the normal first; hosts without a point sort as if at the origin.
     /// </summary>
-    private static double ComputeSortKey(FamilyInstance instance, SketchPlane2 plane)
+    private static double ComputeSortKey(FamilyInstance instance, ViewFrame plane)
     {
         XYZ point = TagLeaderLayout.GetAnchorPoint(instance, null) ?? (instance.Location as LocationPoint)?.Point;
         if (point == null)
@@ -385,7 +385,7 @@ public static class SwitchTagPlacer
     /// When tagging a sub-component fails, retries on the host at the same point; no retry when the
     /// target is the host.
     /// </summary>
-    private static bool TryPlaceTag(Document doc, View view, FamilySymbol tagSymbol, Element target, Element host, XYZ tagPoint, SketchPlane2 plane, XYZ anchor)
+    private static bool TryPlaceTag(Document doc, View view, FamilySymbol tagSymbol, Element target, Element host, XYZ tagPoint, ViewFrame plane, XYZ anchor)
     {
         if (!TryCreateTag(doc, view, tagSymbol, target, tagPoint, plane, anchor))
         {
@@ -403,7 +403,7 @@ public static class SwitchTagPlacer
     /// date when its leader is placed. Any exception returns false, so one bad target doesn't stop
     /// the caller's loop.
     /// </summary>
-    private static bool TryCreateTag(Document doc, View view, FamilySymbol tagSymbol, Element target, XYZ tagPoint, SketchPlane2 plane, XYZ anchor)
+    private static bool TryCreateTag(Document doc, View view, FamilySymbol tagSymbol, Element target, XYZ tagPoint, ViewFrame plane, XYZ anchor)
     {
         try
         {

@@ -2,7 +2,7 @@
  * Finds where an electrical element's tag should sit and lays out its leader. GetAnchorPoint tries
  * four sources in turn: an electrical connector origin, the bounding-box centre of the topmost
  * super-component, that component's transform origin, and finally its location point.
- * ComputeTagPoint offsets a default head from the anchor in the sketch plane's UV space. When a
+ * ComputeTagPoint offsets a default head from the anchor in the view frame's UV space. When a
  * placer is given, it also hands the placer ring-shaped candidates from CoucheCol. PlaceTagLeader
  * then sets the head, leader end and elbow, each in its own guarded step. A failed step adds a
  * line to a shared, deduplicated static message list, and the remaining steps still run.
@@ -125,7 +125,7 @@ namespace App.Electrical
         }
 
         // Positionne la tête ; sans placeur, garde la position par défaut.
-        public static XYZ ComputeTagPoint(SketchPlane2 carte, XYZ angleCible, int misesAuGabarit, GridPlacer placeur)
+        public static XYZ ComputeTagPoint(ViewFrame carte, XYZ angleCible, int misesAuGabarit, GridPlacer placeur)
         {
             UV anchor = carte.ToUV(angleCible);
             // Each unit of misesAuGabarit raises the anchor by half a foot, so 2 adds 1.0 in V.
@@ -157,7 +157,7 @@ namespace App.Electrical
             }
         }
 
-        public static void PlaceTagLeader(Document doc, IndependentTag tag, Reference tagable, XYZ leaderEnd, XYZ tag0, SketchPlane2 carte)
+        public static void PlaceTagLeader(Document doc, IndependentTag tag, Reference tagable, XYZ leaderEnd, XYZ tag0, ViewFrame carte)
         {
             // Without a tag or a reference, nothing is changed or logged.
             if (tag == null || tagable == null) return;

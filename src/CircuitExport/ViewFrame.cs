@@ -14,7 +14,7 @@ namespace CircuitExport
     /// Referencial de projeccao: converte pontos do Revit em coordenadas (U, V) no
     /// plano da vista (planta, corte / alcado ou 3D) e vice-versa.
     /// </summary>
-    public sealed class SketchPlane2
+    public sealed class ViewFrame
     {
         #region PROPRIEDADES
 
@@ -43,13 +43,13 @@ namespace CircuitExport
         /// <summary>
         /// Private so that frames are only built by Create.
         /// </summary>
-        private SketchPlane2()
+        private ViewFrame()
         {
         }
 
-        public static SketchPlane2 Create(Document dbDoc, View view)
+        public static ViewFrame Create(Document dbDoc, View view)
         {
-            SketchPlane2 frame = new SketchPlane2();
+            ViewFrame frame = new ViewFrame();
 
             if (view is ViewPlan plan)
             {
