@@ -35,14 +35,14 @@ namespace CircuitExport
             double pMaxX, double pMaxY,
             Level pLevel,
             double pFinalHeightFt,
-            int pPointsX, int pPointsY,
+            int pRows, int pColumns,
             bool pIsRandomRotation,
             double pSeedValue)
         {
             // Runs the full placement and returns only its size, so it creates the same elements
             // as PlaceFamilyInstances.
             return PlaceFamilyInstances(pDoc, pFamilySymbol, pMinX, pMinY, pMaxX, pMaxY,
-                pLevel, pFinalHeightFt, pPointsX, pPointsY,
+                pLevel, pFinalHeightFt, pRows, pColumns,
                 pIsRandomRotation, pSeedValue).Count;
         }
         
@@ -56,7 +56,7 @@ namespace CircuitExport
             double pMaxX, double pMaxY,
             Level pLevel,
             double pFinalHeightFt,
-            int pPointsX, int pPointsY,
+            int pRows, int pColumns,
             bool pIsRandomRotation,
             double pSeedValue)
         {
@@ -76,14 +76,14 @@ namespace CircuitExport
             // Instances start at Z zero, and their final height comes from the parameter values
             // written after creation.
             double zPlacement = 0;
-            int totalPts = pPointsX * pPointsY;
+            int totalPts = pRows * pColumns;
             // The key is computed once for the whole grid and written to every instance; without
             // random rotation it is the fixed value 100.
             int angleKey = pIsRandomRotation ? LoadProfile.GetLimitPerPart(pSeedValue, totalPts) : 100;
             
             // Generer les points normalises
-            List<double> xItems = LoadProfile.GetMidpoints(pPointsY).ToList();
-            List<double> yItems = LoadProfile.GetMidpoints(pPointsX).ToList();
+            List<double> xItems = LoadProfile.GetMidpoints(pColumns).ToList();
+            List<double> yItems = LoadProfile.GetMidpoints(pRows).ToList();
             
             List<FamilyInstance> createdElements = new List<FamilyInstance>();
             
