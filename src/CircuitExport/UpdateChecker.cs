@@ -14,7 +14,7 @@ namespace CircuitExport
 		{
 			get
 			{
-				if (CurrentVersion != (global::System.Version)null && LatestVersion != (global::System.Version)null)
+				if (CurrentVersion != null && LatestVersion != null)
 				{
 					return global::CircuitExport.UpdateInfo.Normalize(LatestVersion) > global::CircuitExport.UpdateInfo.Normalize(CurrentVersion);
 				}
