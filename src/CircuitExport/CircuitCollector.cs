@@ -90,7 +90,7 @@ namespace CircuitExport
                     // A null category maps to 0, which matches none of the accepted categories, so
                     // the member is dropped at the check below.
                     long categoryId = familyInstance.Category == null ? 0L : CategoryIds.GetIdValue(familyInstance.Category.Id);
-                    bool isEquipment = categoryId == -2001040L;
+                    bool isEquipment = categoryId == (long)BuiltInCategory.OST_ElectricalEquipment;
                     // The feeding panel can appear among the system's members when it is
                     // equipment; it is skipped so it is not treated as a load.
                     if (isEquipment && familyInstance.Id == baseEquipment.Id)
@@ -99,7 +99,7 @@ namespace CircuitExport
                     }
                     // Keeps only the four load categories also named in IsLoadModule: electrical
                     // devices, lighting devices, luminaires and electrical equipment.
-                    if (!(categoryId == -2001060L || categoryId == -2008087L || categoryId == -2001120L || isEquipment))
+                    if (!(categoryId == (long)BuiltInCategory.OST_ElectricalFixtures || categoryId == (long)BuiltInCategory.OST_LightingDevices || categoryId == (long)BuiltInCategory.OST_LightingFixtures || isEquipment))
                     {
                         continue;
                     }
@@ -193,7 +193,7 @@ namespace CircuitExport
             // Filters by three categories first and then by the switch classifier; the view-scoped
             // collector returns only elements visible in view2.
             List<FamilyInstance> devices = (from x in new FilteredElementCollector(doc2, view2.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
-                                            where (x.Category == null ? 0L : CategoryIds.GetIdValue(x.Category.Id)) is -2008087L or -2001060L or -2001120L
+                                            where (x.Category == null ? 0L : CategoryIds.GetIdValue(x.Category.Id)) is (long)BuiltInCategory.OST_LightingDevices or (long)BuiltInCategory.OST_ElectricalFixtures or (long)BuiltInCategory.OST_LightingFixtures
                                             where SwitchClassifier.IsSwitch(x) || SwitchClassifier.IsSensor(x) || SwitchClassifier.IsButton(x)
                                             select x).ToList();
             // Ids of every candidate, used to find hosts that nest another candidate.
@@ -738,13 +738,13 @@ namespace CircuitExport
             {
                 return ModeKind.Alternate;
             }
-            if (categoryId == -2001040L)
+            if (categoryId == (long)BuiltInCategory.OST_ElectricalEquipment)
             {
                 return ModeKind.Tertiary;
             }
             // In this category a switch is Alternate and anything else is Secondary, so these
             // devices never reach the family-name test.
-            if (categoryId == -2008087L)
+            if (categoryId == (long)BuiltInCategory.OST_LightingDevices)
             {
                 if (SwitchClassifier.IsSwitch(fi))
                 {
@@ -752,7 +752,7 @@ namespace CircuitExport
                 }
                 return ModeKind.Secondary;
             }
-            if (categoryId == -2001120L)
+            if (categoryId == (long)BuiltInCategory.OST_LightingFixtures)
             {
                 return ModeKind.Secondary;
             }
@@ -920,7 +920,7 @@ namespace CircuitExport
                         long categoryId = fi.Category == null ? 0L : CategoryIds.GetIdValue(fi.Category.Id);
                         // Only lighting devices and electrical devices are collected; luminaires
                         // and equipment on the same system are ignored.
-                        if (categoryId == -2008087L || categoryId == -2001060L)
+                        if (categoryId == (long)BuiltInCategory.OST_LightingDevices || categoryId == (long)BuiltInCategory.OST_ElectricalFixtures)
                         {
                             switchIds.Add(fi.Id);
                             // Logged on every link, so a device reached through several connectors
@@ -942,10 +942,10 @@ namespace CircuitExport
             // Owners that are not FamilyInstances, such as curves or systems, are never loads.
             if (!(elem is FamilyInstance fi)) return false;
             long cat = fi.Category == null ? 0L : CategoryIds.GetIdValue(fi.Category.Id);
-            return cat == -2001060L // Dispositivos elétricos
-                || cat == -2008087L // Dispositivos de iluminação
-                || cat == -2001120L // Luminárias
-                || cat == -2001040L; // Equipamentos elétricos
+            return cat == (long)BuiltInCategory.OST_ElectricalFixtures // Dispositivos elétricos
+                || cat == (long)BuiltInCategory.OST_LightingDevices // Dispositivos de iluminação
+                || cat == (long)BuiltInCategory.OST_LightingFixtures // Luminárias
+                || cat == (long)BuiltInCategory.OST_ElectricalEquipment; // Equipamentos elétricos
         }
 
         /// <summary>Retorna true se o elemento é uma conexão de eletroduto (OST_ConduitFitting).</summary>
@@ -955,7 +955,7 @@ namespace CircuitExport
             var cat = fi.Category;
             if (cat == null) return false;
             // Compares the category id with the conduit-fitting id.
-            return CategoryIds.GetIdValue(cat.Id) == -2008128L;
+            return CategoryIds.GetIdValue(cat.Id) == (long)BuiltInCategory.OST_ConduitFitting;
         }
 
         /// <summary>
@@ -974,7 +974,7 @@ namespace CircuitExport
                 categoryId = CategoryIds.GetIdValue(elem.Category.Id);
             }
             // A null category becomes 0 through GetValueOrDefault and fails the comparison.
-            return categoryId.GetValueOrDefault() == -2008126L;
+            return categoryId.GetValueOrDefault() == (long)BuiltInCategory.OST_CableTrayFitting;
         }
 
         /// <summary>
@@ -997,7 +997,7 @@ namespace CircuitExport
         {
             if (!(elem is FamilyInstance fi)) return false;
             // Only cable-tray fittings qualify; every other element returns false at once.
-            if (fi.Category == null || CategoryIds.GetIdValue(fi.Category.Id) != -2008126L) return false;
+            if (fi.Category == null || CategoryIds.GetIdValue(fi.Category.Id) != (long)BuiltInCategory.OST_CableTrayFitting) return false;
             ConnectorManager cm = fi.MEPModel?.ConnectorManager;
             if (cm != null)
             {
