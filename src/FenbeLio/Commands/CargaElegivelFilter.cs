@@ -32,7 +32,7 @@ namespace FenbeLio.Commands
 
             // A missing category maps to 0, and built-in category values are negative, so such
             // elements fail the category test below.
-            long catId = fi.Category == null ? 0 : CategoryIds.ToLong(fi.Category.Id);
+            long catId = fi.Category == null ? 0 : CategoryIds.GetIdValue(fi.Category.Id);
             bool isFixture = catId == (long)BuiltInCategory.OST_ElectricalFixtures ||
                              catId == (long)BuiltInCategory.OST_LightingDevices ||
                              catId == (long)BuiltInCategory.OST_LightingFixtures ||

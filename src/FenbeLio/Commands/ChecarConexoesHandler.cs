@@ -141,7 +141,7 @@ namespace FenbeLio.Commands
         }
 
         internal static bool EhQuadro(Element e) =>
-            e?.Category != null && CategoryIds.GetValue(e.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
+            e?.Category != null && CategoryIds.GetIdValue(e.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
 
         /// <summary>
         /// Clears the earlier red overrides and, with a view, paints the given conduits red in it,

@@ -173,14 +173,14 @@ namespace FenbeLio.Commands
                                     Parameter diametroParam = conduit.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM);
                                     if (diametroParam == null)
                                     {
-                                        errosConduit.Add($"Trecho #{plano.Indice + 1}, conduit Id {CategoryIds.ToLong(conduit.Id)}: " +
+                                        errosConduit.Add($"Trecho #{plano.Indice + 1}, conduit Id {CategoryIds.GetIdValue(conduit.Id)}: " +
                                             $"parâmetro de diâmetro ausente na família.");
                                         continue;
                                     }
 
                                     if (diametroParam.IsReadOnly)
                                     {
-                                        errosConduit.Add($"Trecho #{plano.Indice + 1}, conduit Id {CategoryIds.ToLong(conduit.Id)}: " +
+                                        errosConduit.Add($"Trecho #{plano.Indice + 1}, conduit Id {CategoryIds.GetIdValue(conduit.Id)}: " +
                                             $"parâmetro de diâmetro é somente-leitura.");
                                         continue;
                                     }
@@ -194,7 +194,7 @@ namespace FenbeLio.Commands
                                     {
                                         string tipoAtual = doc.GetElement(conduit.GetTypeId()) is ElementType conduitType
                                             ? conduitType.Name : "?";
-                                        errosConduit.Add($"Trecho #{plano.Indice + 1}, conduit Id {CategoryIds.ToLong(conduit.Id)}: " +
+                                        errosConduit.Add($"Trecho #{plano.Indice + 1}, conduit Id {CategoryIds.GetIdValue(conduit.Id)}: " +
                                             $"tipo \"{tipoAtual}\" não comporta {plano.DiametroMm}mm ({ex.Message}).");
                                         continue;
                                     }
@@ -330,7 +330,7 @@ namespace FenbeLio.Commands
                     {
                         if (!(remoto.Owner is FamilyInstance fi)) continue;
                         Category cat = fi.Category;
-                        if (cat == null || CategoryIds.ToLong(cat.Id) != (long)BuiltInCategory.OST_ConduitFitting) continue;
+                        if (cat == null || CategoryIds.GetIdValue(cat.Id) != (long)BuiltInCategory.OST_ConduitFitting) continue;
                         if (vistos.Add(fi.Id)) fittings.Add(fi);
                     }
                 }

@@ -263,7 +263,7 @@ namespace FenbeLio.Commands
                             {
                                 var fi = obj as FamilyInstance;
                                 if (fi == null) continue;
-                                bool ehQuadro = fi.Category != null && CategoryIds.IdValue(fi.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
+                                bool ehQuadro = fi.Category != null && CategoryIds.GetIdValue(fi.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
                                 if (!ehQuadro || fi.Id == quadro.Id) continue;
                                 subQuadros.Add(fi.Id);
                                 if (!subQuadrosPorCircuito.TryGetValue(circ.Id, out HashSet<ElementId> conjunto))
@@ -350,7 +350,7 @@ namespace FenbeLio.Commands
                             {
                                 var fi = obj as FamilyInstance;
                                 if (fi == null) continue;
-                                bool ehQuadro = fi.Category != null && CategoryIds.IdValue(fi.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
+                                bool ehQuadro = fi.Category != null && CategoryIds.GetIdValue(fi.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
                                 // Equipment elements are skipped unless they are sub-panels this
                                 // circuit feeds, so the base panel itself and unrelated panels add
                                 // no route.
@@ -1617,7 +1617,7 @@ namespace FenbeLio.Commands
 
             // An id above zero means a type is already assigned and nothing is written; false then
             // means no change was made.
-            if (cableTypeId != null && cableTypeId != ElementId.InvalidElementId && CategoryIds.IdValue(cableTypeId) > 0)
+            if (cableTypeId != null && cableTypeId != ElementId.InvalidElementId && CategoryIds.GetIdValue(cableTypeId) > 0)
                 return false;   // já válido — nada a fazer
 
             ElementId novoCableTypeId = EscolherCableTypePorNome(doc, tipoAlvo, metodo, numCarregados);
@@ -2046,7 +2046,7 @@ namespace FenbeLio.Commands
             {
                 try { baseTipoId = pBase.AsElementId(); } catch { }
             }
-            if (baseTipoId == null || baseTipoId == ElementId.InvalidElementId || CategoryIds.IdValue(baseTipoId) <= 0)
+            if (baseTipoId == null || baseTipoId == ElementId.InvalidElementId || CategoryIds.GetIdValue(baseTipoId) <= 0)
                 baseTipoId = new FilteredElementCollector(doc).OfClass(tipoAlvo).FirstElementId();
 
             var baseElem = doc.GetElement(baseTipoId) as ElementType;
@@ -2146,7 +2146,7 @@ namespace FenbeLio.Commands
                 foreach (var e in c.Elements)
                 {
                     if (e is FamilyInstance fi && fi.Category != null
-                        && CategoryIds.IdValue(fi.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment
+                        && CategoryIds.GetIdValue(fi.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment
                         && fi.Id != quadroId) return true;
                 }
             }
@@ -2267,7 +2267,7 @@ namespace FenbeLio.Commands
                     if (metSizeAll != null)
                     {
                         var idAny = metSizeAll.Invoke(null, new object[] { doc, nomeSizeAlvo }) as ElementId;
-                        if (idAny != null && idAny != ElementId.InvalidElementId && CategoryIds.IdValue(idAny) > 0) sizeId = idAny;
+                        if (idAny != null && idAny != ElementId.InvalidElementId && CategoryIds.GetIdValue(idAny) > 0) sizeId = idAny;
                     }
                 }
                 catch { }

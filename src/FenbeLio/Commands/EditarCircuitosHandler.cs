@@ -170,7 +170,7 @@ namespace FenbeLio.Commands
                         // A request voltage or pole count of zero or less turns that check off
                         // inside PrepararTensaoPolos.
                         if (PrepararTensaoPolos(fi, req.TensaoVolts, req.Polos, out string motivo)) ids.Add(fi.Id);
-                        else foraDaTensao.Add($"{fi.Name} [{CategoryIds.Valor(fi.Id)}]: {motivo}");
+                        else foraDaTensao.Add($"{fi.Name} [{CategoryIds.GetIdValue(fi.Id)}]: {motivo}");
                     }
                     if (ids.Count == 0)
                     {
@@ -236,7 +236,7 @@ namespace FenbeLio.Commands
                         // element is inserted as it is.
                         if (el is FamilyInstance fi && !PrepararTensaoPolos(fi, tensao, polos, out string motivo))
                         {
-                            foraDaTensao.Add($"{fi.Name} [{CategoryIds.Valor(fi.Id)}]: {motivo}");
+                            foraDaTensao.Add($"{fi.Name} [{CategoryIds.GetIdValue(fi.Id)}]: {motivo}");
                             continue;
                         }
                         add.Insert(el);

@@ -19,7 +19,7 @@ namespace FenbeLio.Commands
             if (elem is CableTray) return true;
             if (elem is not FamilyInstance fi) return false;
 
-            var catId = fi.Category == null ? 0 : CategoryIds.ToLong(fi.Category.Id);
+            var catId = fi.Category == null ? 0 : CategoryIds.GetIdValue(fi.Category.Id);
             if (catId == (long)BuiltInCategory.OST_ElectricalFixtures ||
                 catId == (long)BuiltInCategory.OST_LightingDevices ||
                 catId == (long)BuiltInCategory.OST_LightingFixtures ||

@@ -472,7 +472,7 @@ namespace FenbeLio.Commands
             // INTERRUPTORES also pass that test but are sorted last by a stable sort.
             var candidatas = todos
                 .Select(s => s.Family)
-                .GroupBy(f => CategoryIds.Value(f.Id))
+                .GroupBy(f => CategoryIds.GetIdValue(f.Id))
                 .Select(g => g.First())
                 .Where(f => { string u = SwitchClassifier.RemoveDiacritics(f.Name).ToUpperInvariant();
                     return u.Contains("INTERRUPTOR") && (u.Contains("CONJUNTO") || u.Contains("4X2")); })

@@ -243,7 +243,7 @@ namespace FenbeLio.Commands
         static bool IsMedidor(FamilyInstance fi)
         {
             if (fi?.Category == null) return false;
-            if (CategoryIds.GetValue(fi.Category.Id) != (long)BuiltInCategory.OST_ElectricalEquipment) return false;
+            if (CategoryIds.GetIdValue(fi.Category.Id) != (long)BuiltInCategory.OST_ElectricalEquipment) return false;
             string fam = (fi.Symbol?.FamilyName ?? "").ToUpperInvariant();
             string nm  = (fi.Name ?? "").ToUpperInvariant();
             return fam.Contains("MED") || nm.Contains("MED");
@@ -255,7 +255,7 @@ namespace FenbeLio.Commands
         static bool IsTomadaDePiso(FamilyInstance fi)
         {
             if (fi?.Category == null) return false;
-            if (CategoryIds.GetValue(fi.Category.Id) != (long)BuiltInCategory.OST_ElectricalFixtures) return false;
+            if (CategoryIds.GetIdValue(fi.Category.Id) != (long)BuiltInCategory.OST_ElectricalFixtures) return false;
             string fam = (fi.Symbol?.FamilyName ?? "").ToUpperInvariant();
             string nm  = (fi.Name ?? "").ToUpperInvariant();
             return fam.Contains("PISO") || nm.Contains("PISO");
@@ -2169,7 +2169,7 @@ namespace FenbeLio.Commands
             if (instance.Category == null) return false;
             if (SwitchClassifier.IsSensor(instance))
                 return IsSensorDeTeto(instance);
-            long cat = CategoryIds.GetValue(instance.Category.Id);
+            long cat = CategoryIds.GetIdValue(instance.Category.Id);
             if (cat == (long)BuiltInCategory.OST_LightingFixtures)
                 return !IsArandela(instance) && !SwitchClassifier.IsBuzzer(instance);
             return cat == (long)BuiltInCategory.OST_LightingDevices
@@ -2193,7 +2193,7 @@ namespace FenbeLio.Commands
             XYZ facing = fi.FacingOrientation;
             if (facing != null && !facing.IsZeroLength() && Math.Abs(facing.Normalize().Z) > 0.7)
                 return true;
-            return CategoryIds.GetValue(fi.Category.Id) == (long)BuiltInCategory.OST_LightingFixtures;
+            return CategoryIds.GetIdValue(fi.Category.Id) == (long)BuiltInCategory.OST_LightingFixtures;
         }
 
         static bool IsArandela(FamilyInstance fi)
@@ -2216,7 +2216,7 @@ namespace FenbeLio.Commands
         static bool IsElectricalPanel(FamilyInstance instance)
         {
             if (instance.Category == null) return false;
-            return CategoryIds.GetValue(instance.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment
+            return CategoryIds.GetIdValue(instance.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment
                 && !IsMedidor(instance);
         }
 
@@ -2461,7 +2461,7 @@ namespace FenbeLio.Commands
         {
             public bool AllowElement(Element elem)
                 => elem.Category != null
-                   && CategoryIds.GetValue(elem.Category.Id) == (long)BuiltInCategory.OST_MEPSpaces;
+                   && CategoryIds.GetIdValue(elem.Category.Id) == (long)BuiltInCategory.OST_MEPSpaces;
 
             public bool AllowReference(Reference reference, XYZ position) => false;
         }
@@ -2474,7 +2474,7 @@ namespace FenbeLio.Commands
         {
             public bool AllowElement(Element elem)
                 => elem.Category != null
-                   && CategoryIds.GetValue(elem.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
+                   && CategoryIds.GetIdValue(elem.Category.Id) == (long)BuiltInCategory.OST_ElectricalEquipment;
 
             public bool AllowReference(Reference reference, XYZ position) => false;
         }

@@ -11,7 +11,7 @@ namespace FenbeLio.Commands
     {
         public bool AllowElement(Element elem)
             => elem.Category != null
-               && CategoryIds.GetValue(elem.Category.Id) == (long)BuiltInCategory.OST_MEPSpaces;
+               && CategoryIds.GetIdValue(elem.Category.Id) == (long)BuiltInCategory.OST_MEPSpaces;
 
         public bool AllowReference(Reference reference, XYZ position) => false;
     }

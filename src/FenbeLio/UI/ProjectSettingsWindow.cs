@@ -127,12 +127,12 @@ namespace FenbeLio.UI
                 // to long. Casting that same value back to BuiltInCategory therefore gives the
                 // catalog key.
                 var symbols = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
-                    .Where(s => s.Family != null && s.Category != null && interesse.Contains(CategoryIds.ValueOf(s.Category.Id)));
+                    .Where(s => s.Family != null && s.Category != null && interesse.Contains(CategoryIds.GetIdValue(s.Category.Id)));
                 foreach (var symbol in symbols)
                 {
                     var familia = symbol.Family.Name;
                     if (string.IsNullOrWhiteSpace(familia)) continue;
-                    var cat = (BuiltInCategory)CategoryIds.ValueOf(symbol.Category.Id);
+                    var cat = (BuiltInCategory)CategoryIds.GetIdValue(symbol.Category.Id);
 
                     if (!_tagsPorCategoria.TryGetValue(cat, out var porFamilia))
                     {
