@@ -386,7 +386,7 @@ namespace FenbeLio.Commands
 
             // Old switches are removed only once a usable symbol exists, so a missing family never
             // leaves the region without its earlier switches.
-            DeleteInterruptoresInBox(doc, space, minX, minY, maxX, maxY, level);
+            DeleteInterruptoresInBox(doc, space, minX, minY, maxX, maxY, level, switchSymbol.Family.Name);
             var sw = SwitchPlanner.PlaceSwitches(
                 doc, switchSymbol, space, minX, minY, maxX, maxY, level,
                 numInterruptores, out string diagSw);
@@ -499,16 +499,15 @@ namespace FenbeLio.Commands
         /// </summary>
         private static void DeleteInterruptoresInBox(
             Document doc, Space? space,
-            double minX, double minY, double maxX, double maxY, Level? level)
+            double minX, double minY, double maxX, double maxY, Level? level, string familiaSw)
         {
             // Z runs from -10000 to 10000 ft, so only plan position and level decide what is hit.
             var outline = new Outline(
                 new XYZ(minX, minY, -10000.0),
                 new XYZ(maxX, maxY, 10000.0));
 
-            // Only instances of the family in use are matched, so other lighting devices in the
-            // region are left alone.
-            string familiaSw = FindSwitchSymbol(doc)?.Family?.Name ?? SwitchFamilyEmUso;
+            // Only instances of the family being placed are matched, so other lighting devices in
+            // the region are left alone.
             var swsInBox = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_LightingDevices)
                 .OfClass(typeof(FamilyInstance))
