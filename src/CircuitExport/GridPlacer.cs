@@ -47,21 +47,15 @@ namespace CircuitExport
         public bool IsAreaFree(UV position, double width, double height, double clearance = DefaultClearance)
         {
             Bounds candidate = CreateBounds(position, width, height, clearance);
-            foreach (Bounds placed in Oversized)
-            {
-                if (candidate.MinU < placed.MaxU && candidate.MaxU > placed.MinU &&
-                    candidate.MinV < placed.MaxV && candidate.MaxV > placed.MinV)
-                    return false;
-            }
+            if (Oversized.Any(placed => Overlaps(candidate, placed)))
+                return false;
             foreach (long key in GetCellKeys(candidate))
             {
                 if (!Buckets.TryGetValue(key, out var bag))
                     continue;
                 foreach (Bounds placed in bag)
                 {
-                    // Strict comparisons mean rectangles that only share an edge do not overlap.
-                    if (candidate.MinU < placed.MaxU && candidate.MaxU > placed.MinU &&
-                        candidate.MinV < placed.MaxV && candidate.MaxV > placed.MinV)
+                    if (Overlaps(candidate, placed))
                         return false;
                 }
             }
@@ -115,9 +109,8 @@ namespace CircuitExport
             int vStart = (int)Math.Floor(area.MinV / CellSize);
             int vEnd = (int)Math.Floor(area.MaxV / CellSize);
 
-            long count = (long)(uEnd - uStart + 1) * (vEnd - vStart + 1);
             // An area spanning more than 4096 cells yields only the key of its lowest corner cell.
-            if (count > 4096)
+            if (IsOversized(area))
             {
                 yield return CellKey(uStart, vStart);
                 yield break;
@@ -133,6 +126,10 @@ namespace CircuitExport
         /// gets its own key; for example, u = 1 and v = -1 gives 0x1FFFFFFFF.
         /// </summary>
         private static long CellKey(int u, int v) => ((long)u << 32) ^ (uint)v;
+
+        // Strict comparisons mean rectangles that only share an edge do not overlap.
+        private static bool Overlaps(Bounds a, Bounds b) =>
+            a.MinU < b.MaxU && a.MaxU > b.MinU && a.MinV < b.MaxV && a.MaxV > b.MinV;
 
         private static bool IsOversized(Bounds area)
         {
