@@ -143,7 +143,7 @@ public static class WiringTagger
 
     public static bool HasWiringFamilies(Document doc)
     {
-        return GetFamilyTypes(doc, "").Count > 0 || GetFamilyTypes(doc, "").Count > 0;
+        return GetFamilyTypes(doc, PowerDeviceFamily).Count > 0 || GetFamilyTypes(doc, LightingDeviceFamily).Count > 0;
     }
 
     public static int DeleteWiringTags(Document doc, View view)

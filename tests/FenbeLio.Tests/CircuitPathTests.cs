@@ -93,6 +93,10 @@ namespace FenbeLio.Tests
             // Both circuits share R2: B1 with two circuits gives F.C.A 0.80.
             Assert.Equal("0,80", CaminhoCircuitoHandler.FcaFormatado(doc, circuito2.Id));
             Assert.Equal("1 rota(s)", CaminhoCircuitoHandler.ResumoRota(doc, circuito1.Id));
+            // The wiring tags can be placed once one of their families is loaded.
+            Assert.False(WiringTagger.HasWiringFamilies(doc));
+            doc.Add(new FamilySymbol { Family = doc.Add(new Family { Name = WiringTagger.LightingDeviceFamily }) });
+            Assert.True(WiringTagger.HasWiringFamilies(doc));
             Assert.Equal("Circuito 1: azul = rota atual, verde = rota escolhida.", Enviar(TipoRequisicaoCaminho.DestacarCaminho));
 
             // R3 alone, staged by a new window: R1, drawn first, reaches R3's end at the outlet

@@ -103,6 +103,11 @@ namespace FenbeLio.Tests
                 grid.Select(f => ((LocationPoint)f.Location).Point).Select(p => (System.Math.Round(p.X, 3), System.Math.Round(p.Y, 3))));
             Assert.All(grid, f => Assert.Equal(136, f.LookupParameter("Potência Aparente (VA)").AsInteger()));
             Assert.Empty(CircuitExport.FamilyGridBuilder.PlaceFamilyInstances(doc, plafon, 0, 0, 30, 20, level, 9.0, 0, 3, true, 55.7));
+            // A circuit number goes to the circuit number, not the poles, with its digits read.
+            grid[0].AddParameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER, 0);
+            grid[0].AddParameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, 2);
+            ParameterWriter.SetCircuitNumber(grid[0], "A12");
+            Assert.Equal((12, 2), (grid[0].get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER).AsInteger(), grid[0].get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES).AsInteger()));
 
             var switches = CircuitExport.SwitchPlanner.PlaceSwitches(doc, interruptor, null, 0, 0, 30, 20, level, 1, out string warning);
             var at = ((LocationPoint)Assert.Single(switches).Location).Point;

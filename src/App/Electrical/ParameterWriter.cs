@@ -112,7 +112,7 @@ namespace App.Electrical
             if (instance == null) return;
             if (string.IsNullOrEmpty(circuitNumber)) return;
 
-            Parameter primario = instance.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES);
+            Parameter primario = instance.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER);
             if (primario == null || primario.IsReadOnly) return;
 
             switch (primario.StorageType)
@@ -211,7 +211,7 @@ namespace App.Electrical
                     continue;
                 }
 
-                if (int.TryParse(text, out int numero))
+                if (int.TryParse(string.Concat(normalizado.SkipWhile(d => !char.IsDigit(d)).TakeWhile(char.IsDigit)), out int numero))
                     return numero;
             }
 
