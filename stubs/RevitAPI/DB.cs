@@ -194,6 +194,7 @@ namespace Autodesk.Revit.DB
             var copy = (ElementType)Activator.CreateInstance(GetType());
             copy.Name = name;
             copy.FamilyName = FamilyName;
+            if (copy is FamilySymbol symbol) symbol.Family = ((FamilySymbol)this).Family;
             Document.Add(copy);
             CopyParametersTo(copy);
             return copy;

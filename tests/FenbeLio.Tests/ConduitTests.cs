@@ -85,6 +85,20 @@ namespace FenbeLio.Tests
             // No conduit type: nothing is built.
             var semTipo = ConduitRouting.RouteConduits(doc, rota, level.Id, a, b, ElementId.InvalidElementId, 0.1);
             Assert.Equal((false, "Nenhum conduíte encontrado."), (semTipo.Success(), semTipo.ErrorMessage()));
+
+            // Splices on trays of two widths, their family holding the width on the type: the
+            // second gets a copy of the type and the first keeps its width.
+            doc.Add(new FamilySymbol { Name = CableTraySplitter.RightSpliceLabel, FamilyName = CableTraySplitter.JointFamilyName }).AddParameter("Largura", 1.0);
+            var calhaTipo = doc.Add(new CableTrayType());
+            FamilySymbol Emenda(double y, double largura)
+            {
+                var calha = CableTray.Create(doc, calhaTipo.Id, new XYZ(0, y, 9), new XYZ(10, y, 9), level.Id);
+                calha.Width = largura;
+                CableTraySplitter.SplitTray(doc, calha, XYZ.BasisX, new XYZ(5, y, 9), new XYZ(5, y, 9), level.Id);
+                return doc.Elements.OfType<FamilyInstance>().Last(f => f.Symbol?.FamilyName == CableTraySplitter.JointFamilyName).Symbol;
+            }
+            var (estreita, larga) = (Emenda(20, 1.0), Emenda(30, 2.0));
+            Assert.Equal((1.0, 2.0), (estreita.LookupParameter("Largura").AsDouble(), larga.LookupParameter("Largura").AsDouble()));
         }
     }
 }

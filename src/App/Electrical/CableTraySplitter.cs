@@ -84,7 +84,8 @@ namespace App.Electrical
         /// Copies the tray's built-in width onto the splice so its connectors match the tray. A
         /// null tray, a missing parameter or a width of zero or less leaves the splice as it is.
         /// Instance parameters are tried first, and only if none of the names can be set is the
-        /// type tried. A width written to the type applies to every instance of that type.
+        /// type tried. A type of another width is first copied under a name carrying the tray's
+        /// width and the splice moved to that copy, so splices already placed keep their width.
         /// </summary>
         private static void CopyTrayWidth(FamilyInstance instance, CableTray tray)
         {
@@ -108,6 +109,12 @@ namespace App.Electrical
                 string[] symbolNames = WidthParameterNames;
                 foreach (string symbolName in symbolNames)
                 {
+                    Parameter typeWidth = symbol.LookupParameter(symbolName);
+                    if (typeWidth != null && !typeWidth.IsReadOnly && typeWidth.StorageType == StorageType.Double && Math.Abs(typeWidth.AsDouble() - width) > Epsilon)
+                    {
+                        string widthTypeName = symbol.Name + " " + Math.Round(UnitUtils.ConvertFromInternalUnits(width, UnitTypeId.Millimeters)) + " mm";
+                        instance.Symbol = symbol = FindSpliceSymbol(instance.Document, widthTypeName) ?? (FamilySymbol)symbol.Duplicate(widthTypeName);
+                    }
                     if (TrySetDouble(symbol.LookupParameter(symbolName), width))
                     {
                         break;
@@ -253,8 +260,8 @@ namespace App.Electrical
 				outlet = FindOutletConnector(instance, trayDirection, lateral, sideKnown) ?? outlet;
 			}
 			// After placement, the side the instance's local Y axis faces decides the final type.
-			// If that differs from the current type, the type is swapped and the connectors and
-			// outlet are read again.
+			// If that differs from the current type, the type is swapped, the tray's width is set
+			// on it again, and the connectors and outlet are read again.
 			if (sideKnown)
 			{
 				FamilySymbol sideSymbol = ((!(instance.GetTransform().BasisY.DotProduct(lateral) > 0.0)) ? leftSymbol : rightSymbol);
@@ -262,6 +269,7 @@ namespace App.Electrical
 				{
 					EnsureActive(doc, sideSymbol);
 					instance.Symbol = sideSymbol;
+					CopyTrayWidth(instance, tray);
 					doc.Regenerate();
 					ClassifyConnectors(instance, trayDirection, out axisConnectors, out _);
 					outlet = FindOutletConnector(instance, trayDirection, lateral, sideKnown) ?? outlet;
